@@ -1,0 +1,3 @@
+namespace ValdeVo.Models;
+
+public record RenderedSlide(string PngPath, float SlideWidth, float SlideHeight);

@@ -1,0 +1,54 @@
+using System;
+using ValdeVo.Models;
+
+namespace ValdeVo.Services;
+
+public partial class PptComService : IPptComService
+{
+    private (PictureInfo Info, BoxF Frame, int SlideId, int ShapeId) ReadPictureShape(dynamic slide, int slideIndex, string address)
+    {
+        dynamic shape = RequireShape(slide, slideIndex, address);
+        PictureInfo read = ReadPictureInfo(shape);
+        PictureInfo info = read ?? throw new InvalidOperationException("「" + address + "」는 그림이 아닙니다.");
+
+        int slideId = 0;
+        try { slideId = (int)slide.SlideID; } catch { }
+
+        float left = (float)shape.Left;
+        float top = (float)shape.Top;
+        float width = (float)shape.Width;
+        var frame = new BoxF(left, top, width, (float)shape.Height);
+        int shapeId = (int)shape.Id;
+
+        return (info, frame, slideId, shapeId);
+    }
+
+    private static bool MatchesRatio((int Width, int Height)? pixelSize, float ratio)
+    {
+        if (pixelSize.HasValue)
+        {
+            var size = pixelSize.GetValueOrDefault();
+            if (size.Height > 0)
+                return Math.Abs((float)size.Width / (float)size.Height / ratio - 1f) < 0.03f;
+        }
+        return false;
+    }
+
+    private bool ExportUncroppedPicture(dynamic slide, int slideIndex, string address, PictureInfo info, string png)
+    {
+        dynamic shape = RequireShape(slide, slideIndex, address);
+        dynamic copy = shape.Duplicate().Item(1);
+        try
+        {
+            copy.LockAspectRatio = 0;
+            float scale = 900f / Math.Max(info.FullWidth, info.FullHeight);
+            ApplyCrop(copy, new BoxF(0f, 0f, info.FullWidth * scale, info.FullHeight * scale), CropFractions.None);
+            copy.Export(png, 2);
+        }
+        finally
+        {
+            copy.Delete();
+        }
+        return true;
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+
+namespace ValdeVo.Services
+{
+	public partial class PptComService : IPptComService
+	{
+		public int ReplaceTextInShape(string presentationPath, int slideIndex, string address, string find, string replace)
+		{
+			return OnSlide<int>(presentationPath, slideIndex, true, new Func<object, int>(slide =>
+			{
+				if (string.IsNullOrEmpty(find))
+					return 0;
+
+				var tr = RequireShape((dynamic)slide, slideIndex, address).TextFrame2.TextRange;
+				int count = 0;
+				int start = 0;
+				for (int i = 0; i < 1000; i++)
+				{
+					dynamic pos = tr.Replace(find, replace, start, -1, 0);
+					if (pos == null)
+						break;
+
+					count++;
+					start = (int)pos.Start - 1 + (int)pos.Length;
+				}
+				return count;
+			}), "ReplaceTextInShape");
+		}
+	}
+}

@@ -1,0 +1,79 @@
+using System.IO;
+using ValdeVo.Models;
+using Microsoft.Win32;
+
+namespace ValdeVo.Services;
+
+public partial class PptComService : IPptComService
+{
+	public IReadOnlyList<OpenPresentationInfo> ListOpenWindows() => RunOnSta(() =>
+	{
+		var results = new List<OpenPresentationInfo>();
+
+		dynamic? app = TryGetActiveInstance();
+		if (app is null)
+			return (IReadOnlyList<OpenPresentationInfo>)results;
+
+		string activePath = "";
+		try
+		{
+			int wc = (int)app.Windows.Count;
+			if (wc > 0)
+				activePath = (string)app.ActiveWindow.Presentation.FullName;
+		}
+		catch { }
+
+		foreach (dynamic pres in app.Presentations)
+		{
+			try
+			{
+				if ((int)pres.Windows.Count == 0)
+					continue;
+
+				string path = (string)pres.FullName;
+
+				bool isSaved = ((string)pres.Path).Length > 0;
+				bool isFromReadView = false;
+				try { isFromReadView = (int)pres.ReadOnly == -1; } catch { }
+
+				results.Add(new OpenPresentationInfo(
+					Name: (string)pres.Name,
+					Path: path,
+					SlideCount: (int)pres.Slides.Count,
+					IsActive: string.Equals(path, activePath, StringComparison.OrdinalIgnoreCase),
+					IsSaved: isSaved,
+					IsFromReadView: isFromReadView));
+			}
+			catch { }
+		}
+
+		return (IReadOnlyList<OpenPresentationInfo>)results;
+	}, nameof(ListOpenWindows));
+
+	public void ActivatePresentation(string presentationPath)
+	{
+		// Berechtigung erteilen, damit der PowerPoint-Prozess den Vordergrund stehlen darf
+		AllowSetForegroundWindow(-1);
+
+		RunOnSta(() =>
+		{
+			dynamic? app = TryGetActiveInstance();
+			if (app is null)
+				return;
+
+			var pres = FindOpenPresentation(app, presentationPath);
+			if (pres is null)
+				return;
+
+			try
+			{
+				// COM-Seite: betroffenes Fenster sichtbar machen und nach vorn holen
+				if ((int)pres.Windows.Count > 0)
+				{
+					pres.Windows[1].Activate();
+				}
+			}
+			catch { }
+		}, nameof(ActivatePresentation));
+	}
+}

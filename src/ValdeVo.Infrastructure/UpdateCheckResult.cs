@@ -1,0 +1,3 @@
+namespace ValdeVo.Infrastructure;
+
+public sealed record UpdateCheckResult(bool IsUpdateAvailable, UpdateManifest? Manifest, string Message);

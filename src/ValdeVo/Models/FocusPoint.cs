@@ -1,0 +1,4 @@
+namespace ValdeVo.Models
+{
+    public readonly record struct FocusPoint(float X, float Y);
+}

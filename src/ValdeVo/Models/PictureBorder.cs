@@ -1,0 +1,4 @@
+namespace ValdeVo.Models
+{
+    public record PictureBorder(string Color, float Width);
+}

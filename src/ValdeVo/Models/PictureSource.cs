@@ -1,0 +1,11 @@
+using ValdeVo.Services.Images;
+
+namespace ValdeVo.Models
+{
+    public record PictureSource(
+        byte[] Bytes,
+        string Origin,
+        string? SourcePath,
+        PictureInfo Info,
+        BoxF Frame);
+}

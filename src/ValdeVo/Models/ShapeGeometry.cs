@@ -1,0 +1,3 @@
+namespace ValdeVo.Models;
+
+public record ShapeGeometry(float? Left = null, float? Top = null, float? Width = null, float? Height = null);

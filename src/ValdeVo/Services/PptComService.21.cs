@@ -1,0 +1,8 @@
+using ValdeVo.Models;
+
+namespace ValdeVo.Services
+{
+    public partial class PptComService : IPptComService
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace ValdeVo.Services;
+
+public partial class PptComService : IPptComService
+{
+}

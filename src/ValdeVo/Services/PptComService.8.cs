@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using ValdeVo.Interfaces;
+
+namespace ValdeVo.Services
+{
+    // COM-реализация контроля открытой в окне PowerPoint презентации.
+    public partial class PptComService : IPptComService
+    {
+        // Если для отслеживаемой презентации выделены слайды или фигуры,
+        // считается, что пользователь вмешался в работу.
+        private static void CheckUserActivity(dynamic prs)
+        {
+            if (!IsWatched(prs)) return;
+
+            int deletedType = 0;
+            try
+            {
+                if ((int)prs.Windows.Count > 0)
+                    deletedType = (int)prs.Windows[1].Selection.Type;
+            }
+            catch { return; }
+
+            if (deletedType == 2 || deletedType == 3)
+                throw new PptUserInterventionException();
+        }
+
+        public bool IsOpenInWindow(string presentationPath)
+        {
+            return RunOnSta(() =>
+            {
+                dynamic? app = TryGetActiveInstance();
+                if (app is null) return false;
+
+                dynamic? target = FindOpenPresentation(app, presentationPath);
+                if (target is null) return false;
+                return (int)target.Windows.Count > 0;
+            }, nameof(IsOpenInWindow));
+        }
+
+        // IPptComService
+        public IDisposable WatchUserActivity(string presentationPath)
+        {
+            string key = Path.GetFullPath(presentationPath);
+            ClearSelection(key);
+
+            lock (Watched) Watched.Add(key);
+            return new WatchHandle(key);
+        }
+
+        public void ClearSelection(string presentationPath)
+        {
+            RunOnSta(() =>
+            {
+                dynamic? app = TryGetActiveInstance();
+                if (app is null) return;
+
+                dynamic? target = FindOpenPresentation(app, presentationPath);
+                if (target is null || (int)target.Windows.Count <= 0) return;
+
+                try
+                {
+                    dynamic selection = target.Windows[1].Selection;
+                    int t = (int)selection.Type;
+                    if (t == 2 || t == 3) // слайды, фигуры
+                        selection.Unselect();
+                }
+                catch { /* выделение не зафиксировано — действия не требуется */ }
+            }, nameof(ClearSelection));
+        }
+    }
+}

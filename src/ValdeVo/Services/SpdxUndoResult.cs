@@ -1,0 +1,3 @@
+namespace ValdeVo.Services;
+
+public record SpdxUndoResult(bool Ok, string Message, int RemainingUndoCount);
