@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using ValdeVo.Room;
 
 namespace ValdeVo.Models
 {

@@ -1,7 +1,6 @@
 namespace ValdeVo.PowerPoint;
 
 using ValdeVo.Models;
-using ValdeVo.Pptx;
 
 /// <summary>린트가 받는 도형 작업본.</summary>
 /// <param name="Address">슬라이드 범위 주소.</param>
@@ -21,3 +20,5 @@ public sealed record LintShape(
 }
 
 public sealed record LintIssue(LintRule Rule, string Address, string Message);
+
+public enum LintRule { BaselineLines, Overflow, OrphanWord, TitleBalance, Sibling, Overlap }

@@ -13,6 +13,8 @@ public sealed record FileMatch(
     string Token,
     IReadOnlyList<OpenPresentationInfo> Candidates);
 
+public enum FileMatchKind { None, One, Ambiguous }
+
 /// <summary>
 /// 요청문에서 "….pptx"나 "…파일" 같은 표현을 찾아, 저장된 열린 프레젠테이션 가운데
 /// 이름이 맞는 파일을 고릅니다.

@@ -1,5 +1,3 @@
-using ValdeVo.Services.Images;
-
 namespace ValdeVo.Models
 {
     public record PictureSource(

@@ -9,3 +9,5 @@ public sealed record TemplateCandidate(string FilePath, int SlideIndex,
 
 public sealed record LayoutDecision(LayoutDecisionKind Kind,
     TemplateCandidate? Candidate, double Confidence, string Reason);
+
+public enum LayoutDecisionKind { CurrentDocument, TemplateLibrary, NewLayout }
