@@ -139,14 +139,14 @@ public sealed class AgentSession : IDisposable
                 // 사용자가 보는 이 파일의 활동을 따라간다.
                 session._watchHandle = ppt.WatchUserActivity(workingPath);
                 // 기준본을 보이게 열어 둔다.
-                session._openHandles.Add(ppt.KeepOpen(baselinePath, visible: true));
+                session._openHandles.Add(ppt.KeepOpen(baselinePath, readOnly: true));
             }
             else
             {
                 // 작업 사본은 숨겨서 열어 둔다.
-                session._openHandles.Add(ppt.KeepOpen(workingPath, visible: false));
+                session._openHandles.Add(ppt.KeepOpen(workingPath, readOnly: false));
                 // 원본은 전후 비교를 위해 보이게 열어 둔다. 원본은 이 앱의 쓰기 대상이 아니다.
-                session._openHandles.Add(ppt.KeepOpen(sourcePath, visible: true));
+                session._openHandles.Add(ppt.KeepOpen(sourcePath, readOnly: true));
             }
         }
         catch (Exception ex)
@@ -237,11 +237,11 @@ public sealed class AgentSession : IDisposable
     public void HoldToolDocuments(IPptComService ppt)
     {
         if (_openHandles.Count > 0) return;
-        if (InPlace) _openHandles.Add(ppt.KeepOpen(Context.BaselinePath!, visible: true));
+        if (InPlace) _openHandles.Add(ppt.KeepOpen(Context.BaselinePath!, readOnly: true));
         else
         {
-            _openHandles.Add(ppt.KeepOpen(WorkingPath, visible: false));
-            _openHandles.Add(ppt.KeepOpen(SourcePath, visible: true));
+            _openHandles.Add(ppt.KeepOpen(WorkingPath, readOnly: false));
+            _openHandles.Add(ppt.KeepOpen(SourcePath, readOnly: true));
         }
     }
 

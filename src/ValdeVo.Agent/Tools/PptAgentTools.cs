@@ -571,7 +571,7 @@ public static class PptAgentTools
                 continue;
             }
 
-            var result = await Task.Run(() => ctx.Ppt.SetParagraphTexts(ctx.WorkingPath, edits, atomic: false), ct);
+            var result = await Task.Run(() => ctx.Ppt.SetParagraphTexts(ctx.WorkingPath, edits, markRed: false), ct);
             ctx.Origins.MarkTouched(slide);
             ctx.Changes.Add($"{slide}쪽 빈 줄 {count}개 삭제");
             report.Append($"{slide}쪽: 빈 줄 {count}개 삭제\n");
@@ -638,7 +638,7 @@ public static class PptAgentTools
 
         var edits = ParagraphFitPlanner.Plan(slide, shape, ParagraphFitPlanner.CountParagraphs(info.FullText), paragraphs);
 
-        var result = await Task.Run(() => ctx.Ppt.SetParagraphTexts(ctx.WorkingPath, edits, atomic: false), ct);
+        var result = await Task.Run(() => ctx.Ppt.SetParagraphTexts(ctx.WorkingPath, edits, markRed: false), ct);
         ctx.Origins.MarkTouched(slide);
         ctx.Changes.Add($"{slide}쪽 {shape} 문단 {paragraphs.Count}개로 교체");
         var failed = result.Failures.Count == 0 ? "" : "실패:\n" + string.Join("\n", result.Failures) + "\n";
@@ -761,7 +761,7 @@ public static class PptAgentTools
             FontColor: ToolArgs.OptionalString(args, "font_color") ?? "#000000",
             AutoWidth: ToolArgs.OptionalBool(args, "auto_width") == true,
             RightEdge: ToolArgs.OptionalFloat(args, "right_edge"),
-            EdgePadding: ToolArgs.OptionalFloat(args, "padding") ?? 8,
+            Padding: ToolArgs.OptionalFloat(args, "padding") ?? 8,
             Align: ParseAlign(ToolArgs.OptionalString(args, "align")),
             LineColor: ToolArgs.OptionalString(args, "line_color"),
             LineWidth: ToolArgs.OptionalFloat(args, "line_width") ?? 0.75f);
@@ -798,7 +798,7 @@ public static class PptAgentTools
         var arrow = ToolArgs.OptionalString(args, "arrow")?.ToLowerInvariant() switch
         {
             "end" => ArrowHeads.End,
-            "start" => ArrowHeads.Start,
+            "start" => ArrowHeads.Begin,
             "both" => ArrowHeads.Both,
             _ => ArrowHeads.None,
         };
@@ -806,7 +806,7 @@ public static class PptAgentTools
             Need(args, "x1"), Need(args, "y1"), Need(args, "x2"), Need(args, "y2"),
             Color: ToolArgs.OptionalString(args, "color") ?? "#000000",
             Width: ToolArgs.OptionalFloat(args, "width") ?? 1,
-            Arrow: arrow,
+            Arrows: arrow,
             Dashed: ToolArgs.OptionalBool(args, "dashed") == true,
             Name: ToolArgs.OptionalString(args, "name"));
         var name = await Task.Run(() => ctx.Ppt.AddLine(ctx.WorkingPath, slide, request), ct);
@@ -998,11 +998,11 @@ public static class PptAgentTools
             Style: style,
             Area: area,
             Palette: palette,
-            NavyFill: "#0A3671",
-            SoftFill: "#DCE4EF",
-            SoftHeaderFill: "#F3F6FB",
-            BorderColor: "#D3DCEA",
-            AccentColor: ToolArgs.OptionalString(args, "accent") ?? "#E46C0A",
+            HeaderFill: "#0A3671",
+            SubHeaderFill: "#DCE4EF",
+            BandFill: "#F3F6FB",
+            GridColor: "#D3DCEA",
+            Accent: ToolArgs.OptionalString(args, "accent") ?? "#E46C0A",
             TextColor: "#1F2937",
             FontName: "");
         var result = await Task.Run(() => new ScheduleRenderer(ctx.Ppt, ctx.WorkingPath).Draw(slide.Value, document, options), ct);

@@ -239,7 +239,7 @@ public sealed class AgentLoop
         {
             try
             {
-                issues.AddRange(await PptAgentTools.LintAsync(context, slide, ct: ct));
+                issues.AddRange(await PptAgentTools.LintAsync(context, slide, null, ct));
             }
             catch (OperationCanceledException)
             {

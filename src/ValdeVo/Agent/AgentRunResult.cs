@@ -17,3 +17,7 @@ public sealed record AgentEvent(
     string Text,
     string? ToolName = null,
     bool IsError = false);
+
+public enum AgentStopReason { Finished, AnsweredWithoutTools, UserIntervened, TokenLimit, TurnLimit }
+
+public enum AgentEventKind { Thinking, Message, ToolStarted, ToolFinished, Compacted }

@@ -16,7 +16,7 @@ namespace ValdeVo.Application;
 public sealed class AgentWorkflow : IDisposable
 {
     private ILlmClient _llm;
-    private PeldatiaLlmOptions _options;
+    private PeldatiaLlmOptions? _options;
     private readonly List<string> _attached = new();
     private UsageMeter _meter;
     private MeteredLlmClient _metered;
@@ -24,7 +24,7 @@ public sealed class AgentWorkflow : IDisposable
     private RenderValidator _renderer;
     private SourceLibrary _library;
 
-    public AgentWorkflow(ILlmClient llm, PeldatiaLlmOptions options, IPptComService ppt, RenderValidator renderer, SourceLibrary library)
+    public AgentWorkflow(ILlmClient llm, PeldatiaLlmOptions? options, IPptComService ppt, RenderValidator renderer, SourceLibrary library)
     {
         _llm = llm;
         _options = options;

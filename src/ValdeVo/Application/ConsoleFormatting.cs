@@ -92,7 +92,7 @@ public static class ConsoleFormatting
             "source_outline" => new ToolLine("원문 목차 보기", Text("document")),
             "search_source" => new ToolLine("원문 검색", $"'{Clip(Text("query"), 24)}'"),
             "read_source" => new ToolLine("원문 읽기", JoinParts(Text("document"), Range("from_page", "to_page"))),
-            "finish" => new ToolLine("마무리", "", IsError: true),
+            "finish" => new ToolLine("마무리", "", Hidden: true),
             _ => new ToolLine(tool, ""),
         };
     }

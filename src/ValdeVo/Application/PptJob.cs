@@ -21,3 +21,5 @@ public sealed class PptJob
     public IReadOnlyList<string> BeforeThumbnails { get; internal set; } = Array.Empty<string>();
     public IReadOnlyList<string> AfterThumbnails { get; internal set; } = Array.Empty<string>();
 }
+
+public enum PptJobState { Planned, PreviewReady, Applying, Completed, Cancelled, Failed }

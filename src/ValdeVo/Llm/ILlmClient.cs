@@ -2,6 +2,43 @@ namespace ValdeVo.Llm;
 
 using System.Text.Json;
 
+/// <summary>채팅 완성 API를 말하는 LLM 클라이언트.</summary>
+public interface ILlmClient
+{
+    Task<LlmCompletion> CompleteAsync(LlmRequest request, CancellationToken cancellationToken = default);
+
+    IAsyncEnumerable<LlmStreamEvent> StreamAsync(LlmRequest request, CancellationToken cancellationToken = default);
+
+    Task TestConnectionAsync(CancellationToken cancellationToken = default);
+}
+
+public sealed record LlmRequest(IReadOnlyList<LlmMessage> Messages, string? Model = null, int? MaxOutputTokens = null)
+{
+    public IReadOnlyList<LlmToolDefinition>? Tools { get; init; }
+    public string? ToolChoice { get; init; }
+}
+
+/// <summary>대화의 한 메시지. Role은 system·user·assistant·tool.</summary>
+public sealed record LlmMessage(string Role, string Content)
+{
+    public IReadOnlyList<LlmToolCall>? ToolCalls { get; init; }
+    public string? ToolCallId { get; init; }
+    public IReadOnlyList<string>? ImageDataUrls { get; init; }
+
+    public static LlmMessage System(string content) => new("system", content ?? "");
+    public static LlmMessage User(string content) => new("user", content ?? "");
+    public static LlmMessage Assistant(string? content, IReadOnlyList<LlmToolCall>? toolCalls = null)
+        => new("assistant", content ?? "") { ToolCalls = toolCalls is { Count: > 0 } ? toolCalls : null };
+    public static LlmMessage Tool(string toolCallId, string content) => new("tool", content ?? "") { ToolCallId = toolCallId };
+}
+
+public sealed record LlmToolCall(string Id, string Name, string ArgumentsJson);
+
+/// <summary>모델에게 주는 도구 하나. ParametersSchema는 JSON Schema 텍스트.</summary>
+public sealed record LlmToolDefinition(string Name, string Description, string ParametersSchema);
+
+public enum LlmStreamEventKind { Delta, Completed }
+
 public sealed record LlmUsage(int PromptTokens, int CompletionTokens)
 {
     public static readonly LlmUsage Zero = new(0, 0);
@@ -51,6 +88,9 @@ public sealed class UnavailableLlmClient(string reason) : ILlmClient
     {
         await Task.CompletedTask;
         throw new LlmException(Reason, "configuration_error");
+#pragma warning disable CS0162 // 반복기로 만들기 위한 것: 이 줄에는 오지 않는다.
+        yield break;
+#pragma warning restore CS0162
     }
 
     public Task<LlmCompletion> CompleteAsync(LlmRequest request, CancellationToken cancellationToken = default)
