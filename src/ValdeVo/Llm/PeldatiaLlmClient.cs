@@ -59,7 +59,7 @@ public sealed class PeldatiaLlmClient : ILlmClient, IDisposable
     {
         using var response = await SendAsync(request, stream: false, cancellationToken);
         var body = JsonNode.Parse(await response.Content.ReadAsStringAsync(cancellationToken))!;
-        var choice = body["choices"]?[0];
+        var choice = (body["choices"] as JsonArray)?.FirstOrDefault();
         var message = choice?["message"];
         var calls = (message?["tool_calls"] as JsonArray ?? [])
             .Select(c => new LlmToolCall((string?)c!["id"] ?? "", (string?)c["function"]?["name"] ?? "",
@@ -80,7 +80,7 @@ public sealed class PeldatiaLlmClient : ILlmClient, IDisposable
             var data = line[5..].Trim();
             if (data == "[DONE]") break;
             var chunk = JsonNode.Parse(data)!;
-            if ((string?)chunk["choices"]?[0]?["delta"]?["content"] is { Length: > 0 } text)
+            if ((string?)(chunk["choices"] as JsonArray)?.FirstOrDefault()?["delta"]?["content"] is { Length: > 0 } text)
                 yield return new LlmStreamEvent(LlmStreamEventKind.Delta, text, (string?)chunk["id"], Model: (string?)chunk["model"]);
             if (chunk["usage"] is JsonObject usage)
                 yield return new LlmStreamEvent(LlmStreamEventKind.Completed, null, (string?)chunk["id"],
