@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using UpdateStandIn;
 using ValdeVo.Application;
+using ValdeVo.Infrastructure;
 using Xunit;
 
 namespace ValdeVo.Tests;
@@ -47,5 +49,44 @@ public class ServiceEndpointTests
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("request", new { id = "x" })).StatusCode);
         await http.PostAsync("activate", null);
         Assert.Equal(1, activated);
+    }
+}
+
+[Collection("environment")]
+public class UpdateServiceTests
+{
+    static async Task<UpdateCheckResult> Check(string? manifest, string current)
+    {
+        using var server = manifest is null ? null : new ManifestServer(manifest);
+        Environment.SetEnvironmentVariable("VALDEVO_UPDATE_MANIFEST_URL", server?.Url);
+        try
+        {
+            using var service = new UpdateService();
+            return await service.CheckAsync(Version.Parse(current));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VALDEVO_UPDATE_MANIFEST_URL", null);
+        }
+    }
+
+    static string Manifest(string version, string url = "https://127.0.0.1/ValdeVo.zip", string? sha = null)
+        => JsonSerializer.Serialize(new { version, packageUrl = url, sha256 = sha ?? new string('a', 64) });
+
+    [Fact]
+    public async Task Update_check_offers_newer_versions_and_refuses_bad_manifests()
+    {
+        var newer = await Check(Manifest("2.3.0"), "2.2.20");
+        Assert.True(newer.IsUpdateAvailable);
+        Assert.Equal("2.3.0", newer.Manifest!.Version);
+
+        var same = await Check(Manifest("2.2.20"), "2.2.20");
+        Assert.Equal((false, "최신 버전입니다."), (same.IsUpdateAvailable, same.Message));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => Check(Manifest("2.3.0", sha: "not-a-hash"), "2.2.20"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Check(Manifest("2.3.0", url: "http://127.0.0.1/ValdeVo.zip"), "2.2.20"));
+
+        var unset = await Check(null, "2.2.20");
+        Assert.Equal((false, "자동 업데이트 주소가 설정되지 않았습니다."), (unset.IsUpdateAvailable, unset.Message));
     }
 }
