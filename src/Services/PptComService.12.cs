@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows;
 using ValdeVo.Models;
-using Microsoft.Office.Core;
 
 namespace ValdeVo.Services
 {
@@ -44,20 +43,23 @@ namespace ValdeVo.Services
         {
             return RunOnSta(() =>
             {
-                dynamic app = EnsurePpt();
+                dynamic app = GetOrCreateInstance();
                 dynamic presentations = app.Presentations;
-                dynamic presentation = FindOpenPresentation(presentations, presentationPath);
+                dynamic presentation = FindOpenPresentation(app, presentationPath);
+                bool opened = presentation == null;
                 if (presentation == null)
                 {
-                    presentation = presentations.Open(presentationPath, ReadOnly: true, Untitled: MsoTriState.msoFalse, WithWindow: MsoTriState.msoFalse);
+                    presentation = presentations.Open(presentationPath, ReadOnly: true, Untitled: MsoFalse, WithWindow: MsoFalse);
                 }
 
+                try
+                {
                 dynamic slides = presentation.Slides;
                 int count = (int)slides.Count;
                 if (slideIndex < 1 || slideIndex > count) throw new ArgumentOutOfRangeException(nameof(slideIndex), $"Slide index out of range: {slideIndex}");
                 dynamic slide = slides[slideIndex];
 
-                dynamic shape = FindShapeByName(slide, shapeName);
+                dynamic shape = ResolveShape(slide, ShapeAddress.Parse(shapeName));
                 if (shape == null)
                 {
                     IList<PptShapeInfo> availableShapes = EnumerateSlideShapes(slide, maxItems: 64);
@@ -65,13 +67,28 @@ namespace ValdeVo.Services
                     throw new InvalidOperationException($"Shape not found on slide {slideIndex}: '{shapeName}'. Available: [{availableText}]");
                 }
 
-                return new PptSlideInfo(
-                    (float)shape.Left,
-                    (float)shape.Top,
-                    (float)shape.Width,
-                    (float)shape.Height
-                );
+                // The text figures (FullText, BoundHeight, BoxHeight, FontSize, table cells) come from GetSlideShapeInfo.
+                return GetSlideShapeInfo(presentationPath, slideIndex, shapeName)!;
+                }
+                finally
+                {
+                    if (opened) presentation.Close();
+                }
             }, nameof(GetShapeInfo));
         }
+
+        /// <summary>Names of the slide's shapes (groups flattened), at most maxItems, for error messages.</summary>
+        private static IList<PptShapeInfo> EnumerateSlideShapes(dynamic slide, int maxItems)
+        {
+            var shapes = new List<PptShapeInfo>();
+            foreach (dynamic shape in FlattenShapes(slide.Shapes))
+            {
+                if (shapes.Count >= maxItems) break;
+                shapes.Add(new PptShapeInfo((string)shape.Name));
+            }
+            return shapes;
+        }
+
+        private sealed record PptShapeInfo(string Name);
     }
 }

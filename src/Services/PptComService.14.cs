@@ -34,5 +34,13 @@ namespace ValdeVo.Services
             }
             finally { if (opened) SafeClose(pres); }
         }
+
+        // 인터페이스의 ImportSlides 는 위의 InsertFromFile 경로(클립보드를 쓰지 않음)를 STA 에서 부른다.
+        (int Count, int FirstInsertedIndex) IPptComService.ImportSlides(
+            string sourcePath, int fromSlide, int toSlide, string targetPath, int insertAfterSlideIndex)
+        {
+            var (first, count) = RunOnSta(() => InsertFromFilePartial(targetPath, insertAfterSlideIndex, sourcePath, fromSlide, toSlide), nameof(ImportSlides));
+            return (count, first);
+        }
     }
 }

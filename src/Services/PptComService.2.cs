@@ -42,7 +42,7 @@ public partial class PptComService : IPptComService
 					SlideCount: (int)pres.Slides.Count,
 					IsActive: string.Equals(path, activePath, StringComparison.OrdinalIgnoreCase),
 					IsSaved: isSaved,
-					IsFromReadView: isFromReadView));
+					IsReadOnly: isFromReadView));
 			}
 			catch { }
 		}
@@ -53,7 +53,7 @@ public partial class PptComService : IPptComService
 	public void ActivatePresentation(string presentationPath)
 	{
 		// Berechtigung erteilen, damit der PowerPoint-Prozess den Vordergrund stehlen darf
-		AllowSetForegroundWindow(-1);
+		try { AllowSetForegroundWindow(-1); } catch { /* nur Windows; ohne user32 wird nur das Fenster nicht nach vorn geholt */ }
 
 		RunOnSta(() =>
 		{

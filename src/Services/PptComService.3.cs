@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using ValdeVo.Helpers;
 
 namespace ValdeVo.Services
 {
@@ -70,6 +69,30 @@ namespace ValdeVo.Services
                     }
                 }
             }, "NavigateToSlide");
+        }
+
+        public void GoToSlide(string presentationPath, int slideIndex) => NavigateToSlide(presentationPath, slideIndex);
+
+        // 창으로 열린 문서면 그 쪽으로 가서 도형을 선택하고 true, 창이 없으면 false.
+        private static bool TryNavigate(string presentationPath, int slideIndex, string shapeName)
+        {
+            dynamic? app = TryGetActiveInstance();
+            if (app == null) return false;
+            foreach (var win in app.Windows)
+            {
+                string path;
+                try { path = (string)win.Presentation.FullName; } catch { continue; }
+                if (!string.Equals(path, presentationPath, StringComparison.OrdinalIgnoreCase)) continue;
+                app.Activate();
+                win.Activate();
+                win.View.GotoSlide(slideIndex);
+                foreach (dynamic shape in MatchingShape(win.Presentation.Slides[slideIndex], shapeName))
+                {
+                    try { shape.Select(); } catch { /* 선택할 수 없는 도형이면 쪽 이동만 */ }
+                }
+                return true;
+            }
+            return false;
         }
     }
 }

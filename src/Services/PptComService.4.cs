@@ -8,7 +8,7 @@ namespace ValdeVo.Services
 {
     public partial class PptComService : IPptComService
     {
-        public IReadOnlyList<(int SlideIndex, string ShapeName, string Before, string After)> ApplyRules(
+        public IReadOnlyList<(int SlideIndex, string Name, string Before, string After)> ApplyRules(
             string presentationPath, IReadOnlyList<ReplaceRule> rules)
         {
             return RunOnSta<IReadOnlyList<(int, string, string, string)>>(() =>

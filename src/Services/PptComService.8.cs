@@ -28,7 +28,7 @@ public partial class PptComService : IPptComService
         if (probe != null && probe.Value.State != OpenedState.ProtectedView)
         {
             ActivatePresentation(fullPath);
-            return new OpenPresentationResult(probe.Value.State, hadZoneId, zoneIdRemoved, sw.Elapsed, probe.Value.Slides);
+            return new OpenPresentationResult(probe.Value.State, hadZoneId, zoneIdRemoved, sw.Elapsed, probe.Value.SlideCount);
         }
 
         if (probe is { State: OpenedState.ProtectedView })
@@ -54,7 +54,7 @@ public partial class PptComService : IPptComService
             var current = ProbeOpened(fullPath);
             if (current is not null)
             {
-                return new OpenPresentationResult(current.Value.State, hadZoneId, zoneIdRemoved, sw.Elapsed, current.Value.Slides);
+                return new OpenPresentationResult(current.Value.State, hadZoneId, zoneIdRemoved, sw.Elapsed, current.Value.SlideCount);
             }
         }
 

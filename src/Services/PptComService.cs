@@ -20,8 +20,6 @@ public partial class PptComService : IPptComService
     const int PpPrintOutputSlides = 1;
     const int PpPrintAll = 1;
     const int PpPrintSlideRange = 4;
-    const int MsoPicture = 13;
-    const int MsoLinkedPicture = 11;
     const int MsoPlaceholder = 14;
     const string SourceTag = "VALDEVO_SOURCE";
     const string PlacedTag = "VALDEVO_PLACED";
@@ -43,8 +41,21 @@ public partial class PptComService : IPptComService
     [DllImport("user32.dll", EntryPoint = "AllowSetForegroundWindow")]
     static extern bool AllowSetForegroundWindow(int processId);
 
+    static object? _standIn;
+
+    /// <summary>環境変数 VALDEVO_POWERPOINT が型名（アセンブリ修飾）を指すとき、COMの代わりにその型の共有インスタンスを返す。</summary>
+    static dynamic? StandInPowerPoint()
+    {
+        var name = Environment.GetEnvironmentVariable("VALDEVO_POWERPOINT");
+        if (string.IsNullOrWhiteSpace(name)) return null;
+        var type = Type.GetType(name, throwOnError: true)!;
+        return type.GetProperty("Instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null)
+            ?? LazyInitializer.EnsureInitialized(ref _standIn, () => Activator.CreateInstance(type)!);
+    }
+
     static object OleGetActiveObject(string progId)
     {
+        if (StandInPowerPoint() is object standIn) return standIn;
         var hr = CLSIDFromProgID(progId, out var clsid);
         if (hr < 0) Marshal.ThrowExceptionForHR(hr);
         hr = GetActiveObject(ref clsid, IntPtr.Zero, out var result);

@@ -183,3 +183,19 @@ public partial class PptComService : IPptComService
     }
 
 }
+
+/// <summary>Nastavení náhledu fontů pro ListSlideFonts: jméno kontejneru cs=2 v předloze a rozsah výměny podle jména snímku.</summary>
+public static class FontResourcePreview
+{
+    public static string? Cs2Name { get; set; }
+    public static Dictionary<string, IReadOnlyList<string>> ReplaceCs { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public static bool TryGetCs2Name([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out string? name)
+    {
+        name = Cs2Name;
+        return !string.IsNullOrEmpty(name);
+    }
+
+    public static bool TryGetReplaceCs(string slideName, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IReadOnlyList<string>? segments)
+        => ReplaceCs.TryGetValue(slideName, out segments);
+}

@@ -111,7 +111,7 @@ public partial class PptComService : IPptComService
         // Do NOT warm up PowerPoint here.
     }
 
-    private static object FindOpenPresentation(dynamic pptApp, string path)
+    private static dynamic FindOpenPresentation(dynamic pptApp, string path)
     {
         foreach (var p in pptApp.Presentations)
         {
@@ -120,7 +120,7 @@ public partial class PptComService : IPptComService
         return null!;
     }
 
-    private static object? TryGetActiveInstance()
+    private static dynamic? TryGetActiveInstance()
     {
         try { return OleGetActiveObject("PowerPoint.Application"); }
         catch (COMException) { return null; }

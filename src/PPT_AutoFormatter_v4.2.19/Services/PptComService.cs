@@ -42,6 +42,16 @@ namespace ValdeVo.Services
                 var batchFonts  = new List<PptFontInfo>(20);
                 var sw          = System.Diagnostics.Stopwatch.StartNew();
 
+                // 모인 배치를 ShapeBatch로 통지하고 새 list와 타이머로 다시 시작.
+                void FlushBatch(int slideNo, ref List<PptSlideInfo> shapes, ref List<PptFontInfo> fonts, ref System.Diagnostics.Stopwatch timer)
+                {
+                    if (shapes.Count > 0 || fonts.Count > 0)
+                        slideProgress?.Report(new SlideAnalysisProgress(AnalysisProgressKind.ShapeBatch, slideNo, totalSlides, null, shapes, fonts));
+                    shapes = new List<PptSlideInfo>(20);
+                    fonts = new List<PptFontInfo>(20);
+                    timer = System.Diagnostics.Stopwatch.StartNew();
+                }
+
                 foreach (var slide in presentation.Slides)
                 {
                     // 매 슬라이드 시작 시 취소 토큰 검사 — OperationCanceledException으로 즉시 중단.

@@ -246,4 +246,82 @@ public partial class PptComService : IPptComService
             }
         }, cancellationToken);
     }
+
+    // PPT_YET 의 COM 작업은 Task.Run 위에서 SyncRoot 로 하나씩 돈다.
+    private static readonly object SyncRoot = new();
+
+    // STA 디스패처가 멈춰 있으면(이전 작업이 시간 초과) COM 을 부르지 않는다.
+    private static void EnsureSta()
+    {
+        if (!StaDispatcher.Instance.IsHealthy)
+            throw new PptComUnavailableException("이전 PowerPoint 작업이 아직 끝나지 않았습니다. 잠시 뒤 다시 시도해 주세요.");
+    }
+
+    // 있는 파일이면 전체 경로, 없으면 null(진단 로그에 남김).
+    private static string? TryNormalizeExistingPath(string? path, string paramName)
+    {
+        if (!string.IsNullOrWhiteSpace(path) && File.Exists(path)) return Path.GetFullPath(path);
+        PptDiagnosticLog.Event("path-not-found", new { paramName, path });
+        return null;
+    }
+
+    // 쪽 미리보기를 임시 PNG 로 내보낸다.
+    private static string SaveAndCachePreview(dynamic slide, int width, int height)
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"valdevo_preview_{Guid.NewGuid():N}.png");
+        slide.Export(path, "PNG", width, height);
+        return path;
+    }
+
+    // 임시 PNG 를 문서 경로 해시별 캐시 폴더(%LOCALAPPDATA%\ZalreRel\ValdeVo\previews)로 옮기고 그 경로를 돌려준다.
+    private static string? LoadPreviewImage(string finalPptPath, int slideIndex, string outputPath, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!File.Exists(outputPath)) return null;
+        string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(finalPptPath.ToLowerInvariant())))[..16];
+        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalreRel", "ValdeVo", "previews", key);
+        Directory.CreateDirectory(dir);
+        string cached = Path.Combine(dir, $"slide-{slideIndex:000}.png");
+        File.Move(outputPath, cached, overwrite: true);
+        return cached;
+    }
+
+    // 도형(그룹이면 그 안까지)의 글 정보와 글꼴을 모은다.
+    private static void ExtractShapeRecursively(dynamic shape, int slideIndex, List<PptSlideInfo> shapes, List<PptFontInfo> fonts)
+    {
+        int type = 0;
+        try { type = (int)shape.Type; } catch { }
+        if (type == 6)
+        {
+            foreach (dynamic child in shape.GroupItems)
+                ExtractShapeRecursively(child, slideIndex, shapes, fonts);
+            return;
+        }
+        try
+        {
+            if ((int)shape.HasTextFrame != -1) return;
+            var rules = PptRules.Current;
+            dynamic range = shape.TextFrame2.TextRange;
+            string text = (string)range.Text;
+            string name = (string)shape.Name;
+            if (string.IsNullOrWhiteSpace(text)) return;
+            float boundHeight = (float)Math.Round((float)range.BoundHeight, 1);
+            float boxHeight = (float)Math.Round((float)shape.Height, 1);
+            float fontSize = (float)Math.Round((float)range.Font.Size, 1);
+            string preview = text[..Math.Min(60, text.Length)].Replace('\r', ' ').Replace('\n', ' ');
+            shapes.Add(new PptSlideInfo(slideIndex, name, text, preview, boundHeight, boxHeight, (int)range.Lines.Count,
+                boundHeight > boxHeight + rules.OverflowTolerance, fontSize));
+            string fontName = (string)range.Font.Name;
+            fonts.Add(new PptFontInfo(slideIndex, name, preview[..Math.Min(40, preview.Length)], fontName, fontSize,
+                (int)range.Font.Bold == -1, rules.AllowedFontsSet.Contains(fontName)));
+        }
+        catch { /* 읽을 수 없는 도형은 건너뛴다 */ }
+    }
 }
+
+/// <summary>AnalyzePptAsync 의 결과: 예전 형식의 PresentationAnalysis.</summary>
+public record PresentationAnalysisSnapshot(
+    string StargetFile,
+    int SlideCount,
+    IReadOnlyList<PptSlideInfo> ExtractedSlides,
+    IReadOnlyList<PptFontInfo> ExtractedFonts);

@@ -56,9 +56,9 @@ public partial class PptComService : IPptComService
                     if (type == MsoPicture || type == MsoLinkedPicture)
                     {
                         results.Add(new ImageShapeInfo(
-                            ShapeName:    (string)shape.Name,
+                            Name:    (string)shape.Name,
                             // Z-order position: 1 = back, higher numbers = front.
-                            ZOrderPosition: (int)shape.ZOrderPosition,
+                            ZOrder: (int)shape.ZOrderPosition,
                             // Width and Height are in points (1 pt = 1/72 inch).
                             // A standard 4:3 slide is 720×540 pt; widescreen 16:9 is 960×540 pt.
                             Width:    (float)Math.Round((float)shape.Width,  1),

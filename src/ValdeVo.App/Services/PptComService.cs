@@ -8,7 +8,7 @@ namespace ValdeVo.Services;
 
 public partial class PptComService : IPptComService
 {
-    public int ReplaceText(string presentationPath, string find, string replace, IReadOnlyList<(int slideIndex, string shapeName)>? targets = null)
+    public int ReplaceText(string presentationPath, string find, string replace, IReadOnlyList<(int SlideIndex, string Name)>? targets = null)
         => RunOnSta(() =>
         {
             dynamic app = GetOrCreateInstance();
@@ -30,7 +30,7 @@ public partial class PptComService : IPptComService
                         if ((int)shape.HasTextFrame != -1) continue;
                         int si = (int)slide.SlideIndex;
                         string sn = (string)shape.Name;
-                        if (targets != null && !targets.Any(t => t.slideIndex == si && t.shapeName == sn)) continue;
+                        if (targets != null && !targets.Any(t => t.SlideIndex == si && t.Name == sn)) continue;
                         if (!((string)shape.TextFrame2.TextRange.Text).Contains(find, StringComparison.OrdinalIgnoreCase)) continue;
 
                         foreach (dynamic para in (System.Collections.IEnumerable)shape.TextFrame2.TextRange.Paragraphs)

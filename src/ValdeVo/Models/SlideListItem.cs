@@ -15,4 +15,15 @@ public record SlideListItem(
     public string DisplayText => IsAll ? "전체" : string.IsNullOrWhiteSpace(Title) ? $"슬라이드 {SlideIndex}" : $"{SlideIndex}. {Title}";
     public string OverflowBadge => OverflowCount > 0 ? $"⚠ ({OverflowCount})" : "";
     public bool HasOverflow => OverflowCount > 0;
+
+    /// <summary>슬라이드 머리 항목(AnalyzePptAsync): 분석 중인 쪽의 레이아웃 이름·미리보기 그림.</summary>
+    public SlideListItem(int slideIndex, string index, string title, string layoutName, string? imagePath)
+        : this(slideIndex, title, 0, 0, true)
+    {
+        LayoutName = layoutName;
+        ImagePath = imagePath;
+    }
+
+    public string? LayoutName { get; init; }
+    public string? ImagePath { get; init; }
 }

@@ -6,7 +6,7 @@ namespace ValdeVo.Services
 {
     public partial class PptComService : IPptComService
     {
-        public IReadOnlyList<(int Index, string Title)> DeleteSlides(
+        public IReadOnlyList<(int OldIndex, string Name)> DeleteSlides(
             string presentationPath,
             IReadOnlyCollection<int> slideIndexes)
         {

@@ -29,7 +29,7 @@ public partial class PptComService : IPptComService
         });
     }
 
-    private static T OnSlide<T>(string presentationPath, int slideIndex, bool save, Func<object, T> work, [System.Runtime.CompilerServices.CallerMemberName] string caller = "")
+    private static T OnSlide<T>(string presentationPath, int slideIndex, bool save, Func<dynamic, T> work, [System.Runtime.CompilerServices.CallerMemberName] string caller = "")
     {
         return RunOnSta<T>(() =>
         {

@@ -6,17 +6,10 @@ public partial class PptComService : IPptComService
 {
     public PictureSource GetPictureSource(string presentationPath, int slideIndex, string address)
     {
-        var (info, frame, pictureIndex, attachment) = OnSlide(presentationPath, slideIndex, false, _ =>
-        {
-            var shape = RequireShape(GetSlide(presentationPath, slideIndex).Shapes[address]);
-            var picture = (IPptPicture)shape;
-            var size = new IPptPicture.LibWrap(picture).Size;
-            var image = new IPptPicture.LibWrap(picture).Image;
-            return (new PictureInfo(picture.Name, size.Width, size.Height, image.Width, image.Height, picture.AlternativeText, picture.Title, picture.FileName, picture.LinkFormat.SourceFullName), BoxF.FromRect(shape.Left, shape.Top, shape.Width, shape.Height), image.EmbeddedIndex, image.EmbeddedId);
-        });
+        var (info, frame, pictureIndex, attachment) = OnSlide<(PictureInfo, BoxF, int, int)>(presentationPath, slideIndex, false, slide =>
+            ReadPictureShape(slide, slideIndex, address));
         var ratio = info.FullWidth / info.FullHeight;
-        bool rat(System.Drawing.Size? imageSize) =>
-            imageSize is { } s && s.Height > 0 && Math.Abs((double)s.Width / s.Height - ratio) < 0.01;
+        bool rat((int Width, int Height)? imageSize) => MatchesRatio(imageSize, ratio);
         if (info.SourcePath is { } sourcePath && Path.IsPathFullyQualified(sourcePath) && File.Exists(sourcePath))
         {
             var bytes = File.ReadAllBytes(sourcePath);
@@ -43,7 +36,7 @@ public partial class PptComService : IPptComService
         var png = Path.Combine(Path.GetTempPath(), $"valdevo-picture-{Guid.NewGuid():N}.png");
         try
         {
-            OnSlide(presentationPath, slideIndex, false, _ => { RequireShape(GetSlide(presentationPath, slideIndex).Shapes[address]).Export(png, StealthShapeA((IPptPicture)RequireShape(GetSlide(presentationPath, slideIndex).Shapes[address]))); return true; });
+            OnSlide<bool>(presentationPath, slideIndex, false, slide => ExportUncroppedPicture(slide, slideIndex, address, info, png));
             return new(File.ReadAllBytes(png), "PowerPoint에서 뽑은 그림", info.SourcePath, info, frame);
         }
         finally

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace ValdeVo.Services;
 
-public class PptComService : IPptComService
+public partial class PptComService : IPptComService
 {
     public IReadOnlyList<ValdeVo.Models.PlacedPicture> PlacePictures(string presentationPath, int slideIndex,
         IReadOnlyList<ValdeVo.Models.PictureRequest> requests,
@@ -22,7 +22,7 @@ public class PptComService : IPptComService
             return (full, size);
         }).ToList();
 
-        return OnSlide<IReadOnlyList<ValdeVo.Models.PlacedPicture>>(presentationPath, slideIndex, write: true, slide =>
+        return OnSlide<IReadOnlyList<ValdeVo.Models.PlacedPicture>>(presentationPath, slideIndex, save: true, slide =>
         {
             dynamic? old = replaceAddress != null ? RequireShape(slide, slideIndex, replaceAddress) : null;
             string oldName = old != null ? (string)old.Name : "";
@@ -107,5 +107,26 @@ public class PptComService : IPptComService
             }
             return placed;
         }, "PlacePictures");
+    }
+
+    // 교체되는 도형의 테두리와 그림자를 새 그림에 옮긴다.
+    private static void CopyLook(dynamic from, dynamic to)
+    {
+        try
+        {
+            to.Line.Visible = (int)from.Line.Visible;
+            if ((int)from.Line.Visible == -1)
+            {
+                to.Line.ForeColor.RGB = (int)from.Line.ForeColor.RGB;
+                to.Line.Weight = (float)from.Line.Weight;
+            }
+        }
+        catch { }
+        try { to.Shadow.Visible = (int)from.Shadow.Visible; } catch { }
+    }
+
+    private static void ApplyShadow(dynamic pic)
+    {
+        pic.Shadow.Visible = -1;
     }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ValdeVo.Models;
-using ValdeVo.Plugin;
 using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace ValdeVo.Services;

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ValdeVo.Models;
-using MSO = Microsoft.Office.Core;
-using P1 = Microsoft.Office.Interop.PowerPoint;
 
 namespace ValdeVo.Services
 {
@@ -54,7 +52,7 @@ namespace ValdeVo.Services
             {
                 int st = 0;
                 try { st = (int)s.Type; } catch { }
-                if (st == (int)MSO.MsoShapeType.msoGroup)
+                if (st == 6 /* msoGroup */)
                 {
                     list.Add((s, parent));
                     try { list.AddRange(GroupsWithPath(s.GroupItems, parent.Append((string)s.Name).ToArray())); }

@@ -66,4 +66,26 @@ public partial class PptComService : IPptComService
             }
         }
     }
+
+    // Шрифты прогонов одного текста: по одной записи на (шрифт, размер, жирность) в фигуре.
+    private static void CollectFromTextFrame(dynamic textRange, string shapeName, HashSet<string> allowed, List<PptFontInfo> result)
+    {
+        int runCount = (int)textRange.Runs.Count;
+        for (int i = 1; i <= runCount; i++)
+        {
+            dynamic run = textRange.Runs(i, 1);
+            string text = (string)run.Text;
+            if (string.IsNullOrWhiteSpace(text)) continue;
+            string fontName = (string)run.Font.Name;
+            float fontSize = (float)Math.Round((float)run.Font.Size, 1);
+            bool bold = (int)run.Font.Bold == -1;
+            if (result.Exists(f => f.ShapeName == shapeName && f.FontName == fontName && f.FontSize == fontSize && f.IsBold == bold)) continue;
+            string preview = text.Trim().Replace('\r', ' ').Replace('\n', ' ');
+            result.Add(new PptFontInfo(0, shapeName, preview[..Math.Min(40, preview.Length)], fontName, fontSize, bold, allowed.Contains(fontName)));
+        }
+    }
+
+    // IPptComService.ListSlideFonts: полные сведения (размер, жирность, допустимость) из CollectSlideFonts, на STA.
+    IReadOnlyList<PptFontInfo> IPptComService.ListSlideFonts(string presentationPath, int slideIndex)
+        => RunOnSta(() => CollectSlideFonts(presentationPath, slideIndex).Select(f => f with { SlideIndex = slideIndex }).ToList(), nameof(ListSlideFonts));
 }

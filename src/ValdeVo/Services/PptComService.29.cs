@@ -21,6 +21,11 @@ public partial class PptComService
     /// Перебирает фигуры всех слайдов через COM и собирает значения
     /// общих свойств.
     /// </summary>
+    /// <summary>Фигуры с общими свойствами, собранные AnalyzeSlideShapes (одной пачкой).</summary>
+    public event Action<List<PptSlideInfo>>? ShapesPropertiesLoaded;
+
+    static void Log(string message) => PptDiagnosticLog.Write("analyze", message);
+
     public List<PptSlideInfo> AnalyzeSlideShapes(string filePath)
     {
         var shapesResult = new List<PptSlideInfo>();
@@ -28,8 +33,8 @@ public partial class PptComService
         dynamic? ppt = null;
         try
         {
-            ppt = GetOrStartInstance();
-            dynamic openedPres = OpenPresentationReadOnly(ppt, filePath);
+            ppt = GetOrCreateInstance();
+            dynamic openedPres = OpenOwned(ppt, filePath, -1, 0, 0);
 
             // Проверяем, доступен ли COM-сёрфейс PowerPoint.
             try { _ = ppt.Name; }
@@ -145,12 +150,12 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
         dynamic? ppt = null;
         try
         {
-            ppt = GetOrStartInstance();
+            ppt = GetOrCreateInstance();
             dynamic? openedPres = null;
             int slideCount;
             try
             {
-                openedPres = OpenPresentationReadOnly(ppt, filePath);
+                openedPres = OpenOwned(ppt, filePath, -1, 0, 0);
                 dynamic slides = openedPres.Slides;
                 slideCount = (int)slides.Count;
             }

@@ -7,7 +7,7 @@ namespace ValdeVo.Services;
 
 public partial class PptComService : IPptComService
 {
-    private static object RequireShape(dynamic slide, int slideIndex, string address)
+    private static dynamic RequireShape(dynamic slide, int slideIndex, string address)
     {
         return ResolveShape(slide, ShapeAddress.Parse(address)) ?? throw new InvalidOperationException($"{slideIndex}쪽에서 도형 '{address}'를 찾지 못했습니다.");
     }

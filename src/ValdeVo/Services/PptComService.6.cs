@@ -1,6 +1,5 @@
 #pragma warning disable CS1060 // PowerPoint COM members are intentionally dynamic (late-bound).
 using System.Runtime.InteropServices;
-using ValdeVo.ViewModels;
 
 namespace ValdeVo.Services;
 

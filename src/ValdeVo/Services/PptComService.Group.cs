@@ -9,7 +9,7 @@ namespace ValdeVo.Services
         public string GroupShapes(string presentationPath, int slideIndex,
             IReadOnlyList<string> addresses, string name)
         {
-            return OnSlide(presentationPath, slideIndex, requireWritable: true, slide =>
+            return OnSlide(presentationPath, slideIndex, save: true, slide =>
             {
                 if (addresses.Count < 2)
                     throw new System.ArgumentException("묶을 도형이 두 개 이상이어야 합니다.");
@@ -59,10 +59,10 @@ namespace ValdeVo.Services
 
         public IReadOnlyList<string> UngroupShape(string presentationPath, int slideIndex, string address)
         {
-            return OnSlide(presentationPath, slideIndex, requireWritable: true, slide =>
+            return OnSlide(presentationPath, slideIndex, save: true, slide =>
             {
                 dynamic shape = RequireShape(slide, slideIndex, address);
-                if ((int)shape.Type != (int)Mso.msoGroup)
+                if ((int)shape.Type != 6 /* msoGroup */)
                     throw new System.InvalidOperationException($"'{address}'는 그룹이 아닙니다.");
 
                 dynamic members = shape.Ungroup();

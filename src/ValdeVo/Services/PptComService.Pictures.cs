@@ -37,7 +37,7 @@ namespace ValdeVo.Services
                 string address2 = ShapeAddress.FormatStable(name, rank, id);
 
                 return new PlacedPicture(
-                    Name: name, StableAddress: address2,
+                    Name: name, Address: address2,
                     Left: (float)shape.Left, Top: (float)shape.Top,
                     Width: (float)shape.Width, Height: (float)shape.Height,
                     Crop: p?.Crop ?? crop);

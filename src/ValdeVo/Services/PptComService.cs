@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using ExportGroup = ValdeVo.Services.PptXmlOverlayService.ExportConfig.ExportGroup;
 
 namespace ValdeVo.Services;
 

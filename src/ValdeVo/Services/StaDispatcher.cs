@@ -24,7 +24,7 @@ public sealed class StaDispatcher : IDisposable
             Name = "COM-STA",
             IsBackground = true
         };
-        _thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 

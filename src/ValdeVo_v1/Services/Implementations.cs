@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
-using ValdeVo.Helpers;
 using ValdeVo.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -14,7 +13,6 @@ using Drawing = DocumentFormat.OpenXml.Drawing;
 using Microsoft.Data.Sqlite;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
-using static ValdeVo.Helpers.Validation;
 
 
 namespace ValdeVo.Services

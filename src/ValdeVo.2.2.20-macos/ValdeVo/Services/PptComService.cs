@@ -41,11 +41,11 @@ public partial class PptComService : IPptComService
 
     public PresentationAnalysis AnalyzePresentation(string presentationPath, IProgress<SlideAnalysisProgress>? slideProgress = null, CancellationToken cancellationToken = default)
     {
-        return RunOnSta(() => AnalyzePresentationCore(presentationPath, slideProgress, cancellationToken), "AnalyzePresentation");
+        return RunOnSta(() => GetCurrentPresentationAnalysis(presentationPath, slideProgress, cancellationToken), "AnalyzePresentation");
     }
 
     public MarkdownExportResult ExportMarkdown(string presentationPath, string outputPath, CancellationToken cancellationToken = default)
     {
-        return RunOnSta(() => ExportMarkdownCore(presentationPath, outputPath, cancellationToken), "ExportMarkdown");
+        return RunOnSta(() => ExportPresentationToMarkdownAsync(presentationPath, outputPath, cancellationToken).GetAwaiter().GetResult(), "ExportMarkdown");
     }
 }

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Drawing;
 using Drawing = System.Drawing;
 using RgbColor = System.Drawing.Color;
-using PptOriginalSem = ValdeVo.Models.PptSlidenotesOriginalSemanticaforLLMSemanticStructureBypptGraph;
-using PptOriginalXml  = ValdeVo.Models.PptSlidenotesOriginalXMLPPTSEncuadernadorBypptGraph;
 
 namespace ValdeVo.Services
 {
