@@ -7,12 +7,9 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using ValdeVo.Agent.Tools;
-using ValdeVo.Dialogs;
 using ValdeVo.Mcp;
 using ValdeVo.Models;
 using ValdeVo.Services;
-using ValdeVo.Theming;
-using ValdeVo.Tools;
 
 namespace ValdeVo.Mcp;
 
@@ -20,8 +17,6 @@ namespace ValdeVo.Mcp;
 /// PowerPoint 창이 있어야 하는 몇 가지만 여기서 다시 만든다(MCP는 창과 메뉴가 없는 서버 프로세스라서).</summary>
 public sealed partial class McpToolCatalog
 {
-    private readonly IPptComService _ppt;
-
     /// <summary>image_contact_sheet — 한 번에 받는 그림의 상한.</summary>
     public const int MaxSheetImages = 40;
 
@@ -71,76 +66,9 @@ public sealed partial class McpToolCatalog
         var fit = ParseFit(ToolArgs.OptionalString(args, "fit"));
 
         var slideCount = _ppt.ListSlides(path).Count;
-        var rows = new List<string>();
-        var changedSlides = new SortedSet<int>();
-        var lowDpi = new List<string>();
 
-        async Task<McpToolResult> Run()
-        {
-            foreach (var p in plan)
-            {
-                if (p.Slide < 1 || p.Slide > slideCount)
-                {
-                    rows.Add($"{p.Slide}쪽 {p.Address}: 쪽 번호가 1~{slideCount} 범위를 벗어납니다.");
-                    continue;
-                }
-                var existing = await Task.Run(() => _ppt.ListShapes(path, p.Slide), ct);
-                foreach (var file in p.Files)
-                {
-                    var address = p.Address;
-                    if (address.Contains(','))
-                    {
-                        var target = Retargeter.FindCell(
-                            existing, address.Split(',').Select(s => s.Trim()),
-                            Retargeter.CellPref(cells, p.Slide, address), skipUser, gap, out var note);
-                        if (note != null) rows.Add($"{p.Slide}쪽 {address}({Path.GetFileName(file)}): {note}");
-                        if (target == null) continue;
-                        address = target;
-                    }
-                    else if (existing.FirstOrDefault(e => e.Address == address) is { } same)
-                    {
-                        if (same.LockPicture || (skipUser && same.ModifiedByUser && !force)
-                            || (same.Picture is { } prev && prev.Sha256 == Ext.ComputeSha256(File.ReadAllBytes(file))))
-                            continue;
-                    }
-                    if (dryRun) { rows.Add($"{p.Slide}쪽 {address}: {Path.GetFileName(file)}(할 일)"); continue; }
-
-                    if (fit != PictureFit.None)
-                    {
-                        var info = await Task.Run(() => _ppt.AddPicture(path, p.Slide, address.Split(',')
-                            .ToDictionary(s => s.Split('=')[0], s => float.Parse(s.Split('=')[1], System.Globalization.CultureInfo.InvariantCulture)),
-                            file, null, null, fit, false), ct);
-                        rows.Add($"{p.Slide}쪽 {info.Address}: {Path.GetFileName(file)}");
-                        changedSlides.Add(p.Slide);
-                        if (info.EffectiveDpi < 144) lowDpi.Add($"{p.Slide}쪽 {info.Address} {(int)info.EffectiveDpi}dpi");
-                        continue;
-                    }
-                    await Task.Run(() => _ppt.SetPicture(path, p.Slide, address, file,
-                        p.Source, p.License, addIfMissing: true, skipIfModifiedByUser: false, force: true), ct);
-                    rows.Add($"{p.Slide}쪽 {address}: {Path.GetFileName(file)}");
-                    changedSlides.Add(p.Slide);
-                }
-            }
-            if (changedSlides.Count > 0)
-            {
-                MediaHousekeeping.RemoveOrphanedMedia(path);
-                if (render)
-                {
-                    foreach (var slide in changedSlides)
-                        await Thumbnails.GetAsync(path, slide, "small", ct);
-                }
-            }
-            var summary = $"본 것 {plan.Count}줄 → {changedSlides.Count}쪽에 적용";
-            if (skipUser) summary += " (직접 손본 곳은 -force로 덮는다)";
-            if (fit != PictureFit.None) summary += $" [fit: {fit}]";
-            summary += "\n" + string.Join("\n", Enumerable.Repeat("", 0));
-            foreach (var row in rows)
-                summary += "\n" + row;
-            summary += HwpConverter.CreditUnverifiedNote(path, changedSlides, dryRun);
-            if (lowDpi.Count > 0)
-                summary += $"\n해상도가 낮은 자리({lowDpi.Count}): " + string.Join(", ", lowDpi);
-            return new McpToolResult([McpContent.FromText(summary)], false);
-        }
+        Task<McpToolResult> Run() => AddPicturesFromPlanAsync(path, slideCount, plan, fit, force, dryRun, render,
+            gap, new Dictionary<string, string>(), skipUser, cells, ct);
 
         return dryRun ? await Run() : await WriteAsync(path, Run);
     }
@@ -261,9 +189,6 @@ public sealed partial class McpToolCatalog
 
     /// <summary>pptx의 그림을 줄인 바이트와 푼 프레임 크기. 줄일 까닭이 없으면(이미 적당하거나 못 푸는 형식)
     /// 바이트를 들지 않고, 건너뛴 까닭을 남긴다.</summary>
-    private sealed record Compressed(int Slide, ShapeEntry Shape, long Before, byte[]? After, string Ext, string Reason,
-        PictureSource Source);
-
     private static Compressed CompressOne(int slide, ShapeEntry entry, PictureSource src,
         float dpi, bool deleteCropped, int quality)
     {
@@ -318,6 +243,49 @@ public sealed partial class McpToolCatalog
             return new Compressed(slide, entry, src.Bytes.Length, null, "", "줄여도 크기가 거의 같음", src);
         return new Compressed(slide, entry, src.Bytes.Length, after, outExt,
             $"{img.Width}×{img.Height} → {w}×{h}px" + (croppedAway ? ", 잘린 부분 버림" : ""), src);
+    }
+
+    private async Task<McpToolResult> CompressPictures(JsonElement args, CancellationToken ct)
+    {
+        var path = ResolveFile(args);
+        var dpi = Math.Clamp(ToolArgs.OptionalFloat(args, "dpi") ?? 200f, 72f, 600f);
+        var deleteCropped = ToolArgs.OptionalBool(args, "delete_cropped") ?? true;
+        var quality = Math.Clamp(ToolArgs.OptionalInt(args, "jpeg_quality") ?? 85, 50, 100);
+        var confirm = ToolArgs.OptionalBool(args, "confirm") ?? false;
+
+        var all = await Task.Run(() =>
+        {
+            using var keepOpen = _ppt.IsOpenInWindow(path) ? null : _ppt.KeepOpen(path, true);
+            var count = _ppt.ListSlides(path).Count;
+            var slides = ParseSlideList(args, "slides")?.Where(n => n >= 1 && n <= count).ToList()
+                ?? Enumerable.Range(1, count).ToList();
+            var found = new List<Compressed>();
+            foreach (var slide in slides)
+            {
+                foreach (var entry in _ppt.ListShapes(path, slide).Where(e => e.Picture != null))
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var src = _ppt.GetPictureSource(path, slide, entry.Address);
+                    try { found.Add(CompressOne(slide, entry, src, dpi, deleteCropped, quality)); }
+                    catch (ArgumentException) { found.Add(new Compressed(slide, entry, src.Bytes.Length, null, "", "못 푸는 형식", src)); }
+                }
+            }
+            return found;
+        }, ct);
+
+        var todo = all.Where(c => c.Bytes != null).ToList();
+        var sb = new StringBuilder();
+        sb.AppendLine($"{Path.GetFileName(path)} 그림 {all.Count}개 중 {todo.Count}개를 줄입니다({dpi:0}dpi, JPEG 품질 {quality}"
+            + (deleteCropped ? ", 잘린 부분 버림" : "") + $"): {Mb(todo.Sum(c => c.OldBytes))} → {Mb(todo.Sum(c => (long)c.Bytes.Length))}");
+        foreach (var c in todo)
+            sb.AppendLine($"  {c.Slide}쪽 「{c.Entry.Address}」 {Mb(c.OldBytes)} → {Mb(c.Bytes.Length)} ({c.Reason})");
+        foreach (var c in all.Where(c => c.Bytes == null))
+            sb.AppendLine($"  건너뜀: {c.Slide}쪽 「{c.Entry.Address}」 {Mb(c.OldBytes)} — {c.Reason}");
+        if (todo.Count == 0)
+            return McpToolResult.Ok(sb.ToString().TrimEnd());
+        if (!confirm)
+            return McpToolResult.Ok(sb.AppendLine("고치지 않았습니다. 사용자에게 확인받은 뒤 confirm=true로 다시 부르면 적용합니다.").ToString().TrimEnd());
+        return await WriteAsync(path, () => ApplyCompressedAsync(path, todo, deleteCropped, sb, ct));
     }
 
     private async Task<McpToolResult> ExportPictureCredits(JsonElement args, CancellationToken ct)

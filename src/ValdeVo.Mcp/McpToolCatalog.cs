@@ -19,8 +19,6 @@ namespace ValdeVo.Mcp;
 /// </summary>
 public sealed partial class McpToolCatalog
 {
-    private readonly ValdeVo.Services.IPptComService _ppt;
-
     /// <summary>
     /// 쪽마다 따로 받는 그림으로 렌더할 수 있는 쪽 수. 이보다 많으면 한 장에 모은 축소판으로 돌려줍니다.
     /// </summary>
@@ -434,6 +432,27 @@ public sealed partial class McpToolCatalog
     }
 
     private static CropFractions ParseCrop(JsonElement args, string name) => ParseCropOrKeep(args, name, "keep");
+
+    /// <summary>그림마다의 crops·keeps 배열(paths 순서)을 그림마다 자를 영역으로 읽습니다. 없는 칸은 null입니다.</summary>
+    private static IReadOnlyList<CropFractions> ParseCropArrays(JsonElement args, int count)
+    {
+        JsonElement Item(string name, int i) =>
+            args.TryGetProperty(name, out JsonElement list) && list.ValueKind == JsonValueKind.Array && i < list.GetArrayLength()
+                ? list[i] : default;
+
+        var crops = new List<CropFractions>();
+        for (int i = 0; i < count; i++)
+        {
+            CropFractions crop = ParseCrop(Item("crops", i));
+            CropFractions keep = ParseKeep(Item("keeps", i));
+            if (crop is not null && keep is not null)
+            {
+                throw new AgentToolException($"{i + 1}번째 그림에 crops와 keeps를 함께 주었습니다. 둘 중 하나만 줍니다.");
+            }
+            crops.Add(crop ?? keep);
+        }
+        return crops;
+    }
 
     private static (string Source, string License) ParseCredit(JsonElement args)
     {

@@ -9,9 +9,9 @@ public sealed partial class McpToolCatalog
     /// </summary>
     public sealed partial record PlanImage
     {
-        public FocusPoint? Focus { get; init; }
+        public FocusPoint? Focus { get; init; } = Focus;
 
-        public float? Zoom { get; init; }
+        public float? Zoom { get; init; } = Zoom;
 
         public void Deconstruct(out string Path, out CropFractions Crop, out FocusPoint? Focus, out float? Zoom)
         {

@@ -15,7 +15,7 @@ public sealed partial class McpToolCatalog
     {
         _ppt = ppt;
         // 이름·설명·입력 스키마는 MelnotorPPT의 에이전트 도구와 같은 정의를 그대로 이어받고, presentation 인자만 덧붙인다.
-        var agentTools = Agent.Tools.PptAgentTools.Create(learning: false);
+        var agentTools = Agent.Tools.PptAgentTools.Create(includeSources: false);
         _agentTools = new(agentTools.Where(t => !Excluded.Contains(t.Name)));
 
         // 파일 열기·미리보기 — 에이전트에는 없는 도구.
@@ -258,7 +258,7 @@ public sealed partial class McpToolCatalog
                     ["slide"] = new JsonObject { ["type"] = "integer", ["description"] = "쪽 번호(1부터)" },
                     ["shape"] = new JsonObject { ["type"] = "string", ["description"] = "그림 도형 주소(list_shapes의 값)" },
                 }, cropSetting.DeepClone().AsObject()),
-            }, "slide", "shape"), PicturePreviewTool);
+            }, "slide", "shape"), PreviewPictureCrop);
         Add("image_preview", "넣기 전 그림 파일을 줄인 PNG로 돌려준다. 원본 기준 0.1 간격 격자·눈금(0~1)을 그린다. width·height(넣을 칸 pt)를 주면 add_picture가 " +
             "fit·crop·focus·zoom으로 잘라 낼 영역을 노란 점선으로 미리 그린다. 결과에 원본 픽셀",
             new JsonObject

@@ -15,9 +15,6 @@ public sealed partial class McpToolCatalog
 
     private readonly ToolRegistry _agentTools;
 
-    /// <summary>한 응답의 그림 상한.</summary>
-    public const int MaxSheetRenders = 60;
-
     public IReadOnlyCollection<McpTool> Tools => _tools.Values;
 
     public async Task<McpToolResult> CallAsync(
@@ -44,6 +41,10 @@ public sealed partial class McpToolCatalog
             PptDiagnosticLog.Write("state", state);
         }
     }
+
+    /// <summary>로그 한 줄에 넣을 만큼 줄인다.</summary>
+    private static string Shorten(string? text) =>
+        Application.ConsoleFormatting.Clip((text ?? "").ReplaceLineEndings(" "), 200);
 
     private async Task<McpToolResult> CallCoreAsync(
         string name, JsonElement arguments, CancellationToken cancellationToken)
@@ -134,7 +135,7 @@ public sealed partial class McpToolCatalog
         PptDiagnosticLog.Event("show-window", new { path });
         _lastOpen = DateTime.UtcNow;
         var opened = _ppt.OpenAndWait(path, unblock: false, timeout: TimeSpan.FromSeconds(30));
-        if (opened.State is OpenedState.Editable or OpenedState.ReadOnly)
+        if (opened.State is OpenedState.Normal or OpenedState.ReadOnly)
             return;
         throw new AgentToolException($"창 없이 남은 문서 {Path.GetFileName(path)}에 창을 띄우지 못했습니다. open_presentation으로 다시 해 보세요.");
     }
@@ -254,7 +255,7 @@ public sealed partial class McpToolCatalog
         var unblocked = opened.Unblocked ? " 인터넷에서 받은 파일 표시를 지웠습니다." : "";
         return opened.State switch
         {
-            OpenedState.Editable => McpToolResult.Ok($"열었습니다: {path} · {opened.SlideCount}쪽 · 편집 가능 ({opened.Waited.TotalSeconds:0.#}초).{unblocked}"),
+            OpenedState.Normal => McpToolResult.Ok($"열었습니다: {path} · {opened.SlideCount}쪽 · 편집 가능 ({opened.Waited.TotalSeconds:0.#}초).{unblocked}"),
             OpenedState.ReadOnly => McpToolResult.Ok($"열었습니다: {path} · {opened.SlideCount}쪽 · 읽기 전용 ({opened.Waited.TotalSeconds:0.#}초).{unblocked} 고친 내용을 같은 이름으로 저장할 수 없으니, 고칠 일이 있으면 사용자에게 다른 곳에서 열었는지 확인하세요."),
             OpenedState.ProtectedView => McpToolResult.Ok($"「제한된 보기」로 열렸습니다: {path}{(opened.HadDownloadMark ? " (메일·인터넷에서 받은 파일 표시가 있음)" : "")}. 이 상태에서는 다른 도구가 이 문서를 찾지 못합니다. 사용자에게 확인받은 뒤 unblock=true로 다시 부르면 표시를 지우고 편집 모드로 다시 엽니다."),
             _ => McpToolResult.Ok($"여는 중입니다: {path} — {opened.Waited.TotalSeconds:0}초 안에 문서가 올라오지 않았습니다. 잠시 뒤 list_presentations로 확인하세요(PowerPoint에 대화상자가 떠 있을 수도 있습니다)."),
@@ -322,5 +323,49 @@ public sealed partial class McpToolCatalog
         var result = await Task.Run(() => _ppt.ExportMarkdown(path, target, ct), ct);
         return McpToolResult.Ok($"{result.SlideCount}쪽을 내보냈습니다: {result.OutputPath}"
             + (result.WarningCount > 0 ? $" (경고 {result.WarningCount}건)" : ""));
+    }
+
+    // ── 쪽 가져오기·지우기·옮기기 ──────────────────────────────
+
+    private async Task<McpToolResult> ImportSlides(JsonElement args, CancellationToken ct)
+    {
+        var path = ResolveFile(args);
+        var source = ResolveFile(ToolArgs.String(args, "source"));
+        var from = ToolArgs.Int(args, "from");
+        var to = ToolArgs.OptionalInt(args, "to") ?? from;
+        var after = ToolArgs.Int(args, "after");
+        return await WriteAsync(path, async () =>
+        {
+            var (count, first) = await Task.Run(() => _ppt.ImportSlides(source, from, to, path, after), ct);
+            return McpToolResult.Ok($"{Path.GetFileName(source)} {from}~{to}쪽을 {Path.GetFileName(path)}에 붙였습니다: {first}~{first + count - 1}쪽({count}쪽).");
+        });
+    }
+
+    private async Task<McpToolResult> DeleteSlides(JsonElement args, CancellationToken ct)
+    {
+        var path = ResolveFile(args);
+        var slides = ParseSlideList(args, "slides") ?? throw new AgentToolException("인자 'slides'(지울 쪽 번호들)가 필요합니다.");
+        // 창에 열리지 않은 파일은 지우고 바로 저장되니 사용자 확인(confirm)이 있어야 한다.
+        if (!_ppt.IsOpenInWindow(path) && ToolArgs.OptionalBool(args, "confirm") != true)
+            throw new AgentToolException($"{Path.GetFileName(path)}는 창에 열려 있지 않아 지우면 바로 저장됩니다. "
+                + $"사용자에게 {FormatSlideList(slides)}쪽을 지울지 확인받은 뒤 confirm=true로 다시 부르세요.");
+        return await WriteAsync(path, async () =>
+        {
+            var deleted = await Task.Run(() => _ppt.DeleteSlides(path, slides), ct);
+            return McpToolResult.Ok($"{Path.GetFileName(path)}에서 {deleted.Count}쪽을 지웠습니다.\n"
+                + string.Join("\n", deleted.Select(d => $"- {d.OldIndex}쪽 {d.Name}")));
+        });
+    }
+
+    private async Task<McpToolResult> MoveSlide(JsonElement args, CancellationToken ct)
+    {
+        var path = ResolveFile(args);
+        var slide = ToolArgs.Int(args, "slide");
+        var to = ToolArgs.Int(args, "to");
+        return await WriteAsync(path, async () =>
+        {
+            await Task.Run(() => _ppt.MoveSlide(path, slide, to), ct);
+            return McpToolResult.Ok($"{Path.GetFileName(path)} {slide}쪽을 {to}쪽으로 옮겼습니다.");
+        });
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class McpToolCatalog
         int slide = ToolArgs.Int(args, "slide");
         PictureCropRequest? request = ParseCropRequest(args);
         ShapeEntry entry = await FindPictureAsync(path, slide, ToolArgs.String(args, "shape"), ct);
-        PictureSource s = await Task.Run(() => _ppt.GetPictureSource(path, slide, entry), ct);
+        PictureSource s = await Task.Run(() => _ppt.GetPictureSource(path, slide, entry.Address), ct);
         PictureInfo info = s.Info;
         CropFractions? crop = null;
         if (request != null)
@@ -105,13 +105,10 @@ public sealed partial class McpToolCatalog
         request = WithFocus(request, focus, zoom);
         return await WriteAsync(path, async () =>
         {
-            AddPictureResult r = await _ppt.AddPictureAsync(path, slide, request, ct);
-            string area = r.FocusZoomApplied ? ", 자름/초점: 적용"
-                : r.RequestedZ is { } raster ? $", 자름/초점: raster_px {raster}장 근거"
-                : "";
-            string z = r.Z == "top" ? " 맨 위로." : "";
+            IReadOnlyList<PlacedPicture> placed = await Task.Run(
+                () => _ppt.PlacePictures(path, slide, new List<PictureRequest> { request }), ct);
             return new McpToolResult([McpContent.FromText(
-                $"{Path.GetFileName(path)} {slide}쪽에 그림을 넣었습니다 — 「{r.Shape}」 {r.Left:0.#},{r.Top:0.#} {r.Width:0.#}×{r.Height:0.#}pt{area}.{anchorNote}{z}")]);
+                $"{Path.GetFileName(path)} {slide}쪽에 그림을 넣었습니다.{anchorNote}\n" + DescribeAll(placed))]);
         });
     }
 

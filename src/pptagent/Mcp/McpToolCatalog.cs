@@ -1,5 +1,4 @@
 using ValdeVo.Agent.Tools;
-using ValdeVo.Core;
 using ValdeVo.Models;
 using System.Linq;
 using System.Text.Json;
@@ -35,17 +34,17 @@ public sealed partial class McpToolCatalog
                 var target = cells.ValueKind == JsonValueKind.Object && cells.TryGetProperty(line.Cell, out var cv)
                     ? cv : JsonDocument.Parse(JsonSerializer.Serialize(line.Cell)).RootElement;
                 var (box, how) = await ResolveBoxAsync(path, line.Slide, target, ct);
-                var (boxes, layout) = LayoutBox(box, line.Images.Count, gap, null, null);
+                var (boxes, layout) = LayoutBox(box, line.Images.Count, gap, null, null, null);
 
                 var requests = line.Images.Select((img, i) => WithFocus(new PictureRequest(ImagePath(img.Path),
                     boxes[i].Left, boxes[i].Top, boxes[i].Width, boxes[i].Height, fit, img.Crop), img.Focus, img.Zoom)).ToList();
                 if (dryRun) { rows.Add($"| {line.Slide} | {line.Cell} | 할 일 | {line.Images.Count}장 {layout} → 칸 {box.Left:0.#},{box.Top:0.#} {box.Width:0.#}×{box.Height:0.#} |"); continue; }
-                var (outcome, msg, placed) = await ReplaceInBoxAsync(path, line.Slide, box, how, requests, force, skip, ct: ct);
-                if (outcome == BoxOutcome.Filled) changedSlides.Add(line.Slide);
+                var (outcome, msg, placed) = await ReplaceInBoxAsync(path, line.Slide, box, how, requests, force, skip, true, ct: ct);
+                if (outcome == BoxOutcome.Replaced) changedSlides.Add(line.Slide);
                 foreach (var p in placed)
                     if (p.PixelWidth is { } px && PictureFitter.EffectiveDpi(px, p.Width, p.Crop) is { } eff and > 0 and < 150)
                         lowDpi.Add($"{cell} {p.Address} 약 {eff:0}dpi");
-                rows.Add($"| {line.Slide} | {line.Cell} | {(outcome == BoxOutcome.Filled ? "넣음" : "건너뜀")} | {msg} |");
+                rows.Add($"| {line.Slide} | {line.Cell} | {(outcome == BoxOutcome.Replaced ? "넣음" : "건너뜀")} | {msg} |");
             }
             catch (Exception ex) when (ex is AgentToolException or System.InvalidOperationException or IOException)
             { rows.Add($"| {line.Slide} | {line.Cell} | 오류 | {ex.Message.Replace("|", "/")} |"); }

@@ -15,10 +15,6 @@ namespace ValdeVo.Mcp;
 
 public sealed partial class McpToolCatalog
 {
-    private readonly IPptComService _ppt;
-
-    private enum BoxOutcome { Replaced, Skipped }
-
     private static string DescribeAll(IReadOnlyList<PlacedPicture> placed)
     {
         string text = string.Join("\n", placed.Select(Describe));
@@ -110,7 +106,7 @@ public sealed partial class McpToolCatalog
         List<FocusPoint?> focuses = args.TryGetProperty("focuses", out var fo) && fo.ValueKind == JsonValueKind.Array
             ? fo.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Null ? (FocusPoint?)null : ParseFocusValue(e)).ToList()
             : new List<FocusPoint?>();
-        float zoomAll = ParseZoom(args);
+        float? zoomAll = ParseZoom(args);
         List<float?> zooms = args.TryGetProperty("zooms", out var zo) && zo.ValueKind == JsonValueKind.Array
             ? zo.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.Number ? (float?)CheckZoom(e.GetSingle()) : null).ToList()
             : new List<float?>();
@@ -315,8 +311,4 @@ public sealed partial class McpToolCatalog
         }
         return plan;
     }
-
-    public sealed record PlanLine(int No, int Slide, string BoxRef, IReadOnlyList<PlanImage> Images);
-
-    public sealed record PlanImage(string File, CropFractions? Crop, FocusPoint? Focus, float? Zoom);
 }

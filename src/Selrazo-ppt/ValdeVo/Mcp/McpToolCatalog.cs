@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using ValdeVo.Agent.Tools;
 using ValdeVo.Models;
 using ValdeVo.Services;
-using ValdeVo.ViewModels;
 
 namespace ValdeVo.Mcp;
 
@@ -21,8 +20,6 @@ public sealed partial class McpToolCatalog
     /// </summary>
     private const string FileDescription =
         "대상 PPT. 절대 경로나 PowerPoint에 열린 문서 이름 조각. 비우면 PowerPoint에서 지금 보고 있는 문서";
-
-    private readonly IPptComService _ppt;
 
     private static readonly HashSet<string> Excluded = new(StringComparer.Ordinal) { "finish", "fill_cards", "render_slide" };
 
@@ -134,11 +131,7 @@ public sealed partial class McpToolCatalog
         var request = ParseCropRequest(args)
             ?? throw new AgentToolException("crop, focus·zoom, reset 중 하나를 주세요.");
         var entry = await FindPictureAsync(path, slide, ToolArgs.String(args, "shape"), ct);
-        return await WriteAsync(path, () => Task.Run(() =>
-        {
-            using var session = _ppt.Open(path);
-            _ppt.SetPictureCrop(session, slide, entry.Address, request);
-        }, ct));
+        return await WriteAsync(path, () => ApplyCropAsync(path, slide, entry, request, ct));
     }
 
     private static string DescribeCrop(CropFractions c) =>
@@ -174,7 +167,7 @@ public sealed partial class McpToolCatalog
             }
             // fit 검사·계산은 PictureFitter가 한다.
             var req = WithFocus(new(file, 0, 0, w, h, fit, crop, null), focus, zoom);
-            try { shown = PictureFitter.Place(req, px.W, px.H).Crop; }
+            try { shown = PictureFitter.Place(req, px.W, px.H).crop; }
             catch (ArgumentException ex) { throw new AgentToolException(ex.Message); }
             frame = $"칸 {w:0.##}×{h:0.##}pt(가로:세로 {w / h:0.##})에 " +
                     $"{FitName(fit)}" + (focus is not null || zoom is not null ? ", focus·zoom" : "");
@@ -182,7 +175,7 @@ public sealed partial class McpToolCatalog
         else if (focus is not null || zoom is not null)
             throw new AgentToolException("focus·zoom을 미리 보려면 넣을 칸의 width·height를 주세요.");
 
-        var (png, imgW, imgH) = PicturePreview.Render(bytes, crop: shown is { IsNone: false } ? shown : null);
+        var (png, imgW, imgH) = PicturePreview.Render(bytes, null, proposed: shown is { IsNone: false } ? shown : null);
         var text = new StringBuilder();
         text.AppendLine($"{Path.GetFileName(file)} 원본 {imgW}×{imgH}px (가로:세로 {(float)imgW / imgH:0.##})");
         if (shown is not null)
