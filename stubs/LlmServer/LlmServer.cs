@@ -189,6 +189,7 @@ public sealed class LlmServer : IDisposable
     private static void Write(HttpListenerResponse response, int status, string body)
     {
         response.StatusCode = status;
+        response.KeepAlive = false;
         if (response.ContentType is null) response.ContentType = "application/json";
         var bytes = Encoding.UTF8.GetBytes(body);
         response.OutputStream.Write(bytes);

@@ -62,7 +62,7 @@ public sealed class StaDispatcher : IDisposable
     public async Task<T> InvokeAsync<T>(Func<T> func)
     {
         var value = default(T)!;
-        await InvokeAsync(() => value = func()).ConfigureAwait(false);
+        await InvokeAsync(() => { value = func(); }).ConfigureAwait(false);
         return value;
     }
 
