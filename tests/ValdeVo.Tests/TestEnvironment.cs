@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 
 namespace ValdeVo.Tests;
 
@@ -11,5 +12,11 @@ static class TestEnvironment
         var data = Path.Combine(Path.GetTempPath(), "valdevo-tests", "localappdata-" + Environment.ProcessId);
         Directory.CreateDirectory(data);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+
+        // GDI+ (libgdiplus): the program asks for System.Drawing.Common 10, which exists only on Windows;
+        // the 6.0 package in the test output still runs on Linux.
+        AssemblyLoadContext.Default.Resolving += (context, name) => name.Name == "System.Drawing.Common"
+            ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "System.Drawing.Common.dll"))
+            : null;
     }
 }
