@@ -92,8 +92,8 @@ namespace ValdeVo.Views
                     OldText = c.Insert ? "" : orig.Text,
                     NewText = c.NewText,
                     Kind = c.Insert ? ParagraphChangeKind.Insert
-                         : c.NewText.Length == 0 ? ParagraphChangeKind.Delete
-                         : ParagraphChangeKind.Modify,
+                         : c.NewText.Length == 0 ? ParagraphChangeKind.Clear
+                         : ParagraphChangeKind.Replace,
                 });
             }
 

@@ -106,7 +106,7 @@ public partial class LayoutWindow : Window
             bool isScript = shape.Category == ShapeCategory.Script;
             var fill = shape.Category switch
             {
-                ShapeCategory.Script => scriptBrush,
+                ShapeCategory.Script => (Brush)scriptBrush,
                 ShapeCategory.Image => imageBrush,
                 _ => imageDot
             };

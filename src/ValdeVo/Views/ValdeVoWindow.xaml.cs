@@ -499,9 +499,9 @@ namespace ValdeVo.Views
             var pos   = e.GetPosition(item);
             var itemH = item.ActualHeight;
             var dropPos = pos.Y < itemH * 0.33
-                ? DropGuideAdorner.DropPosition.Before
+                ? DropGuideAdorner.DropPosition.Above
                 : pos.Y > itemH * 0.67
-                    ? DropGuideAdorner.DropPosition.After
+                    ? DropGuideAdorner.DropPosition.Below
                     : DropGuideAdorner.DropPosition.Inside;
 
             ShowDropGuide(item, dropPos);
@@ -529,9 +529,9 @@ namespace ValdeVo.Views
             var pos   = e.GetPosition(item);
             var itemH = item.ActualHeight;
             var position = pos.Y < itemH * 0.33
-                ? ValdeVoViewModel.DropPosition.Before
+                ? ValdeVoViewModel.DropPosition.Above
                 : pos.Y > itemH * 0.67
-                    ? ValdeVoViewModel.DropPosition.After
+                    ? ValdeVoViewModel.DropPosition.Below
                     : ValdeVoViewModel.DropPosition.Inside;
 
             // 선택된 순서(フラットリスト 인덱스 기준)로 정렬하여 순차 이동 (리스팅 순서 유지)

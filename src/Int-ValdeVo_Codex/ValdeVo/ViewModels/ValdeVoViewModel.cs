@@ -715,8 +715,8 @@ public partial class ValdeVoViewModel : ObservableObject
 
             if (changed.Count > 0)
                 ChangeHistoryService.AppendMany(changed.Select(c => new ChangeHistoryEntry(
-                    DateTime.Now, name, "RuleReplace", c.SlideIndex, c.ShapeName,
-                    c.OldText.Replace("\r", "\\n"), c.NewText.Replace("\r", "\\n"))));
+                    DateTime.Now, name, "RuleReplace", c.SlideIndex, c.Name,
+                    c.Before.Replace("\r", "\\n"), c.After.Replace("\r", "\\n"))));
 
             AddStatus($"✔ 규칙 치환 완료 · {changed.Count}개 shape 변경");
 

@@ -612,7 +612,7 @@ public class DebugApiServer
             Height: OptionalFloat(body, "height") ?? 22f,
             Name: OptionalString(body, "name"),
             Kind: OptionalString(body, "kind") == "roundRect"
-                ? TextShapeKind.RoundRect : TextShapeKind.TextBox,
+                ? TextShapeKind.RoundedRectangle : TextShapeKind.Rectangle,
             FillColor: OptionalString(body, "fillColor"),
             FontName: OptionalString(body, "fontName") ?? "",
             FontSize: OptionalFloat(body, "fontSize") ?? 10f,
@@ -622,8 +622,8 @@ public class DebugApiServer
             RightEdge: OptionalFloat(body, "rightEdge"),
             Padding: OptionalFloat(body, "padding") ?? 8f,
             Align: TextAlign.Left,
-            Tab: null,
-            AverageCharWidth: 0.75f);
+            LineColor: null,
+            LineWidth: 0.75f);
         string name = com.AddTextShape(path, slide, req);
         return new { ok = true, slide, shape = name };
     }
