@@ -10,6 +10,9 @@ public sealed class Application
 {
     public static Application Instance { get; } = new();
 
+    /// <summary>Guards the lists of presentations and windows, which a test's thread may change too.</summary>
+    internal static readonly object Sync = new();
+
     internal readonly List<DocumentWindow> AllWindows = [];
     internal DocumentWindow? Active;
     internal List<SlideCopy>? Clipboard;
@@ -42,8 +45,8 @@ public sealed class Application
     /// <summary>Closes every presentation without saving and forgets windows and clipboard.</summary>
     public void Quit()
     {
-        foreach (var p in Presentations.List.ToList()) p.Close();
-        ProtectedViewWindows.List.Clear();
+        foreach (var p in Presentations.All) p.Close();
+        lock (Sync) ProtectedViewWindows.List.Clear();
         Clipboard = null;
         visible = 0;
     }
@@ -66,13 +69,19 @@ public sealed class Presentations : ComList<Presentation>
     public Presentation Open(string FileName, object? ReadOnly = null, object? Untitled = null, object? WithWindow = null)
     {
         var full = Path.GetFullPath(FileName);
-        var open = List.Find(p => !p.Untitled && string.Equals(p.FullName, full, StringComparison.OrdinalIgnoreCase));
-        if (open != null) return open;
-        if (!File.Exists(full)) throw V.Fail($"PowerPoint can't find {full}.");
-        var presentation = new Presentation(app, full, V.On(ReadOnly), V.On(Untitled));
-        List.Add(presentation);
-        if (WithWindow is null || V.On(WithWindow)) presentation.NewWindow();
-        return presentation;
+        bool window = WithWindow is null || V.On(WithWindow);
+        lock (Application.Sync)
+        {
+            var presentation = List.Find(p => !p.Untitled && string.Equals(p.FullName, full, StringComparison.OrdinalIgnoreCase));
+            if (presentation == null)
+            {
+                if (!File.Exists(full)) throw V.Fail($"PowerPoint can't find {full}.");
+                presentation = new Presentation(app, full, V.On(ReadOnly), V.On(Untitled));
+                List.Add(presentation);
+            }
+            if (window && presentation.OwnWindows.Count == 0) presentation.NewWindow();
+            return presentation;
+        }
     }
 }
 
@@ -148,7 +157,7 @@ public sealed class ProtectedViewWindows : ComList<ProtectedViewWindow>
     public ProtectedViewWindow Open(string FileName)
     {
         var window = new ProtectedViewWindow(this, Path.GetFullPath(FileName));
-        List.Add(window);
+        lock (Application.Sync) List.Add(window);
         return window;
     }
 }
@@ -165,7 +174,10 @@ public sealed class ProtectedViewWindow
 
     public ProtectedPresentation Presentation { get; }
     public string Caption => Presentation.Name + " [Protected View]";
-    public void Close() => owner.List.Remove(this);
+    public void Close()
+    {
+        lock (Application.Sync) owner.List.Remove(this);
+    }
 }
 
 public sealed record ProtectedPresentation(string Name, string FullName);

@@ -49,19 +49,27 @@ public class ComList<T> : IEnumerable where T : class
 {
     readonly Func<IReadOnlyList<T>> items;
     internal ComList(Func<IReadOnlyList<T>> items) => this.items = items;
-    internal IReadOnlyList<T> All => items();
-    public int Count => items().Count;
+    /// <summary>A snapshot, taken under the stand-in's lock (tests may open windows from their own thread).</summary>
+    internal IReadOnlyList<T> All
+    {
+        get
+        {
+            lock (Application.Sync) return items().ToList();
+        }
+    }
+
+    public int Count => All.Count;
     [System.Runtime.CompilerServices.IndexerName("Index")]
     public T this[int index] => Item(index);
 
     public T Item(int index)
     {
-        var all = items();
+        var all = All;
         if (index < 1 || index > all.Count) throw V.Fail($"The index {index} is out of range (1..{all.Count}).");
         return all[index - 1];
     }
 
-    public IEnumerator GetEnumerator() => items().ToList().GetEnumerator();
+    public IEnumerator GetEnumerator() => All.GetEnumerator();
 }
 
 /// <summary>Argument conversions and small XML helpers.</summary>

@@ -68,19 +68,25 @@ public sealed class Presentation
 
     public void Close()
     {
-        App.Presentations.List.Remove(this);
-        foreach (var w in OwnWindows) App.AllWindows.Remove(w);
-        if (App.Active is { } active && OwnWindows.Contains(active)) App.Active = App.AllWindows.LastOrDefault();
-        OwnWindows.Clear();
+        lock (Application.Sync)
+        {
+            App.Presentations.List.Remove(this);
+            foreach (var w in OwnWindows) App.AllWindows.Remove(w);
+            if (App.Active is { } active && OwnWindows.Contains(active)) App.Active = App.AllWindows.LastOrDefault();
+            OwnWindows.Clear();
+        }
         Doc.Dispose();
     }
 
     public DocumentWindow NewWindow()
     {
         var window = new DocumentWindow(this);
-        OwnWindows.Add(window);
-        App.AllWindows.Add(window);
-        App.Active = window;
+        lock (Application.Sync)
+        {
+            OwnWindows.Add(window);
+            App.AllWindows.Add(window);
+            App.Active = window;
+        }
         return window;
     }
 
@@ -103,7 +109,7 @@ public sealed class Presentation
         bool hidden = V.I(PrintHiddenSlides) == -1;
         var pages = ranges.SelectMany(r => Enumerable.Range(r.Start, Math.Max(0, r.End - r.Start + 1)))
             .Where(i => i >= 1 && i <= order.Count)
-            .Where(i => hidden || order[i - 1].Slide.Show?.Value != false)
+            .Where(i => hidden || order[i - 1].Slide!.Show?.Value != false)
             .ToList();
         if (pages.Count == 0) throw V.Fail("There are no slides to export.");
         var setup = PageSetup;
@@ -115,7 +121,7 @@ public sealed class Presentation
     // ----- internals shared by the object model -----
 
     internal List<SlidePart> SlideOrder() =>
-        Part.Presentation.SlideIdList?.Elements<P.SlideId>()
+        Part.Presentation!.SlideIdList?.Elements<P.SlideId>()
             .Select(id => (SlidePart)Part.GetPartById(id.RelationshipId!.Value!)).ToList() ?? [];
 
     internal Slide SlideOf(SlidePart part)
@@ -126,11 +132,11 @@ public sealed class Presentation
 
     string Fingerprint()
     {
-        var text = new StringBuilder(Part.Presentation.OuterXml);
+        var text = new StringBuilder(Part.Presentation!.OuterXml);
         foreach (var slide in Part.SlideParts)
         {
-            text.Append(slide.Slide.OuterXml);
-            if (slide.NotesSlidePart is { } notes) text.Append(notes.NotesSlide.OuterXml);
+            text.Append(slide.Slide!.OuterXml);
+            if (slide.NotesSlidePart is { } notes) text.Append(notes.NotesSlide!.OuterXml);
             foreach (var tags in slide.UserDefinedTagsParts) text.Append(tags.TagList?.OuterXml);
         }
         return text.ToString();
@@ -141,7 +147,7 @@ public sealed class Presentation
     {
         foreach (var slide in Part.SlideParts)
         {
-            var used = slide.Slide.Descendants().SelectMany(e => e.GetAttributes())
+            var used = slide.Slide!.Descendants().SelectMany(e => e.GetAttributes())
                 .Where(a => a.NamespaceUri == V.RelNs).Select(a => a.Value).ToHashSet();
             foreach (var pair in slide.Parts.ToList())
                 if (pair.OpenXmlPart is ImagePart or UserDefinedTagsPart && !used.Contains(pair.RelationshipId))
@@ -176,8 +182,8 @@ public sealed class Presentation
     internal SlideLayoutPart FindLayout(string? name, string? type)
     {
         var layouts = Part.SlideMasterParts.SelectMany(m => m.SlideLayoutParts).ToList();
-        return layouts.FirstOrDefault(l => name is { Length: > 0 } && l.SlideLayout.CommonSlideData?.Name?.Value == name)
-            ?? layouts.FirstOrDefault(l => type != null && l.SlideLayout.Type?.InnerText == type)
+        return layouts.FirstOrDefault(l => name is { Length: > 0 } && l.SlideLayout!.CommonSlideData?.Name?.Value == name)
+            ?? layouts.FirstOrDefault(l => type != null && l.SlideLayout!.Type?.InnerText == type)
             ?? Part.SlideMasterParts.First().SlideLayoutParts.First();
     }
 
@@ -220,26 +226,26 @@ public sealed class Presentation
                 new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },
                     new P.NonVisualGroupShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
                 new P.GroupShapeProperties(new A.TransformGroup()))),
-            (P.ColorMap)master.SlideMaster.ColorMap!.CloneNode(true));
+            (P.ColorMap)master.SlideMaster!.ColorMap!.CloneNode(true));
         var theme = notesMaster.AddNewPart<ThemePart>();
         using (var source = master.ThemePart!.GetStream()) theme.FeedData(source);
-        Part.Presentation.AddChild(new P.NotesMasterIdList(new P.NotesMasterId { Id = Part.GetIdOfPart(notesMaster) }));
+        Part.Presentation!.AddChild(new P.NotesMasterIdList(new P.NotesMasterId { Id = Part.GetIdOfPart(notesMaster) }));
         return notesMaster;
     }
 
     internal static SlideCopy Capture(SlidePart slide)
     {
-        var copy = new SlideCopy { Xml = slide.Slide.OuterXml };
+        var copy = new SlideCopy { Xml = slide.Slide!.OuterXml };
         foreach (var pair in slide.Parts)
         {
             switch (pair.OpenXmlPart)
             {
                 case SlideLayoutPart layout:
-                    copy.LayoutName = layout.SlideLayout.CommonSlideData?.Name?.Value;
-                    copy.LayoutType = layout.SlideLayout.Type?.InnerText;
+                    copy.LayoutName = layout.SlideLayout!.CommonSlideData?.Name?.Value;
+                    copy.LayoutType = layout.SlideLayout!.Type?.InnerText;
                     break;
                 case NotesSlidePart notes:
-                    copy.NotesXml = notes.NotesSlide.OuterXml;
+                    copy.NotesXml = notes.NotesSlide!.OuterXml;
                     break;
                 case ImagePart image:
                     using (var s = image.GetStream())
@@ -284,8 +290,8 @@ public sealed class Presentation
             notes.AddPart(EnsureNotesMaster());
             notes.AddPart(part);
         }
-        var list = Part.Presentation.SlideIdList;
-        if (list == null) Part.Presentation.AddChild(list = new P.SlideIdList());
+        var list = Part.Presentation!.SlideIdList;
+        if (list == null) Part.Presentation!.AddChild(list = new P.SlideIdList());
         uint next = Math.Max(256u, list.Elements<P.SlideId>().Select(s => s.Id?.Value ?? 0).DefaultIfEmpty(0u).Max() + 1);
         var slideId = new P.SlideId { Id = next, RelationshipId = Part.GetIdOfPart(part) };
         var ids = list.Elements<P.SlideId>().ToList();
@@ -300,11 +306,11 @@ public sealed class Presentation
     internal void RemoveSlide(SlidePart part)
     {
         var relId = Part.GetIdOfPart(part);
-        var slideId = Part.Presentation.SlideIdList!.Elements<P.SlideId>().First(s => s.RelationshipId == relId);
+        var slideId = Part.Presentation!.SlideIdList!.Elements<P.SlideId>().First(s => s.RelationshipId == relId);
         var id = slideId.Id!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
         slideId.Remove();
         // Section lists (p14:sldId) name slides by id too.
-        foreach (var e in Part.Presentation.Descendants().Where(e => e.LocalName == "sldId" && e.Attr("id") == id).ToList())
+        foreach (var e in Part.Presentation!.Descendants().Where(e => e.LocalName == "sldId" && e.Attr("id") == id).ToList())
             e.Remove();
         slides.Remove(part);
         Part.DeletePart(part);
@@ -312,7 +318,7 @@ public sealed class Presentation
 
     internal void MoveSlide(SlidePart part, int newIndex)
     {
-        var list = Part.Presentation.SlideIdList!;
+        var list = Part.Presentation!.SlideIdList!;
         var relId = Part.GetIdOfPart(part);
         var slideId = list.Elements<P.SlideId>().First(s => s.RelationshipId == relId);
         slideId.Remove();
@@ -338,7 +344,7 @@ public sealed class PageSetup
 {
     readonly Presentation presentation;
     internal PageSetup(Presentation presentation) => this.presentation = presentation;
-    P.SlideSize? Size => presentation.Part.Presentation.SlideSize;
+    P.SlideSize? Size => presentation.Part.Presentation!.SlideSize;
     public float SlideWidth => V.Pt(Size?.Cx?.Value ?? 9144000);
     public float SlideHeight => V.Pt(Size?.Cy?.Value ?? 6858000);
 }
@@ -354,7 +360,7 @@ public sealed class SlideMaster
         this.part = part;
     }
 
-    public Shapes Shapes => new(presentation, part, part.SlideMaster.CommonSlideData!.ShapeTree!);
+    public Shapes Shapes => new(presentation, part, part.SlideMaster!.CommonSlideData!.ShapeTree!);
 }
 
 public sealed class PrintOptions

@@ -270,7 +270,7 @@ public sealed class Shape
         var layout = (Part as SlidePart)?.SlideLayoutPart;
         var master = layout?.SlideMasterPart ?? (Part as SlideLayoutPart)?.SlideMasterPart;
         string kind = PlaceholderKind!;
-        foreach (var tree in new OpenXmlElement?[] { layout?.SlideLayout.CommonSlideData?.ShapeTree, master?.SlideMaster.CommonSlideData?.ShapeTree })
+        foreach (var tree in new OpenXmlElement?[] { layout?.SlideLayout?.CommonSlideData?.ShapeTree, master?.SlideMaster?.CommonSlideData?.ShapeTree })
         {
             if (tree == null) continue;
             foreach (var sp in tree.Descendants<P.Shape>())

@@ -31,7 +31,7 @@ public sealed class Slides : ComList<Slide>
         var stream = new MemoryStream(File.ReadAllBytes(Path.GetFullPath(FileName)));
         using var source = PresentationDocument.Open(stream, false);
         var part = source.PresentationPart!;
-        var order = part.Presentation.SlideIdList?.Elements<P.SlideId>()
+        var order = part.Presentation!.SlideIdList?.Elements<P.SlideId>()
             .Select(id => (SlidePart)part.GetPartById(id.RelationshipId!.Value!)).ToList() ?? [];
         int last = SlideEnd < 0 ? order.Count : Math.Min(SlideEnd, order.Count);
         int count = 0;
@@ -81,7 +81,7 @@ public sealed class Slide
         Part = part;
     }
 
-    P.CommonSlideData Data => Part.Slide.CommonSlideData!;
+    P.CommonSlideData Data => Part.Slide!.CommonSlideData!;
 
     public int SlideIndex => Presentation.SlideOrder().IndexOf(Part) + 1;
 
@@ -90,7 +90,7 @@ public sealed class Slide
         get
         {
             var relId = Presentation.Part.GetIdOfPart(Part);
-            return (int)Presentation.Part.Presentation.SlideIdList!.Elements<P.SlideId>()
+            return (int)Presentation.Part.Presentation!.SlideIdList!.Elements<P.SlideId>()
                 .First(s => s.RelationshipId == relId).Id!.Value;
         }
     }
@@ -103,8 +103,8 @@ public sealed class Slide
 
     public Shapes Shapes => new(Presentation, Part, Data.ShapeTree!);
     public NotesPage NotesPage => new(Presentation, Presentation.EnsureNotes(Part));
-    public CustomLayout CustomLayout => new(Part.SlideLayoutPart?.SlideLayout.CommonSlideData?.Name?.Value ?? "");
-    public SlideShowTransition SlideShowTransition => new(Part.Slide);
+    public CustomLayout CustomLayout => new(Part.SlideLayoutPart?.SlideLayout?.CommonSlideData?.Name?.Value ?? "");
+    public SlideShowTransition SlideShowTransition => new(Part.Slide!);
 
     /// <summary>True (-1) while the slide has no background of its own.</summary>
     public object FollowMasterBackground
@@ -152,7 +152,7 @@ public sealed class NotesPage
         this.part = part;
     }
 
-    public Shapes Shapes => new(presentation, part, part.NotesSlide.CommonSlideData!.ShapeTree!);
+    public Shapes Shapes => new(presentation, part, part.NotesSlide!.CommonSlideData!.ShapeTree!);
 }
 
 public sealed record CustomLayout(string Name);
