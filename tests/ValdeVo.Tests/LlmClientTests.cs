@@ -4,7 +4,6 @@ using Xunit;
 
 namespace ValdeVo.Tests;
 
-[Collection("environment")]
 public class LlmClientTests
 {
     [Fact]

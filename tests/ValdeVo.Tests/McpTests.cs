@@ -34,7 +34,6 @@ public sealed class McpClient : IDisposable
     public void Dispose() => _http.Dispose();
 }
 
-[Collection("environment")]
 public class McpProtocolTests
 {
     internal static McpServer Start(IPptComService ppt, out string address)

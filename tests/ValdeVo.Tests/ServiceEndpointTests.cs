@@ -9,7 +9,6 @@ using Xunit;
 
 namespace ValdeVo.Tests;
 
-[Collection("environment")]
 public class ServiceEndpointTests
 {
     internal static int FreePort()
@@ -52,7 +51,6 @@ public class ServiceEndpointTests
     }
 }
 
-[Collection("environment")]
 public class UpdateServiceTests
 {
     static async Task<UpdateCheckResult> Check(string? manifest, string current)

@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
+using Xunit;
+
+// One PowerPoint stand-in instance and process-wide settings: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValdeVo.Tests;
 
@@ -12,6 +16,7 @@ static class TestEnvironment
         var data = Path.Combine(Path.GetTempPath(), "valdevo-tests", "localappdata-" + Environment.ProcessId);
         Directory.CreateDirectory(data);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        Environment.SetEnvironmentVariable("VALDEVO_POWERPOINT", typeof(PowerPointStandIn.Application).AssemblyQualifiedName);
 
         // GDI+ (libgdiplus): the program asks for System.Drawing.Common 10, which exists only on Windows;
         // the 6.0 package in the test output still runs on Linux.
