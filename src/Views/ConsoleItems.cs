@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ValdeVo.Application;
 
 namespace ValdeVo.Views;
 
@@ -71,4 +72,11 @@ public sealed partial class ToolStepEntry : ConsoleEntry
 public sealed class AnswerEntry(string text) : ConsoleEntry
 {
     public string Text { get; } = text;
+}
+
+/// <summary>승인을 기다리는 작업계획(외부 요청). 미리보기와 승인·취소 단추를 보인다.</summary>
+public sealed class PlanEntry(PptJob job) : ConsoleEntry
+{
+    public PptJob Job { get; } = job;
+    public string Text => Job.Preview ?? "";
 }

@@ -62,6 +62,9 @@ public sealed class AppCompositionRoot : IDisposable
     /// <summary>환경변수에 접속 정보가 잡혀 에이전트가 실제로 돌 수 있는지.</summary>
     public bool IsLlmAvailable => _llmClient is not UnavailableLlmClient;
 
+    /// <summary>MCP 서버 주소. StartBackgroundServices 뒤에 채워진다.</summary>
+    public string? McpAddress => _mcpServer?.Address;
+
     public AgentChatWindow ShowChatWindow()
     {
         if (_chatWindow is null || !_chatWindow.IsLoaded)

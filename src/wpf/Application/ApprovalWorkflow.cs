@@ -1,4 +1,7 @@
+using System.Text.Json;
 using ValdeVo.Agent;
+using ValdeVo.Agent.Cards;
+using ValdeVo.Llm;
 using ValdeVo.PowerPoint;
 using ValdeVo.Rag;
 using ValdeVo.Services;
@@ -18,6 +21,15 @@ public sealed class ApprovalWorkflow
         var path = session.Presentation?.Path ?? throw new InvalidOperationException("먼저 대상 PPT를 선택해 주세요.");
         if (!File.Exists(path)) throw new FileNotFoundException("대상 PPT 파일을 찾을 수 없습니다.", path);
         return new PptJob { Id = Guid.NewGuid(), SourcePath = Path.GetFullPath(path), SourceLastWriteUtc = File.GetLastWriteTimeUtc(path), Instruction = instruction, Plan = plan };
+    }
+
+    /// <summary>외부 요청을 작업계획으로 받아 승인 대기 작업을 만든다: PptPromptBuilder → LLM → PptTaskPlan JSON.</summary>
+    public async Task<PptJob> PlanExternalAsync(ILlmClient llm, ExternalRequest request, DocumentSession session, CancellationToken cancellationToken = default)
+    {
+        var completion = await llm.CompleteAsync(PptPromptBuilder.BuildPlanRequest(request.Text, session), cancellationToken);
+        var plan = JsonSerializer.Deserialize<PptTaskPlan>(CardFillPrompts.ExtractJson(completion.Content ?? ""), new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? throw new InvalidDataException("작업계획이 비어 있습니다.");
+        var job = Create(request.Text, plan, session); job.ExternalRequestId = request.Id;
+        return job;
     }
 
     public async Task<string> PreparePreviewAsync(PptJob job, CancellationToken cancellationToken = default)
