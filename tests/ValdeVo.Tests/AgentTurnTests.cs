@@ -1,0 +1,79 @@
+using LlmStandIn;
+using ValdeVo.Agent;
+using ValdeVo.Application;
+using ValdeVo.Infrastructure;
+using ValdeVo.Llm;
+using ValdeVo.PowerPoint;
+using ValdeVo.Rag;
+using ValdeVo.Services;
+using Xunit;
+
+namespace ValdeVo.Tests;
+
+/// <summary>The agent's parts as AppCompositionRoot joins them, on the PowerPoint and LLM stand-ins.</summary>
+public sealed class AgentRig : IDisposable
+{
+    public LlmServer Server { get; } = new();
+    public IPptComService Ppt { get; } = Tests.Ppt.Fresh();
+    public PeldatiaLlmOptions Options { get; }
+    public PeldatiaLlmClient Llm { get; }
+    readonly TemporaryArtifactStore _artifacts = new();
+    public AgentWorkflow Workflow { get; }
+    public RenderValidator Renderer { get; }
+
+    public AgentRig()
+    {
+        Options = new PeldatiaLlmOptions(Server.BaseUrl, null, "base-model", "agent-model", "vision-model", "writer-model");
+        Llm = new PeldatiaLlmClient(Options);
+        Renderer = new RenderValidator(Ppt, _artifacts);
+        Workflow = new AgentWorkflow(Llm, Options, Ppt, Renderer, new SourceLibrary(Path.Combine(TestDeck.TempFolder(), "sources.db")));
+    }
+
+    public void Dispose()
+    {
+        Workflow.Dispose();
+        Llm.Dispose();
+        Server.Dispose();
+        _artifacts.Dispose();
+    }
+}
+
+public class AgentTurnTests
+{
+    [Fact]
+    public async Task An_agent_turn_edits_the_working_copy_then_approve_and_discard()
+    {
+        using var rig = new AgentRig();
+        var path = Ppt.Deck([new TextBox("제목", "옛 제목", Height: 60), new TextBox("본문", "옛 본문", Top: 200)]);
+        var original = File.ReadAllBytes(path);
+        var events = new Reports<AgentEvent>();
+
+        var turn = await rig.Workflow.RunAsync(path, """
+            제목을 바꿔 줘
+            set_paragraphs {"slide": 1, "shape": "제목", "paragraphs": ["새 제목"]}
+            lint_slide {"slide": 1}
+            """, events, default);
+
+        Assert.Equal(AgentStopReason.Finished, turn.Run.Reason);
+        var working = rig.Workflow.Session!.WorkingPath;
+        Assert.NotEqual(path, working);
+        Assert.Equal("새 제목", TestDeck.Text(working, 1, "제목"));
+        Assert.Equal(original, File.ReadAllBytes(path));
+        Assert.Contains(turn.Changes, c => c.Contains("제목"));
+        Assert.Contains(events.Items, e => e.Kind == AgentEventKind.ToolFinished && e.ToolName == "lint_slide");
+        Assert.Single(turn.AfterSlides);
+        Assert.Equal("agent-model", (string?)rig.Server.Requests[0]["model"]);
+
+        var approved = rig.Workflow.Approve();
+        Assert.Matches(@"deck_ValdeVo_\d{8}_\d{6}\.pptx$", approved);
+        Assert.Equal("새 제목", TestDeck.Text(approved, 1, "제목"));
+
+        var answered = await rig.Workflow.RunAsync(path, "이 문서는 무엇에 관한 것인가요?", null, default);
+        Assert.Equal(AgentStopReason.AnsweredWithoutTools, answered.Run.Reason);
+        Assert.Equal("이 문서는 무엇에 관한 것인가요?", answered.Run.Summary);
+        working = rig.Workflow.Session!.WorkingPath;
+        rig.Workflow.Discard();
+        Assert.False(File.Exists(working));
+        Assert.Equal(original, File.ReadAllBytes(path));
+    }
+}
