@@ -77,3 +77,39 @@ public class AgentTurnTests
         Assert.Equal(original, File.ReadAllBytes(path));
     }
 }
+
+public class AgentSourceTests
+{
+    [Fact]
+    public async Task Attached_folder_is_outlined_searched_read_and_briefed()
+    {
+        using var rig = new AgentRig();
+        var folder = TestDeck.TempFolder();
+        File.WriteAllText(Path.Combine(folder, "보고서.md"), "# 보고서\n## 1쪽\n요약문: 교량 점검 로봇 개발\n## 2쪽\n연구개발 내용: 자율 주행 점검 장치\n## 3쪽\n예산 계획\n");
+        File.WriteAllText(Path.Combine(folder, "보고서.pdf"), "같은 문서의 pdf 판(글이 같으면 접힌다)");
+        File.WriteAllText(Path.Combine(folder, "메모.txt"), "첫 쪽 메모\f둘째 쪽: 하천 정비 일정");
+        Assert.Equal((2, 5), await rig.Workflow.AttachAsync([folder]));
+        Assert.Equal(2, rig.Workflow.AttachedSources.Count);
+
+        var path = Ppt.Deck([new TextBox("제목", "과제 소개")]);
+        var turn = await rig.Workflow.RunAsync(path, """
+            원문을 살펴봐
+            source_outline {}
+            search_source {"query": "하천 정비"}
+            read_source {"document": "D1", "from_page": 2}
+            brief_source {"document": "D2"}
+            """, null, default);
+
+        var results = rig.Workflow.Session!.Messages.Where(m => m.Role == "tool").Select(m => m.Content).ToList();
+        Assert.StartsWith("원문 목록", results[0]);
+        Assert.Contains("[D1 메모.txt p.2]", results[1]);
+        Assert.Contains("하천 정비 일정", results[2]);
+        Assert.Contains("교량 점검 로봇", results[3]);
+        Assert.Equal(AgentStopReason.Finished, turn.Run.Reason);
+
+        rig.Workflow.DetachAll();
+        var detached = await rig.Workflow.RunAsync(path, "search_source {\"query\": \"하천\"}", null, default);
+        // 첨부가 없으면 원문 도구를 주지 않는다.
+        Assert.Equal(AgentStopReason.AnsweredWithoutTools, detached.Run.Reason);
+    }
+}
