@@ -207,6 +207,10 @@ public partial class ValdeVoViewModel : ObservableObject
 
             SelectedSlide = SlideItems.FirstOrDefault();
 
+            // 분석 중에는 선택 변경이 필터를 건너뛰므로(표가 빈 채로 남음) 끝나면 한 번 적용
+            IsAnalyzing = false;
+            ApplyFilters();
+
             AddStatus($"✔ 분석 완료 · 슬라이드 {analysis.Slides.Count}개, 글꼴 {fontNames.Count}종, overflow {TotalOverflowCount}개");
         }
         catch (OperationCanceledException) { }
