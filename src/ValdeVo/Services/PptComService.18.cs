@@ -41,8 +41,8 @@ public partial class PptComService : IPptComService
             return new PictureInfo(fit, pw, ph, null, null, src)
             {
                 Placed = PlacedState.Parse((string?)shape.Tags[PlacedTag]),
-                Credit = (string?)shape.Tags[CreditTag],
-                License = (string?)shape.Tags[LicenseTag]
+                Credit = (string?)shape.Tags[CreditTag] is { Length: > 0 } credit ? credit : null,
+                License = (string?)shape.Tags[LicenseTag] is { Length: > 0 } license ? license : null
             };
         }
         catch

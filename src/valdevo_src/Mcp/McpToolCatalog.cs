@@ -181,7 +181,7 @@ public sealed partial class McpToolCatalog
         return await WriteAsync(path, async () =>
         {
             IReadOnlyList<PlacedPicture> placed = await Task.Run(
-                () => _ppt.PlacePictures(path, slide, new List<PictureRequest> { request }, entry.Address), ct);
+                () => _ppt.PlacePictures(path, slide, new List<PictureRequest> { request }, entry.Address, true), ct);
             return McpToolResult.Ok($"{slide}쪽 「{entry.Address}」를 바꿨습니다.\n" + DescribeAll(placed));
         });
     }
