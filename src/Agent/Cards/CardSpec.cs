@@ -35,7 +35,7 @@ public sealed record TextBudget(string Role, string Label, int Lines, int CharsP
             : (lines.Count > 0 ? Math.Max(lines.Max(Len), 10) : 20);
         return new TextBudget(role, label, Math.Max(1, lines.Count), charsPerLine,
             Math.Max(1, lines.Count(l => l.BreakType is LineBreakType.EndOfRun
-                or LineBreakType.Enter)));
+                or LineBreakType.Enter or LineBreakType.None)));
     }
 
     /// <summary>Human-readable budget for the prompt/description.</summary>
