@@ -242,16 +242,7 @@ public class McpToolTests
         var credits = await Ok(mcp, "export_picture_credits", new { file = path, output_path = md, write_notes = true });
         Assert.Contains(": 기관 A (CC BY 4.0) · 파일 높은.png", File.ReadAllText(md));
         Assert.Contains("출처 미기록", credits);
-        Assert.Equal("그림 출처: 기관 A (CC BY 4.0)", Notes(path, 1));
-    }
-
-    static string Notes(string path, int slide)
-    {
-        using var doc = PresentationDocument.Open(path, false);
-        var pres = doc.PresentationPart!;
-        var id = pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>().ElementAt(slide - 1);
-        var notes = ((SlidePart)pres.GetPartById(id.RelationshipId!)).NotesSlidePart!.NotesSlide;
-        return string.Join("\n", notes.Descendants<DocumentFormat.OpenXml.Drawing.Paragraph>().Select(p => p.InnerText).Where(t => t.Length > 0));
+        Assert.Equal("그림 출처: 기관 A (CC BY 4.0)", TestDeck.Notes(path, 1));
     }
 
     [Fact]

@@ -81,15 +81,6 @@ public class PptTextTests
         ppt.SetNotesParagraph(path, 2, "[메모]", "[메모] 확인 필요");
         ppt.SetNotesParagraph(path, 2, "[출처]", "[출처] 2026 보고서");
         ppt.SetNotesParagraph(path, 2, "[메모]", "");
-        Assert.Equal("[출처] 2026 보고서", Notes(path, 2));
-    }
-
-    static string Notes(string path, int slide)
-    {
-        using var doc = PresentationDocument.Open(path, false);
-        var pres = doc.PresentationPart!;
-        var id = pres.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>().ElementAt(slide - 1);
-        var notes = ((SlidePart)pres.GetPartById(id.RelationshipId!)).NotesSlidePart!.NotesSlide;
-        return string.Join("\n", notes.Descendants<DocumentFormat.OpenXml.Drawing.Paragraph>().Select(p => p.InnerText).Where(t => t.Length > 0));
+        Assert.Equal("[출처] 2026 보고서", TestDeck.Notes(path, 2));
     }
 }
