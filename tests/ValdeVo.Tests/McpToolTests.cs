@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using DocumentFormat.OpenXml.Packaging;
 using UglyToad.PdfPig;
 using ValdeVo.Mcp;
 using ValdeVo.Models;

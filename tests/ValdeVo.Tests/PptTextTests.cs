@@ -1,4 +1,3 @@
-using DocumentFormat.OpenXml.Packaging;
 using ValdeVo.Models;
 using ValdeVo.Services;
 using Xunit;
