@@ -60,8 +60,9 @@ public static class AgentFactory
         ILlmClient llm, PeldatiaLlmOptions? options, bool includeSources,
         AgentLoopOptions? loopOptions = null)
     {
+        var loop = loopOptions ?? new AgentLoopOptions();
         return new AgentLoop(llm, CreateRegistry(includeSources),
-            (loopOptions ?? new AgentLoopOptions()) with { Model = options?.AgentModel });
+            options is null ? loop : loop with { Model = options.AgentModel });
     }
 
     public static AgentSession StartSession(
