@@ -10,18 +10,9 @@ public sealed class UpdateService : IDisposable
 
     public UpdateService()
     {
-        var raw = Environment.GetEnvironmentVariable("VALDEVO_UPDATE_MANIFEST_URL") ?? ReadFromDotEnv();
+        var raw = Environment.GetEnvironmentVariable("VALDEVO_UPDATE_MANIFEST_URL")
+            ?? DotEnv.Load(AppContext.BaseDirectory).GetValueOrDefault("VALDEVO_UPDATE_MANIFEST_URL");
         _manifestUri = Uri.TryCreate(raw, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps ? uri : null;
-    }
-
-    private static string? ReadFromDotEnv()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var path = Path.Combine(dir.FullName, ".env");
-            if (File.Exists(path)) return File.ReadLines(path).FirstOrDefault(item => item.TrimStart().StartsWith("VALDEVO_UPDATE_MANIFEST_URL="))?.Split('=', 2)[1].Trim();
-        }
-        return null;
     }
 
     public async Task<UpdateCheckResult> CheckAsync(Version currentVersion, CancellationToken cancellationToken = default)

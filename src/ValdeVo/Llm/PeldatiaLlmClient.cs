@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using ValdeVo.Infrastructure;
 
 /// <summary>Peldatia 게이트웨이 접속 설정. 환경변수가 먼저, 없으면 실행 폴더부터 위로 찾은 .env.</summary>
 public sealed record PeldatiaLlmOptions(
@@ -12,7 +13,7 @@ public sealed record PeldatiaLlmOptions(
 {
     public static PeldatiaLlmOptions FromEnvironment(string baseDirectory)
     {
-        var file = ReadDotEnv(baseDirectory);
+        var file = DotEnv.Load(baseDirectory);
         string? Get(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value
             : file.TryGetValue(name, out var fromFile) && fromFile.Length > 0 ? fromFile : null;
 
@@ -21,24 +22,6 @@ public sealed record PeldatiaLlmOptions(
         var model = Get("PELDATIA_MODEL") ?? "gpt-5.5";
         return new PeldatiaLlmOptions(baseUrl.TrimEnd('/'), Get("PELDATIA_API_KEY"), model,
             Get("PELDATIA_AGENT_MODEL") ?? model, Get("PELDATIA_VISION_MODEL") ?? model, Get("PELDATIA_WRITER_MODEL"));
-    }
-
-    private static Dictionary<string, string> ReadDotEnv(string baseDirectory)
-    {
-        var values = new Dictionary<string, string>(StringComparer.Ordinal);
-        for (var dir = new DirectoryInfo(baseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var path = Path.Combine(dir.FullName, ".env");
-            if (!File.Exists(path)) continue;
-            foreach (var line in File.ReadLines(path))
-            {
-                var parts = line.Split('=', 2);
-                if (parts.Length == 2 && !line.TrimStart().StartsWith('#'))
-                    values[parts[0].Trim()] = parts[1].Trim().Trim('"');
-            }
-            break;
-        }
-        return values;
     }
 }
 
