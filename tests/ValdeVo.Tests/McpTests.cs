@@ -12,9 +12,15 @@ namespace ValdeVo.Tests;
 public sealed class McpClient : IDisposable
 {
     readonly HttpClient _http;
+    readonly McpServer? _server;
     int _id;
 
-    public McpClient(string address) => _http = new HttpClient { BaseAddress = new Uri(address), Timeout = TimeSpan.FromMinutes(2) };
+    /// <param name="server">A server this client stops when it is disposed.</param>
+    public McpClient(string address, McpServer? server = null)
+    {
+        _http = new HttpClient { BaseAddress = new Uri(address), Timeout = TimeSpan.FromMinutes(2) };
+        _server = server;
+    }
 
     public async Task<JsonNode> RpcAsync(string method, JsonNode? parameters = null)
     {
@@ -31,7 +37,11 @@ public sealed class McpClient : IDisposable
         return (string.Join("\n", content.Where(c => (string?)c!["type"] == "text").Select(c => (string?)c!["text"])), (bool)result["isError"]!, content);
     }
 
-    public void Dispose() => _http.Dispose();
+    public void Dispose()
+    {
+        _http.Dispose();
+        _server?.Dispose();
+    }
 }
 
 public class McpProtocolTests

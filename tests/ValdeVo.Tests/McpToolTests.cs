@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using UglyToad.PdfPig;
 using ValdeVo.Mcp;
 using ValdeVo.Models;
 using ValdeVo.Services;
@@ -10,10 +9,10 @@ namespace ValdeVo.Tests;
 /// <summary>The catalog's tools called over HTTP: McpServer → McpToolCatalog → PptComService on the PowerPoint stand-in.</summary>
 public class McpToolTests
 {
-    static (McpServer Server, McpClient Client) Connect(IPptComService ppt)
+    static McpClient Connect(IPptComService ppt)
     {
         var server = McpProtocolTests.Start(ppt, out var address);
-        return (server, new McpClient(address));
+        return new McpClient(address, server);
     }
 
     static async Task<string> Ok(McpClient mcp, string tool, object arguments)
@@ -27,29 +26,12 @@ public class McpToolTests
     static List<(int W, int H)> Images(JsonArray content) => content.Where(c => (string?)c!["type"] == "image")
         .Select(c => PptxPictureReader.ReadImageSize(new MemoryStream(Convert.FromBase64String((string)c!["data"]!)))!.Value).ToList();
 
-    static string Image(string folder, string name, int width, int height, byte r = 200)
-    {
-        var path = Path.Combine(folder, name);
-        File.WriteAllBytes(path, TestDeck.Png(width, height, r));
-        return path;
-    }
-
-    static int Pages(string pdf)
-    {
-        using var doc = PdfDocument.Open(pdf);
-        return doc.NumberOfPages;
-    }
-
-    static IEnumerable<string> Titles(IPptComService ppt, string path) => ppt.ListSlides(path).Select(s => s.Name);
-
     [Fact]
     public async Task Documents_are_listed_opened_navigated_and_measured()
     {
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("제목", "첫 쪽", FontSize: 24)], [new TextBox("본문", "둘째 쪽"), new Pic("사진", TestDeck.Png(40, 20))]);
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        using var mcp = Connect(ppt);
 
         Assert.Contains("열린 문서가 없습니다", await Ok(mcp, "list_presentations", new { }));
         // 창을 닫았는데 PowerPoint에 남은 문서에 창을 띄운다. (PowerPoint에 없는 파일은 셸 연결로 여는데, 여기에는 그 연결이 없다.)
@@ -81,9 +63,7 @@ public class McpToolTests
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("제목", "첫 쪽")], [new TextBox("제목", "둘째 쪽")], [new TextBox("제목", "셋째 쪽")]);
         var folder = TestDeck.TempFolder();
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        using var mcp = Connect(ppt);
 
         var md = Path.Combine(folder, "덱.md");
         Assert.Contains($"3쪽을 내보냈습니다: {md}", await Ok(mcp, "export_markdown", new { file = path, output_path = md }));
@@ -92,14 +72,14 @@ public class McpToolTests
 
         var pdf = Path.Combine(folder, "덱.pdf");
         Assert.Contains("2쪽 (문서 3쪽, 고른 쪽 1-2)", await Ok(mcp, "export_pdf", new { file = path, output_path = pdf, slides = "1-2" }));
-        Assert.Equal(2, Pages(pdf));
+        Assert.Equal(2, TestDeck.PdfPages(pdf));
 
         var again = await mcp.CallAsync("export_pdf", new { file = path, output_path = pdf });
         Assert.True(again.IsError);
         Assert.Contains("overwrite=true", again.Text);
-        Assert.Equal(2, Pages(pdf));
+        Assert.Equal(2, TestDeck.PdfPages(pdf));
         await Ok(mcp, "export_pdf", new { file = path, output_path = pdf, overwrite = true });
-        Assert.Equal(3, Pages(pdf));
+        Assert.Equal(3, TestDeck.PdfPages(pdf));
     }
 
     [Fact]
@@ -107,9 +87,7 @@ public class McpToolTests
     {
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("제목", "첫 쪽", 50, 50, 300, 60)], [new TextBox("제목", "둘째 쪽")]);
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        using var mcp = Connect(ppt);
 
         var one = await mcp.CallAsync("render_slide", new { file = path, slide = 1 });
         Assert.Equal(("deck.pptx 1쪽", false), (one.Text, one.IsError));
@@ -137,11 +115,9 @@ public class McpToolTests
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("제목", "그림 쪽", 20, 460, 300, 40), new TextBox("자리", "[그림 삽입]", 400, 300, 200, 150)]);
         var folder = TestDeck.TempFolder();
-        var wide = Image(folder, "넓은.png", 200, 100);
-        var tall = Image(folder, "높은.png", 100, 200, 50);
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        var wide = TestDeck.PngFile(folder, "넓은.png", 200, 100);
+        var tall = TestDeck.PngFile(folder, "높은.png", 100, 200, 50);
+        using var mcp = Connect(ppt);
 
         var added = await Ok(mcp, "add_picture", new { file = path, slide = 1, path = wide, left = 20, top = 20, width = 100, height = 100, name = "덮기" });
         Assert.Contains("원본 200×100px", added);
@@ -186,11 +162,9 @@ public class McpToolTests
         var path = Ppt.Deck([new TextBox("제목", "그림 쪽", 20, 460, 300, 40), new Pic("사진", TestDeck.Png(200, 100), 50, 50, 100, 50),
             new Pic("큰 사진", TestDeck.Png(2000, 1000), 400, 50, 100, 50)]);
         var folder = TestDeck.TempFolder();
-        var wide = Image(folder, "넓은.png", 200, 100);
-        var tall = Image(folder, "높은.png", 100, 200, 50);
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        var wide = TestDeck.PngFile(folder, "넓은.png", 200, 100);
+        var tall = TestDeck.PngFile(folder, "높은.png", 100, 200, 50);
+        using var mcp = Connect(ppt);
 
         // 미리보기: 긴 변 900px에 여백(왼 34, 위 22, 오른 12, 아래 12).
         var preview = await mcp.CallAsync("image_preview", new { path = wide, width = 100, height = 100 });
@@ -251,29 +225,27 @@ public class McpToolTests
         string Deck(params string[] titles) => Ppt.Deck(titles.Select(t => new Item[] { new TextBox("제목", t) }).ToArray());
         var path = Deck("가", "나", "다");
         var other = Deck("하나", "둘", "셋");
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        using var mcp = Connect(ppt);
 
         Assert.Contains("4~5쪽(2쪽)", await Ok(mcp, "import_slides", new { file = path, source = other, from = 1, to = 2, after = 3 }));
-        Assert.Equal(["가", "나", "다", "하나", "둘"], Titles(ppt, path));
+        Assert.Equal(["가", "나", "다", "하나", "둘"], Ppt.Titles(ppt, path));
 
         // 창에 열리지 않은 파일은 바로 저장되니 confirm이 있어야 지운다.
         var refused = await mcp.CallAsync("delete_slides", new { file = path, slides = "4-5" });
         Assert.True(refused.IsError);
         Assert.Contains("confirm=true", refused.Text);
-        Assert.Equal(5, Titles(ppt, path).Count());
+        Assert.Equal(5, Ppt.Titles(ppt, path).Count());
         Assert.Contains("- 4쪽 하나", await Ok(mcp, "delete_slides", new { file = path, slides = new[] { 4, 5 }, confirm = true }));
-        Assert.Equal(["가", "나", "다"], Titles(ppt, path));
+        Assert.Equal(["가", "나", "다"], Ppt.Titles(ppt, path));
 
         await Ok(mcp, "move_slide", new { file = path, slide = 1, to = 3 });
-        Assert.Equal(["나", "다", "가"], Titles(ppt, path));
+        Assert.Equal(["나", "다", "가"], Ppt.Titles(ppt, path));
         Assert.Equal("가", TestDeck.Text(path, 3, "제목"));
 
         // 창에 열린 문서는 confirm 없이 지우고, 저장은 사용자가 한다.
         Ppt.OpenInWindow(path);
         await Ok(mcp, "delete_slides", new { file = path, slides = new[] { 3 } });
-        Assert.Equal(["나", "다"], Titles(ppt, path));
+        Assert.Equal(["나", "다"], Ppt.Titles(ppt, path));
         Assert.Equal("가", TestDeck.Text(path, 3, "제목"));
     }
 
@@ -282,9 +254,7 @@ public class McpToolTests
     {
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("제목", "원래 제목"), new TextBox("본문", "본문", Top: 200)]);
-        var (server, mcp) = Connect(ppt);
-        using var _ = server;
-        using var __ = mcp;
+        using var mcp = Connect(ppt);
 
         var shapes = await Ok(mcp, "list_shapes", new { file = path, slide = 1 });
         Assert.Contains("제목", shapes);

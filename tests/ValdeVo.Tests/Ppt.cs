@@ -17,6 +17,9 @@ public static class Ppt
     /// <summary>Opens a deck in a PowerPoint window, as the user would.</summary>
     public static PowerPointStandIn.Presentation OpenInWindow(string path) => App.Presentations.Open(path, 0, 0, -1);
 
+    /// <summary>The slide titles as the program lists them.</summary>
+    public static IEnumerable<string> Titles(IPptComService ppt, string path) => ppt.ListSlides(path).Select(s => s.Name);
+
     /// <summary>A deck in a fresh folder: slides of text boxes.</summary>
     public static string Deck(params Item[][] slides) => TestDeck.Create(Path.Combine(TestDeck.TempFolder(), "deck.pptx"), slides);
 }

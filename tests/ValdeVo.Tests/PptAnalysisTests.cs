@@ -1,4 +1,3 @@
-using UglyToad.PdfPig;
 using ValdeVo.Models;
 using ValdeVo.Services;
 using Xunit;
@@ -49,16 +48,15 @@ public class PptAnalysisTests
         var path = Deck();
         TestDeck.Hide(path, 3);
         var folder = TestDeck.TempFolder();
-        int Pages(string pdf) { using var doc = PdfDocument.Open(pdf); return doc.NumberOfPages; }
 
         var all = ppt.ExportPdf(new PdfExportRequest(path, Path.Combine(folder, "all.pdf")));
         Assert.Equal((2, 3, 1), (all.Pages, all.TotalSlides, all.HiddenSkipped));
-        Assert.Equal(2, Pages(all.OutputPath));
-        Assert.Equal(3, Pages(ppt.ExportPdf(new PdfExportRequest(path, all.OutputPath, IncludeHidden: true, Overwrite: true)).OutputPath));
+        Assert.Equal(2, TestDeck.PdfPages(all.OutputPath));
+        Assert.Equal(3, TestDeck.PdfPages(ppt.ExportPdf(new PdfExportRequest(path, all.OutputPath, IncludeHidden: true, Overwrite: true)).OutputPath));
         Assert.Throws<IOException>(() => ppt.ExportPdf(new PdfExportRequest(path, all.OutputPath)));
 
         var range = ppt.ExportPdf(new PdfExportRequest(path, Path.Combine(folder, "range.pdf"), [1, 2]));
-        Assert.Equal(2, Pages(range.OutputPath));
+        Assert.Equal(2, TestDeck.PdfPages(range.OutputPath));
         Assert.Throws<ArgumentException>(() => ppt.ExportPdf(new PdfExportRequest(path, Path.Combine(folder, "bad.pdf"), [3])));
         Assert.Throws<ArgumentException>(() => ppt.ExportPdf(new PdfExportRequest(path, Path.Combine(folder, "bad.pdf"), [7])));
 

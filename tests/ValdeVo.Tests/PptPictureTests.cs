@@ -6,20 +6,13 @@ namespace ValdeVo.Tests;
 
 public class PptPictureTests
 {
-    static string Image(string name, int width, int height)
-    {
-        var path = Path.Combine(TestDeck.TempFolder(), name);
-        File.WriteAllBytes(path, TestDeck.Png(width, height));
-        return path;
-    }
-
     [Fact]
     public void PlacePictures_fits_crops_orders_replaces_and_deletes()
     {
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("배경", "뒤에 깔린 글", 0, 0, 720, 540), new Pic("옛 그림", TestDeck.Png(10, 10), 400, 300, 100, 100),
             new TextBox("지울 상자", "x", 600, 20, 50, 20)]);
-        var wide = Image("넓은.png", 200, 100);
+        var wide = TestDeck.PngFile(TestDeck.TempFolder(), "넓은.png", 200, 100);
 
         var placed = ppt.PlacePictures(path, 1, [
             new PictureRequest(wide, 20, 20, 100, 100, Name: "덮기"),
@@ -36,7 +29,7 @@ public class PptPictureTests
         Assert.Equal("늘이기", shapes[0].Name);
         Assert.Equal(wide, shapes.Single(s => s.Name == "덮기").Picture!.SourcePath);
 
-        var replaced = Assert.Single(ppt.PlacePictures(path, 1, [new PictureRequest(Image("새.png", 50, 50), 400, 300, 100, 100)],
+        var replaced = Assert.Single(ppt.PlacePictures(path, 1, [new PictureRequest(TestDeck.PngFile(TestDeck.TempFolder(), "새.png", 50, 50), 400, 300, 100, 100)],
             replaceAddress: "옛 그림", keepReplacedName: true, deleteAlso: ["지울 상자"]));
         Assert.Equal("옛 그림", replaced.Name);
         Assert.DoesNotContain(ppt.ListShapes(path, 1), s => s.Name == "지울 상자");
@@ -51,7 +44,7 @@ public class PptPictureTests
     {
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("t", "그림 쪽")]);
-        var wide = Image("넓은.png", 200, 100);
+        var wide = TestDeck.PngFile(TestDeck.TempFolder(), "넓은.png", 200, 100);
         ppt.PlacePictures(path, 1, [new PictureRequest(wide, 20, 20, 100, 100, Name: "사진")]);
 
         var right = ppt.SetPictureCrop(path, 1, "사진", new PictureCropRequest(Focus: new FocusPoint(1, 0.5f)));
@@ -70,7 +63,7 @@ public class PptPictureTests
         var stored = ppt.GetPictureSource(path, 1, "사진");
         Assert.Equal(("저장된 문서의 그림", (200, 100)), (stored.Origin, PptxPictureReader.ReadImageSize(new MemoryStream(stored.Bytes))!.Value));
 
-        var other = Image("다른.png", 30, 60);
+        var other = TestDeck.PngFile(TestDeck.TempFolder(), "다른.png", 30, 60);
         ppt.ReplaceImage(path, 1, 20, 45, other);
         var now = Assert.Single(ppt.ListShapes(path, 1), s => s.Type == 13);
         Assert.Equal((30, 60), (PptxPictureReader.ReadDocumentSize(path)!.Pictures.Single().PixelWidth, PptxPictureReader.ReadDocumentSize(path)!.Pictures.Single().PixelHeight));

@@ -9,8 +9,7 @@ public class PptReadTests
     public void Slides_shapes_tables_and_formats_are_read()
     {
         var ppt = Ppt.Fresh();
-        var png = Path.Combine(TestDeck.TempFolder(), "사진.png");
-        File.WriteAllBytes(png, TestDeck.Png(40, 20));
+        var png = TestDeck.PngFile(TestDeck.TempFolder(), "사진.png", 40, 20);
         var path = Ppt.Deck(
             [new TextBox("제목 1", "사업 개요", 40, 20, 640, 50, 28, TitlePlaceholder: true),
              new Group("묶음", new TextBox("상자", "왼쪽", 40, 100, 200, 40), new TextBox("상자", "오른쪽", 300, 100, 200, 40)),

@@ -7,8 +7,6 @@ public class PptSlideShapeTests
 {
     static string Deck(params string[] titles) => Ppt.Deck(titles.Select(t => new Item[] { new TextBox("제목", t) }).ToArray());
 
-    static IEnumerable<string> Titles(ValdeVo.Services.IPptComService ppt, string path) => ppt.ListSlides(path).Select(s => s.Name);
-
     [Fact]
     public void Slides_are_duplicated_moved_deleted_and_imported()
     {
@@ -16,21 +14,21 @@ public class PptSlideShapeTests
         var path = Deck("가", "나", "다");
 
         Assert.Equal(1, ppt.DuplicateSlide(path, 3, 0));
-        Assert.Equal(["다", "가", "나", "다"], Titles(ppt, path));
+        Assert.Equal(["다", "가", "나", "다"], Ppt.Titles(ppt, path));
         ppt.MoveSlide(path, 1, 4);
-        Assert.Equal(["가", "나", "다", "다"], Titles(ppt, path));
+        Assert.Equal(["가", "나", "다", "다"], Ppt.Titles(ppt, path));
 
         Assert.Equal([(1, "가"), (4, "다")], ppt.DeleteSlides(path, [4, 1]));
-        Assert.Equal(["나", "다"], Titles(ppt, path));
+        Assert.Equal(["나", "다"], Ppt.Titles(ppt, path));
         Assert.Throws<InvalidOperationException>(() => ppt.DeleteSlides(path, [1, 2]));
         Assert.Throws<ArgumentOutOfRangeException>(() => ppt.DeleteSlides(path, [3]));
-        Assert.Equal(["나", "다"], Titles(ppt, path));
+        Assert.Equal(["나", "다"], Ppt.Titles(ppt, path));
 
         var other = Deck("하나", "둘", "셋");
         Assert.Equal(2, ppt.ImportSlide(other, 3, path, 1));
-        Assert.Equal(["나", "셋", "다"], Titles(ppt, path));
+        Assert.Equal(["나", "셋", "다"], Ppt.Titles(ppt, path));
         Assert.Equal((2, 4), ppt.ImportSlides(other, 1, 2, path, 3));
-        Assert.Equal(["나", "셋", "다", "하나", "둘"], Titles(ppt, path));
+        Assert.Equal(["나", "셋", "다", "하나", "둘"], Ppt.Titles(ppt, path));
     }
 
     [Fact]
