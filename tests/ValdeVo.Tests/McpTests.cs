@@ -19,6 +19,8 @@ public sealed class McpClient : IDisposable
     public McpClient(string address, McpServer? server = null)
     {
         _http = new HttpClient { BaseAddress = new Uri(address), Timeout = TimeSpan.FromMinutes(2) };
+        // HttpListener on Linux (its managed version) can drop a kept-alive connection between requests: one connection per request.
+        _http.DefaultRequestHeaders.ConnectionClose = true;
         _server = server;
     }
 

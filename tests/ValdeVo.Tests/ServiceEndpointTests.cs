@@ -32,6 +32,7 @@ public class ServiceEndpointTests
         endpoint.Start();
         Environment.SetEnvironmentVariable("VALDEVO_EXTERNAL_PORT", null);
         using var http = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
+        http.DefaultRequestHeaders.ConnectionClose = true; // as McpClient: no kept-alive connections to HttpListener on Linux
 
         var posted = await http.PostAsJsonAsync("request", new { id = "job-1", text = "2쪽 제목을 바꿔 줘", file = "a.pptx" });
         Assert.Equal(HttpStatusCode.OK, posted.StatusCode);
