@@ -135,12 +135,29 @@ public partial class AgentChatWindow : Window
         Turns.Add(turn);
     }
 
-    /// <summary>요청문이 열린 .pptx를 이름으로 가리키면 그 문서를 대상으로 고른다.</summary>
+    /// <summary>
+    /// 요청문이 따옴표 친 .pptx 경로나 열린 .pptx의 이름을 가리키면 그 문서를 대상으로 고른다.
+    /// 이름이 여러 문서에 맞으면 그 후보 가운데서 고르게 하고, 고르지 않으면 대상을 비운다.
+    /// </summary>
     private async Task PickMentionedFileAsync(string text)
     {
+        if (AgentWorkflow.MentionedPresentationPath(text) is { } path)
+        {
+            _session.Presentation = new PptPresentation(Path.GetFileName(path), path, await Task.Run(() => _ppt.ListSlides(path).Count));
+            return;
+        }
         var open = await Task.Run(_ppt.ListOpenWindows);
-        if (OpenFileMatcher.Match(text, open) is { Kind: FileMatchKind.One, File: { } file })
+        var match = OpenFileMatcher.Match(text, open);
+        if (match is { Kind: FileMatchKind.One, File: { } file })
             _session.Presentation = new PptPresentation(file.Name, file.Path, file.SlideCount);
+        else if (match.Kind == FileMatchKind.Ambiguous && new OpenFilesWindow(match.Candidates, _session) { Owner = this }.ShowDialog() != true)
+            _session.Presentation = null;
+    }
+
+    private async void ChooseFile_Click(object sender, RoutedEventArgs e)
+    {
+        var open = await Task.Run(_ppt.ListOpenWindows);
+        new OpenFilesWindow(open, _session) { Owner = this }.ShowDialog();
     }
 
     // ── 에이전트 대화 ──
@@ -344,7 +361,8 @@ public partial class AgentChatWindow : Window
         _jobs.Update(request.Id, ExternalJobState.Running);
         try
         {
-            await PickMentionedFileAsync(request.File is { Length: > 0 } file ? Path.GetFileName(file) : request.Text);
+            if (string.IsNullOrEmpty(request.File))
+                await PickMentionedFileAsync(request.Text);
             var job = await _approval.PlanExternalAsync(_llm, request, _session);
             await _approval.PreparePreviewAsync(job);
             turn.AddOutcome(new PlanEntry(job));

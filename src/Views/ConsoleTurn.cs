@@ -110,6 +110,7 @@ public sealed partial class ConsoleTurn : ObservableObject
         IsRunning = false;
         ActivityExpanded = false;
         OnPropertyChanged(nameof(HasChanges));
+        OnPropertyChanged(nameof(ChangesHeader));
         OnPropertyChanged(nameof(HasThumbnails));
     }
 

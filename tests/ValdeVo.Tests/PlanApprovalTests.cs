@@ -45,6 +45,13 @@ public class PlanApprovalTests
         Assert.Equal(("예산 현황", "예산 계획"), (TestDeck.Text(result, 2, "제목"), TestDeck.Text(result, 3, "제목")));
         Assert.Equal(original, File.ReadAllBytes(path));
 
+        // 요청이 적은 파일이 대상이다(열려 있지 않고 앞선 대상이 없어도). 없는 파일이면 그 까닭으로 멈춘다.
+        var other = TestDeck.Create(Path.Combine(TestDeck.TempFolder(), "other.pptx"), [new TextBox("제목", "다른 보고")], [new TextBox("제목", "둘째")]);
+        Assert.Equal(Path.GetFullPath(other), (await workflow.PlanExternalAsync(rig.Llm, request with { File = other }, new DocumentSession())).SourcePath);
+        var missing = await Assert.ThrowsAsync<FileNotFoundException>(() =>
+            workflow.PlanExternalAsync(rig.Llm, request with { File = Path.Combine(Path.GetDirectoryName(other)!, "missing.pptx") }, session));
+        Assert.Contains("missing.pptx", missing.Message);
+
         // 템플릿 라이브러리에서 고른 쪽을 넣는다(계획 JSON은 문서 문맥에 실려 온다).
         var reply = await rig.Llm.CompleteAsync(PptPromptBuilder.BuildPlanRequest("추진 일정 슬라이드를 넣어 줘", session, Fenced(new
         {

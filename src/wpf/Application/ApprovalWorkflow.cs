@@ -23,9 +23,14 @@ public sealed class ApprovalWorkflow
         return new PptJob { Id = Guid.NewGuid(), SourcePath = Path.GetFullPath(path), SourceLastWriteUtc = File.GetLastWriteTimeUtc(path), Instruction = instruction, Plan = plan };
     }
 
-    /// <summary>외부 요청을 작업계획으로 받아 승인 대기 작업을 만든다: PptPromptBuilder → LLM → PptTaskPlan JSON.</summary>
+    /// <summary>외부 요청을 작업계획으로 받아 승인 대기 작업을 만든다: PptPromptBuilder → LLM → PptTaskPlan JSON.
+    /// 요청이 파일을 적었으면 열려 있든 아니든 그 파일이 대상이다.</summary>
     public async Task<PptJob> PlanExternalAsync(ILlmClient llm, ExternalRequest request, DocumentSession session, CancellationToken cancellationToken = default)
     {
+        if (request.File is { Length: > 0 } file)
+            session.Presentation = File.Exists(file)
+                ? new PptPresentation(Path.GetFileName(file), Path.GetFullPath(file), _ppt.ListSlides(file).Count)
+                : throw new FileNotFoundException("요청한 파일을 찾을 수 없습니다: " + file, file);
         var completion = await llm.CompleteAsync(PptPromptBuilder.BuildPlanRequest(request.Text, session), cancellationToken);
         var plan = JsonSerializer.Deserialize<PptTaskPlan>(CardFillPrompts.ExtractJson(completion.Content ?? ""), new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? throw new InvalidDataException("작업계획이 비어 있습니다.");
         var job = Create(request.Text, plan, session); job.ExternalRequestId = request.Id;
