@@ -104,6 +104,12 @@ public class EditorTests
         Assert.Contains(rows, r => r.StartsWith("1,\"넘침\",18,") && r.Contains(",Y,"));
         File.Delete(csv);
 
+        // 문서에서 글이 바뀐 뒤 새로고침하면 같은 문서를 다시 분석한다.
+        ppt.SetShapeText(path, 1, "제목", "사업 계획");
+        vm.RefreshCommand.Execute(null);
+        await Idle(vm);
+        Assert.Contains(vm.CurrentShapes, s => s.ShapeName == "제목" && s.TextPreview == "사업 계획");
+
         // 본문을 제목 안으로 옮기고 저장하면 다음 분석이 그 구조를 되살린다.
         vm.MoveNode(vm.FindNode("1:본문")!, vm.FindNode("1:제목")!, ValdeVoViewModel.DropPosition.Inside);
         vm.MoveNode(vm.FindNode("2:본문")!, vm.FindNode("1:제목")!, ValdeVoViewModel.DropPosition.Above);

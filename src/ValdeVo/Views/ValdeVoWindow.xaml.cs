@@ -84,9 +84,9 @@ namespace ValdeVo.Views
 
             Loaded += (_, _) =>
             {
-                ViewModel.RefreshCommand.Execute(null);
-
+                // 새로고침이 첫 문서를 고르며 세션의 대상을 바꾸기 전에 읽는다.
                 var selected = _documentSession.Presentation;
+                ViewModel.RefreshCommand.Execute(null);
                 if (selected != null)
                 {
                     _ = Dispatcher.BeginInvoke(async () =>

@@ -76,7 +76,9 @@ public partial class ValdeVoViewModel : ObservableObject
             if (presentations.Count > 0)
             {
                 AddStatus($"✔ 열린 프레젠테이션 {presentations.Count}개");
-                SelectedPresentation = presentations[0];
+                // 같은 문서(record라 값이 같다)를 다시 고르면 setter가 건너뛰므로 분석을 직접 부른다.
+                if (Equals(SelectedPresentation, presentations[0])) OnSelectedPresentationChanged(presentations[0]);
+                else SelectedPresentation = presentations[0];
             }
             else
             {
