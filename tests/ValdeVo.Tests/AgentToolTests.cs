@@ -102,7 +102,7 @@ public class AgentToolTests
     public async Task Draw_schedule_lint_and_render_slide()
     {
         using var rig = new AgentRig();
-        var path = Ppt.Deck([new TextBox("제목", "추진 일정")], [new TextBox("제목", "빈 쪽")]);
+        var path = Ppt.Deck([new TextBox("제목", "추진 일정"), new TextBox("메모", "짧은 메모", Top: 200, Height: 120)], [new TextBox("제목", "빈 쪽")]);
         var tools = AgentFactory.CreateRegistry(includeSources: false);
         var ctx = new AgentToolContext(rig.Ppt, path)
         {
@@ -112,17 +112,22 @@ public class AgentToolTests
 
         foreach (var style in new[] { "table", "gantt", "inbar" })
         {
-            var drawn = await Call(tools, ctx, "draw_schedule", $$"""{"md": "{{md}}", "style": "{{style}}", "template_slide": 2, "after": 2, "title": "{{style}}"}""");
-            Assert.Contains("3", drawn);
+            await Call(tools, ctx, "draw_schedule", $$"""{"md": "{{md}}", "style": "{{style}}", "template_slide": 2, "after": 2, "title": "{{style}}"}""");
+            var shapes = rig.Ppt.ListShapes(path, 3);
+            var texts = shapes.Select(s => s.TextPreview)
+                .Concat(shapes.Where(s => s.TableRows > 0).SelectMany(t => rig.Ppt.ReadTable(path, 3, t.Address).SelectMany(row => row)));
+            Assert.Superset(new HashSet<string> { "조사", "도면", "착수" }, texts.ToHashSet());
         }
         Assert.Equal(5, rig.Ppt.ListSlides(path).Count);
         Assert.Equal(["inbar", "gantt", "table"], rig.Ppt.ListSlides(path).Skip(2).Select(s => s.Name));
         Assert.Contains(rig.Ppt.ListShapes(path, 5), s => s.TableRows > 0);
 
-        var lint = await Call(tools, ctx, "lint_slide", """{"slide": 1}""");
-        Assert.Contains("위반 없음", lint);
+        // 규칙은 처음 쓰인 설정 그대로다: 한 글자만 남은 마지막 줄, 넘친 제목.
+        Assert.Contains("위반 없음", await Call(tools, ctx, "lint_slide", """{"slide": 1}"""));
+        await Call(tools, ctx, "set_paragraphs", """{"slide": 1, "shape": "메모", "paragraphs": ["가나다라마바사아자차카타파하가정"]}""");
+        Assert.Contains("[OrphanWord] 메모 1문단 마지막 줄 '정'만 남음", await Call(tools, ctx, "lint_slide", """{"slide": 1}"""));
         await Call(tools, ctx, "set_paragraphs", """{"slide": 1, "shape": "제목", "paragraphs": ["아주 긴 제목이 상자를 넘쳐 여러 줄로 늘어나는 경우를 만들어 본다 아주 긴 제목이 상자를 넘친다"]}""");
-        Assert.DoesNotContain("위반 없음", await Call(tools, ctx, "lint_slide", """{"slide": 1}"""));
+        Assert.Contains("[Overflow] 제목", await Call(tools, ctx, "lint_slide", """{"slide": 1}"""));
 
         Assert.Contains("960×540", await Call(tools, ctx, "render_slide", """{"slide": 1, "question": "겹친 곳이 있나?"}"""));
         Assert.Equal("vision-model", (string?)rig.Server.Requests[^1]["model"]);

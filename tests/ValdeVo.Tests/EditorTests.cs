@@ -158,7 +158,6 @@ public class EditorTests
         Assert.Equal("2026년 예산", TestDeck.Text(path, 2, "본문"));
         Assert.Contains(ChangeHistoryService.LoadRecent(5), e => e.ChangeType == "RuleReplace" && e.NewValue == "2026년 예산");
 
-        PptRules.Current.MinFontSize = 8;
         await vm.AutoFitAllCommand.ExecuteAsync(null);
         Assert.Equal(0, vm.TotalOverflowCount);
         Assert.All(TestDeck.Read(path, 1)["넘침"], r => Assert.True(r.Size < 18));

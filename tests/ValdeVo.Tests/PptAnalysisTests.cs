@@ -94,7 +94,6 @@ public class PptAnalysisTests
         var rendered = ppt.RenderSlideAsync(path, 1, 2f).GetAwaiter().GetResult();
         Assert.Equal((1440, 1080), PptxPictureReader.ReadImageSize(File.OpenRead(rendered.PngPath)));
 
-        PptRules.Current.MinFontSize = 8;
         ppt.FixShapeAsync(path, 1, "또 넘침").GetAwaiter().GetResult();
         Assert.True(ppt.GetShapeInfo(path, 1, "또 넘침").FontSize < 18);
         Assert.Equal(18, ppt.GetShapeInfo(path, 1, "넘침").FontSize);

@@ -15,21 +15,21 @@ public class PptRules
     public static PptRules Current => _current ??= Load();
 
     // ── 版面規則（無 LLM、確定性；反映 ppt-writer-agent 的護城河規則）──
-    public float MinFontSize { get; set; }           // 最小字級，譯文縮放下限
-    public float OverflowTolerance { get; set; }    // 溢出容忍 (1.02)：< 此比例視為可接受
-    public float SpacingMinimum { get; set; }        // C-4 minimum line spacing (100%)
+    public float MinFontSize { get; set; } = 8;         // 最小字級，譯文縮放下限
+    public float OverflowTolerance { get; set; } = 1.02f;  // 溢出容忍 (1.02)：< 此比例視為可接受
+    public float SpacingMinimum { get; set; } = 1.0f;      // C-4 minimum line spacing (100%)
     public float SpaceAfterMinimum { get; set; }
     public float SpacingStep { get; set; }           // Line spacing adjustment step
     public float SpaceAfterStep { get; set; }
-    public int OrphanMaxChars { get; set; }           // 短孤字行最大長度
-    public float TitleSecondLineMinRatio { get; set; }// 標題第二行最小比 (0.55)
+    public int OrphanMaxChars { get; set; } = 4;         // 短孤字行最大長度
+    public float TitleSecondLineMinRatio { get; set; } = 0.55f;// 標題第二行最小比 (0.55)
 
     public List<string> TitleRoles { get; set; } = ["title", "h1"];
 
     // ── 生成品質 ──
     public bool ExternalCardWriting { get; set; }  // bu-card-writer 外部卡片書寫
-    public bool LlmLengthFit { get; set; }          // 用 LLM 優先達到最大字數
-    public bool WorkInOpenWindow { get; set; }      // 所有文件預設 unsaved 工作與 grid 模式 on/off
+    public bool LlmLengthFit { get; set; } = true;        // 用 LLM 優先達到最大字數
+    public bool WorkInOpenWindow { get; set; } = true;    // 所有文件預設 unsaved 工作與 grid 模式 on/off
 
     // ── Chat window display snapshot（關閉時寫入，開啟時還原）──
     public string? ChatWindowBounds { get; set; }    // "left,top,width,height"
