@@ -43,7 +43,7 @@ public partial class PptComService : IPptComService
 
     static object? _standIn;
 
-    /// <summary>환경변수 VALDEVO_POWERPOINT가 형식 이름(어셈블리 한정)을 가리키면 COM 대신 그 형식의 공유 인스턴스를 돌려준다.</summary>
+    /// <summary>環境変数VALDEVO_POWERPOINTが型名（アセンブリ修飾）を指していれば、COMの代わりにその型の共有インスタンスを返す。</summary>
     static dynamic? StandInPowerPoint()
     {
         var name = Environment.GetEnvironmentVariable("VALDEVO_POWERPOINT");

@@ -1,5 +1,5 @@
 // Stand-in for the Peldatia LLM gateway: a small HTTP server on 127.0.0.1 that speaks the
-// OpenAI-style chat-completions protocol (POST /chat/completions, SSE when "stream" is true)
+// OpenAI-style chat-completions protocol (POST /chat/completions)
 // and answers deterministically from the request itself, with no fixed replies:
 // - the last message is a user message with lines "tool_name {json}" naming offered tools
 //   -> those tool calls;
@@ -72,24 +72,6 @@ public sealed class LlmServer : IDisposable
             };
             usage["total_tokens"] = (int)usage["prompt_tokens"]! + (int)usage["completion_tokens"]!;
 
-            if ((bool?)request["stream"] == true)
-            {
-                response.ContentType = "text/event-stream";
-                var sse = new StringBuilder();
-                foreach (var piece in content.Chunk(16))
-                    sse.Append("data: ").Append(new JsonObject
-                    {
-                        ["id"] = id, ["model"] = model,
-                        ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = new JsonObject { ["content"] = new string(piece) } }),
-                    }.ToJsonString()).Append("\n\n");
-                sse.Append("data: ").Append(new JsonObject
-                {
-                    ["id"] = id, ["model"] = model, ["choices"] = new JsonArray(), ["usage"] = usage,
-                }.ToJsonString()).Append("\n\ndata: [DONE]\n\n");
-                Write(response, 200, sse.ToString());
-                return;
-            }
-
             var message = new JsonObject { ["role"] = "assistant", ["content"] = calls.Count > 0 ? null : content };
             if (calls.Count > 0) message["tool_calls"] = calls;
             Write(response, 200, new JsonObject
@@ -120,7 +102,7 @@ public sealed class LlmServer : IDisposable
 
         if ((string?)last["role"] == "tool")
         {
-            // 마지막 assistant 뒤의 도구 결과들.
+            // The tool results after the last assistant message.
             var results = messages.Reverse().TakeWhile(m => (string?)m!["role"] == "tool")
                 .Reverse().Select(m => Text(m!["content"]).Split('\n')[0]).ToList();
             string summary = string.Join("\n", results);
@@ -190,7 +172,7 @@ public sealed class LlmServer : IDisposable
     {
         response.StatusCode = status;
         response.KeepAlive = false;
-        if (response.ContentType is null) response.ContentType = "application/json";
+        response.ContentType = "application/json";
         var bytes = Encoding.UTF8.GetBytes(body);
         response.OutputStream.Write(bytes);
     }

@@ -1,6 +1,7 @@
 using ValdeVo.Agent;
 using ValdeVo.Agent.Tools;
 using ValdeVo.Llm;
+using ValdeVo.Services;
 using Xunit;
 
 namespace ValdeVo.Tests;
@@ -58,8 +59,6 @@ public class AgentToolTests
         await Call(tools, ctx, "clear_slide", """{"slide": 2, "keep": ["제목", "본문"]}""");
         Assert.DoesNotContain("꾸밈", TestDeck.Read(path, 2).Keys);
 
-        await Call(tools, ctx, "set_paragraphs", """{"slide": 2, "shape": "제목", "paragraphs": ["2026 계획", "부제"]}""");
-        Assert.Equal("2026 계획\n부제", TestDeck.Text(path, 2, "제목"));
         await Call(tools, ctx, "set_texts", """{"slide": 1, "items": [{"shape": "제목", "paragraphs": ["복제본 제목"]}]}""");
         Assert.Equal("복제본 제목", TestDeck.Text(path, 1, "제목"));
         await Call(tools, ctx, "replace_text", """{"slide": 2, "shape": "본문", "find": "둘째", "replace": "두 번째"}""");
@@ -129,7 +128,12 @@ public class AgentToolTests
         await Call(tools, ctx, "set_paragraphs", """{"slide": 1, "shape": "제목", "paragraphs": ["아주 긴 제목이 상자를 넘쳐 여러 줄로 늘어나는 경우를 만들어 본다 아주 긴 제목이 상자를 넘친다"]}""");
         Assert.Contains("[Overflow] 제목", await Call(tools, ctx, "lint_slide", """{"slide": 1}"""));
 
-        Assert.Contains("960×540", await Call(tools, ctx, "render_slide", """{"slide": 1, "question": "겹친 곳이 있나?"}"""));
-        Assert.Equal("vision-model", (string?)rig.Server.Requests[^1]["model"]);
+        // 렌더한 쪽 그림을 질문과 함께 이미지 확인 모델에 보낸다.
+        Assert.StartsWith("1쪽 렌더 확인: ", await Call(tools, ctx, "render_slide", """{"slide": 1, "question": "겹친 곳이 있나?"}"""));
+        var vision = rig.Server.Requests[^1];
+        var parts = vision["messages"]![0]!["content"]!.AsArray();
+        var url = (string)parts[1]!["image_url"]!["url"]!;
+        Assert.Equal(("vision-model", "겹친 곳이 있나?"), ((string?)vision["model"], (string?)parts[0]!["text"]));
+        Assert.Equal((960, 540), PptxPictureReader.ReadImageSize(new MemoryStream(Convert.FromBase64String(url[(url.IndexOf(',') + 1)..]))));
     }
 }

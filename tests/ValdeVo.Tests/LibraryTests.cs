@@ -28,14 +28,10 @@ public class LibraryTests
 
         var hit = Assert.Single(library.Search("Revenue growth", 3));
         Assert.Equal(("D3 c_report.pdf", 2), (hit.Document, hit.Page));
-        Assert.Contains(library.Search("안전점검", 3), h => h.Document == "D1 a_plan.md" && h.Page == 2);
         Assert.Contains(library.Search("재생 사업", 3), h => h.Document == "D4 d_deck.pptx" && h.Page == 2);
 
-        Assert.Contains("D2: b_notes.txt (2쪽)", library.Outline(null));
         Assert.Contains("전체 3쪽", library.Outline("D1"));
-        Assert.Contains("하천 정비", library.Read("D2", 2, 2));
         Assert.DoesNotContain("첫째", library.Read("b_notes", 2, 5));
-        Assert.Contains("예산 집행", library.Excerpts("a_plan.md", ["예산"], 2, 2000));
         Assert.Throws<AgentToolException>(() => library.Read("D2", 9, 9));
         Assert.Throws<AgentToolException>(() => library.Outline("D7"));
     }

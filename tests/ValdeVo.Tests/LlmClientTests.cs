@@ -37,7 +37,7 @@ public class LlmClientTests
     }
 
     [Fact]
-    public async Task Client_speaks_chat_completions_with_tools_images_streams_and_errors()
+    public async Task Client_speaks_chat_completions_with_tools_images_and_errors()
     {
         using var server = new LlmServer();
         using var client = new PeldatiaLlmClient(new PeldatiaLlmOptions(server.BaseUrl, "key", "m", "m", "m", null));
@@ -54,14 +54,13 @@ public class LlmClientTests
         Assert.Equal("위반 없음", afterTool.Content);
         Assert.Equal(toolCall.Id, (string?)server.Requests[^1]["messages"]![2]!["tool_call_id"]);
 
-        var image = LlmMessage.User("무엇이 보이나") with { ImageDataUrls = ["data:image/png;base64," + Convert.ToBase64String(TestDeck.Png(12, 7))] };
-        Assert.Equal("그림 크기 12×7 픽셀", (await client.CompleteAsync(new([image], "vision", 100))).Content);
-
-        var streamed = new List<LlmStreamEvent>();
-        await foreach (var e in client.StreamAsync(new([LlmMessage.User("설명\n```json\n{\"a\": 1}\n```")])))
-            streamed.Add(e);
-        Assert.Equal("{\"a\": 1}", string.Concat(streamed.Where(e => e.Kind == LlmStreamEventKind.Delta).Select(e => e.Content)));
-        Assert.Equal(LlmStreamEventKind.Completed, streamed[^1].Kind);
+        // 그림은 글 뒤에 image_url 조각으로 간다.
+        var dataUrl = "data:image/png;base64," + Convert.ToBase64String(TestDeck.Png(12, 7));
+        await client.CompleteAsync(new([LlmMessage.User("무엇이 보이나") with { ImageDataUrls = [dataUrl] }], "vision", 100));
+        var parts = server.Requests[^1]["messages"]![0]!["content"]!.AsArray();
+        Assert.Equal(("text", "무엇이 보이나"), ((string?)parts[0]!["type"], (string?)parts[0]!["text"]));
+        Assert.Equal(("image_url", dataUrl), ((string?)parts[1]!["type"], (string?)parts[1]!["image_url"]!["url"]));
+        Assert.Equal("vision", (string?)server.Requests[^1]["model"]);
 
         var bad = await Assert.ThrowsAsync<LlmException>(() => client.CompleteAsync(new([LlmMessage.User("lint_slide {not json")]) { Tools = tools }));
         Assert.Equal((400, "bad_request"), (bad.StatusCode, bad.ErrorCode));

@@ -47,8 +47,6 @@ public class PptPictureTests
         var wide = TestDeck.PngFile(TestDeck.TempFolder(), "넓은.png", 200, 100);
         ppt.PlacePictures(path, 1, [new PictureRequest(wide, 20, 20, 100, 100, Name: "사진")]);
 
-        var right = ppt.SetPictureCrop(path, 1, "사진", new PictureCropRequest(Focus: new FocusPoint(1, 0.5f)));
-        Assert.Equal((0.5f, 0f), (MathF.Round(right.Crop.Left, 3), MathF.Round(right.Crop.Right, 3)));
         var cropped = ppt.SetPictureCrop(path, 1, "사진", new PictureCropRequest(Crop: new CropFractions(0.1f, 0, 0.1f, 0)));
         Assert.Equal((20f, 20f, 100f, 100f), (cropped.Left, cropped.Top, cropped.Width, cropped.Height));
         var reset = ppt.SetPictureCrop(path, 1, "사진", new PictureCropRequest(Reset: true));

@@ -17,15 +17,15 @@ public partial class PptComService
     //  Анализ общих свойств объектов (v2.2.16)
     // -----------------------------------------------------------------------
 
-    /// <summary>
-    /// Перебирает фигуры всех слайдов через COM и собирает значения
-    /// общих свойств.
-    /// </summary>
     /// <summary>Фигуры с общими свойствами, собранные AnalyzeSlideShapes (одной пачкой).</summary>
     public event Action<List<PptSlideInfo>>? ShapesPropertiesLoaded;
 
     static void Log(string message) => PptDiagnosticLog.Write("analyze", message);
 
+    /// <summary>
+    /// Перебирает фигуры всех слайдов через COM и собирает значения
+    /// общих свойств.
+    /// </summary>
     public List<PptSlideInfo> AnalyzeSlideShapes(string filePath)
     {
         var shapesResult = new List<PptSlideInfo>();
