@@ -76,6 +76,38 @@ public class AgentTurnTests
         Assert.False(File.Exists(working));
         Assert.Equal(original, File.ReadAllBytes(path));
     }
+
+    [Fact]
+    public async Task An_agent_turn_in_the_open_window_edits_the_deck_there_and_spares_unnamed_original_slides()
+    {
+        using var rig = new AgentRig();
+        var path = Ppt.Deck([new TextBox("제목", "옛 제목", Height: 60)], [new TextBox("본문", "옛 본문")]);
+        var original = File.ReadAllBytes(path);
+        Ppt.OpenInWindow(path);
+
+        await rig.Workflow.RunAsync(path, """
+            1쪽 제목을 바꿔 줘
+            set_paragraphs {"slide": 1, "shape": "제목", "paragraphs": ["새 제목"]}
+            """, null, default);
+
+        var session = rig.Workflow.Session!;
+        Assert.True(session.InPlace);
+        Assert.Equal(path, session.WorkingPath);
+        Assert.Equal("새 제목", rig.Ppt.GetShapeInfo(path, 1, "제목").FullText);
+        Assert.Equal(original, File.ReadAllBytes(path));
+        var baseline = session.Context.BaselinePath!;
+        Assert.True(File.Exists(baseline));
+
+        await rig.Workflow.RunAsync(path, """
+            본문을 고쳐 줘
+            set_paragraphs {"slide": 2, "shape": "본문", "paragraphs": ["새 본문"]}
+            """, null, default);
+        Assert.Contains(session.Messages, m => m.Role == "tool" && m.Content.Contains("2쪽은 원래 있던 쪽이라 고치지 않습니다"));
+        Assert.Equal("옛 본문", rig.Ppt.GetShapeInfo(path, 2, "본문").FullText);
+
+        Assert.Equal(path, rig.Workflow.Approve());
+        Assert.False(File.Exists(baseline));
+    }
 }
 
 public class AgentSourceTests
