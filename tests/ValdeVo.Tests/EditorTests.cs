@@ -143,6 +143,10 @@ public class EditorTests
         Assert.False(vm.HasMarks || vm.CanUndo);
         Assert.Empty(MarkStore.Get(path));
 
+        // 적용되지 못한 변경(없는 문단 자리)은 되돌리기를 열지 않는다: 뒤집으면 실제 문단을 지운다.
+        await vm.ApplyParagraphChangesAsync([Change(9, "", "없는 자리", ParagraphChangeKind.Insert)], markRed: false);
+        Assert.False(vm.CanUndo);
+
         // 표시만 지우면 글은 남는다.
         await vm.ApplyParagraphChangesAsync([Change(3, "셋째 문단", "고친 셋째")], markRed: true);
         Assert.Equal("FF0000", TestDeck.Read(path, 1)["본문"][2].Color);

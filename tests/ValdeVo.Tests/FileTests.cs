@@ -25,6 +25,12 @@ public class FileTests
         Assert.Equal("·", Assert.Single(loaded.ReplaceRules).Replace);
         Assert.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PptRules.ConfigPath);
         Assert.EndsWith(Path.Combine("ZalreRel", "ValdeVo", "settings.json"), PptRules.ConfigPath);
+
+        // 읽을 수 없는 설정 파일은 기본값으로 덮이기 전에 .bak으로 남는다.
+        File.WriteAllText(PptRules.ConfigPath, "{ \"MinFontSize\": 9.5,");
+        PptRules.Reload();
+        Assert.Equal(8, PptRules.Current.MinFontSize);
+        Assert.Equal("{ \"MinFontSize\": 9.5,", File.ReadAllText(PptRules.ConfigPath + ".bak"));
     }
 
     [Fact]

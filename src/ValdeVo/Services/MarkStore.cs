@@ -15,7 +15,8 @@ public static class MarkStore
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "ZalreRel", "ValdeVo", "marks.json");
 
-    static Dictionary<string, List<ParagraphColorSnapshot>> Load()
+    // 읽지 못하면 null: 빈 표를 저장해 다른 파일들의 표시까지 지우는 일이 없게 한다.
+    static Dictionary<string, List<ParagraphColorSnapshot>>? Load()
     {
         try
         {
@@ -29,7 +30,7 @@ public static class MarkStore
         }
         catch
         {
-            return new Dictionary<string, List<ParagraphColorSnapshot>>();
+            return null;
         }
     }
 
@@ -50,6 +51,7 @@ public static class MarkStore
     {
         if (snapshots.Count == 0) return;
         var map = Load();
+        if (map is null) return;
         var existing = map.TryGetValue(presentationPath, out var list)
             ? list
             : new List<ParagraphColorSnapshot>();
@@ -62,7 +64,7 @@ public static class MarkStore
     public static IReadOnlyList<ParagraphColorSnapshot> Get(string presentationPath)
     {
         var map = Load();
-        return map.TryGetValue(presentationPath, out var list)
+        return map is not null && map.TryGetValue(presentationPath, out var list)
             ? list
             : new List<ParagraphColorSnapshot>();
     }
@@ -70,7 +72,7 @@ public static class MarkStore
     public static void Clear(string presentationPath)
     {
         var map = Load();
-        if (map.Remove(presentationPath))
+        if (map is not null && map.Remove(presentationPath))
         {
             Save(map);
         }

@@ -7,7 +7,7 @@ namespace ValdeVo.Services;
 /// 디버그 API의 SPDX(슬라이드 텍스트 TSV) 추출·패치·되돌리기.
 /// 추출: 한 줄에 항목 하나, "ID 부모 유형 최대반각 글꼴크기 역할 텍스트"를 탭으로 구분한다.
 ///   도형 줄은 유형 "shape:text", 텍스트 칸에 도형 이름. 문단 줄은 유형 "line", 부모는 도형 줄 ID.
-///   텍스트 안의 세로 탭(문단 내 줄바꿈)은 \n, 탭은 \t 로 적는다. '#'로 시작하는 줄은 설명.
+///   텍스트 안의 세로 탭(문단 내 줄바꿈)은 \n, 탭은 \t, 역슬래시는 \\ 로 적는다. '#'로 시작하는 줄은 설명.
 /// 패치: "ID\t새 텍스트" 줄들. 문단(line) ID만 받고, 원문과 같은 줄은 건너뛴다.
 ///   새 텍스트가 최대반각(도형의 가장 긴 문단)을 넘으면 위반으로 알리고, smartTrim이면 그 안으로 자른다.
 ///   반영 뒤 도형이 넘치면(GetShapeInfo) 그 도형에서 바꾼 줄을 OverflowEntries로 돌려준다.
@@ -159,9 +159,10 @@ public class SpdxService
     private static void AppendRow(System.Text.StringBuilder sb, SpdxEntry e)
         => sb.AppendLine($"{e.Id}\t{e.ParentId}\t{e.Type}\t{e.MaxHW}\t{e.FontSize}\t{e.RoleHint}\t{Escape(e.Text)}");
 
-    private static string Escape(string s) => s.Replace("\t", @"\t").Replace("\v", @"\n");
+    private static string Escape(string s) => s.Replace(@"\", @"\\").Replace("\t", @"\t").Replace("\v", @"\n");
 
-    private static string Unescape(string s) => s.Replace(@"\n", "\v").Replace(@"\t", "\t");
+    private static string Unescape(string s) => System.Text.RegularExpressions.Regex.Replace(s, @"\\([\\nt])",
+        m => m.Groups[1].Value switch { "n" => "\v", "t" => "\t", _ => @"\" });
 
     /// <summary>반각 환산 maxHw 안으로 자른다. 잘린 자리 앞에 공백이 있으면 그 단어 앞에서 끊는다.</summary>
     private static string TrimToHalfWidth(string s, int maxHw)

@@ -219,8 +219,12 @@ public partial class ValdeVoViewModel : ObservableObject
         catch (Exception ex) { AddStatus("✖ 분석 오류: " + ex.Message); }
         finally
         {
-            IsAnalyzing = false;
-            AnalysisProgressText = null;
+            // 뒤에 시작된 분석이 있으면 그 분석의 진행 상태는 그쪽이 정리한다.
+            if (_analyzeCts == cts)
+            {
+                IsAnalyzing = false;
+                AnalysisProgressText = null;
+            }
         }
     }
 
@@ -413,11 +417,18 @@ public partial class ValdeVoViewModel : ObservableObject
                 c.SlideIndex, c.ShapeName, c.ParagraphIndex, c.NewText, ToEditKind(c.Kind))).ToList();
 
             // 되돌리기 전략: 문단 단위 재치환이 필요하므로 기존 shape 전체 스냅샷 방식을 폐기
-            _paragraphUndo = BuildUndoEdits(changes);
+            _paragraphUndo = null;
             _undoSnapshot = null;
-            CanUndo = true;
+            CanUndo = false;
 
             var result = await Task.Run(() => _pptComService.SetParagraphTexts(path, edits, markRed));
+
+            // 모두 적용됐을 때만 되돌리기를 연다: 적용되지 않은 변경을 뒤집으면 실제 문단을 지우거나 끼운다.
+            if (result.Failures.Count == 0)
+            {
+                _paragraphUndo = BuildUndoEdits(changes);
+                CanUndo = true;
+            }
 
             // 방금 표시한 문단의 원래 색 보관
             if (markRed && result.Snapshots.Count > 0)
@@ -754,7 +765,7 @@ public partial class ValdeVoViewModel : ObservableObject
                 {
                     var preview = s.TextPreview.Replace("\"", "\"\"");
                     sb.AppendLine(
-                        $"{s.SlideIndex},\"{s.ShapeName}\",{s.FontSize},{s.HalfWidthLength},{s.BoundHeight},{s.BoxHeight},{s.LineCount},{s.LineHeight},{(s.IsOverflow ? "Y" : "")},\"{preview}\"");
+                        $"{s.SlideIndex},\"{s.ShapeName.Replace("\"", "\"\"")}\",{s.FontSize},{s.HalfWidthLength},{s.BoundHeight},{s.BoxHeight},{s.LineCount},{s.LineHeight},{(s.IsOverflow ? "Y" : "")},\"{preview}\"");
                 }
                 File.WriteAllText(tmpPath, sb.ToString(), System.Text.Encoding.UTF8);
                 return tmpPath;
@@ -812,6 +823,8 @@ public partial class ValdeVoViewModel : ObservableObject
         _allFonts = [];
         _allSlides = [];
         CurrentShapes = [];
+        _allRootNodes = [];
+        RootNodes = [];
         AvailableFonts = [];
         TotalOverflowCount = 0;
         _undoSnapshot = null;

@@ -58,7 +58,11 @@ public class PptRules
                 if (r is not null) return _current = r;
             }
         }
-        catch { }
+        catch
+        {
+            // 讀不了的設定檔在寫入預設值之前留一份副本，不讓使用者的設定消失
+            try { File.Copy(ConfigPath, ConfigPath + ".bak", overwrite: true); } catch { }
+        }
         var rules = new PptRules(); // defaults
         rules.Save();
         _current = rules;

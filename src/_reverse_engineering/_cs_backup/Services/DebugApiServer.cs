@@ -28,6 +28,7 @@ public class DebugApiServer
     /// <summary>마지막 SPDX 추출 결과 캐시 (patch 적용 시 재추출 불필요).</summary>
     private List<SpdxEntry>? _lastSpdxEntries;
     private int _lastSpdxSlide;
+    private string? _lastSpdxPath;
 
     public DebugApiServer(ValdeVoViewModel vm, System.Windows.Threading.Dispatcher dispatcher)
     {
@@ -76,6 +77,13 @@ public class DebugApiServer
     {
         var path = ctx.Request.Url?.AbsolutePath ?? "";
         var method = ctx.Request.HttpMethod;
+
+        // 브라우저 페이지(다른 출처)가 보낸 요청은 받지 않는다: 이 API는 이 PC의 자동화 도구가 부른다.
+        if (ctx.Request.Headers["Origin"] is { } origin && !(Uri.TryCreate(origin, UriKind.Absolute, out var from) && from.IsLoopback))
+        {
+            await WriteJson(ctx.Response, new { error = "forbidden origin: " + origin }, 403);
+            return;
+        }
 
         try
         {
@@ -236,6 +244,7 @@ public class DebugApiServer
         // 캐시 (patch 적용 시 재사용)
         _lastSpdxEntries = entries;
         _lastSpdxSlide = slideIndex;
+        _lastSpdxPath = path;
 
         return new
         {
@@ -263,13 +272,14 @@ public class DebugApiServer
         string patchTsv = patchEl.GetString() ?? "";
         bool smartTrim = body.TryGetProperty("smartTrim", out var stEl) && stEl.GetBoolean();
 
-        // 캐시가 없거나 슬라이드가 다르면 재추출
-        if (_lastSpdxEntries is null || _lastSpdxSlide != slideIndex)
+        // 캐시가 없거나 슬라이드·파일이 다르면 재추출
+        if (_lastSpdxEntries is null || _lastSpdxSlide != slideIndex || _lastSpdxPath != _vm.SelectedPresentation.Path)
         {
             string path = _vm.SelectedPresentation.Path;
             var (_, entries) = await Task.Run(() => _spdx.ExtractSpdx(path, slideIndex));
             _lastSpdxEntries = entries;
             _lastSpdxSlide = slideIndex;
+            _lastSpdxPath = path;
         }
 
         var result = await Task.Run(() =>
@@ -277,6 +287,7 @@ public class DebugApiServer
             return _spdx.ApplyPatch(_vm.SelectedPresentation.Path, slideIndex, patchTsv,
                 _lastSpdxEntries!, smartTrim);
         });
+        _lastSpdxEntries = null; // 적용한 뒤의 글은 캐시와 다르다: 다음 patch는 다시 추출한다.
 
         // 성공 시 슬라이드 새로고침
         if (result.Ok)
@@ -321,6 +332,7 @@ public class DebugApiServer
 
         var result = await Task.Run(() =>
             _spdx.Undo(_vm.SelectedPresentation.Path, slideIndex));
+        _lastSpdxEntries = null; // 되돌린 글은 캐시와 다르다
 
         // 성공 시 슬라이드 새로고침
         if (result.Ok)
@@ -467,13 +479,18 @@ public class DebugApiServer
                     isTempFile = true;
                 }
 
-                await Task.Run(() => com.ReplaceImage(presentationPath, slideIndex, left, top, imagePath));
-                results.Add(new { left, top, ok = true });
-
-                if (isTempFile)
+                try
                 {
-                    try { File.Delete(imagePath); } catch { }
+                    await Task.Run(() => com.ReplaceImage(presentationPath, slideIndex, left, top, imagePath));
                 }
+                finally
+                {
+                    if (isTempFile)
+                    {
+                        try { File.Delete(imagePath); } catch { }
+                    }
+                }
+                results.Add(new { left, top, ok = true });
             }
             catch (Exception ex)
             {
