@@ -57,7 +57,7 @@ namespace ValdeVo.Services
                                         }
                                         catch { /* paragraph without accessible runs */ }
                                     }
-                                    after = after.Replace(rule.Find, rule.Replace, cmp);
+                                    after = (string)shp.TextFrame2.TextRange.Text;
                                 }
                             }
 

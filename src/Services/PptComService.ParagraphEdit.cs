@@ -33,6 +33,11 @@ public partial class PptComService
                 var byTarget = edits.GroupBy(e => (e.SlideIndex, e.ShapeName));
                 foreach (var target in byTarget)
                 {
+                    if (target.Key.SlideIndex < 1 || target.Key.SlideIndex > (int)pres.Slides.Count)
+                    {
+                        failures.Add($"{target.Key.SlideIndex}쪽 [{target.Key.ShapeName}] — 슬라이드를 찾지 못함");
+                        continue;
+                    }
                     dynamic? slide = pres.Slides[target.Key.SlideIndex];
                     dynamic? frame = ResolveTextFrame(slide, target.Key.ShapeName);
                     if (frame == null)

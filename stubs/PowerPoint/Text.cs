@@ -107,7 +107,7 @@ public sealed class TextRange : ComObject
     public int Start => S + 1;
     public int Length => L;
 
-    /// <summary>Setting a range that ends with a paragraph mark keeps the mark unless the new text brings one.</summary>
+    /// <summary>Setting a range replaces all of it, its closing paragraph mark too, as PowerPoint does.</summary>
     public string Text
     {
         get
@@ -120,10 +120,9 @@ public sealed class TextRange : ComObject
         {
             var current = Text;
             value ??= "";
-            int keep = current.EndsWith('\r') && !value.EndsWith('\r') ? 1 : 0;
             int s = S;
-            St.Replace(s, current.Length - keep, value, this);
-            if (!Whole) Move(s, value.Length + keep);
+            St.Replace(s, current.Length, value, this);
+            if (!Whole) Move(s, value.Length);
         }
     }
 

@@ -53,7 +53,8 @@ public class PptAnalysisTests
         var ppt = Ppt.Fresh();
         var path = Ppt.Deck([new TextBox("본문", "가나다라마바사아자차카타파하 가나다라마바사아자차카타파하\n둘째 줄\u000b이어진 줄", Top: 150, Width: 200, Height: 200, FontSize: 20),
             new TextBox("넘침", "첫째 문단\n둘째 문단\n셋째 문단", Top: 400, Height: 40),
-            new TextBox("또 넘침", "첫째\n둘째\n셋째", Left: 400, Top: 400, Width: 200, Height: 40)]);
+            new TextBox("또 넘침", "첫째\n둘째\n셋째", Left: 400, Top: 400, Width: 200, Height: 40),
+            new TextBox("안 맞음", "가나다라마바사아자차카타파하가나다라마바사아자차카타파하가나다라마바사아자차카타파하", Left: 400, Top: 100, Width: 60, Height: 20, FontSize: 12)]);
 
         var lines = ppt.GetTextLineBreaks(path, 1, "본문");
         Assert.Equal(["AutoWrap", "AutoWrap", "AutoWrap", "Enter", "ShiftEnter", "None"], lines.Select(l => l.BreakType.ToString()));
@@ -62,5 +63,58 @@ public class PptAnalysisTests
         ppt.FixShapeAsync(path, 1, "또 넘침").GetAwaiter().GetResult();
         Assert.True(ppt.GetShapeInfo(path, 1, "또 넘침").FontSize < 18);
         Assert.Equal(18, ppt.GetShapeInfo(path, 1, "넘침").FontSize);
+
+        // 가장 작은 글자로도 넘치면 마지막 문단을 줄임표로 자른다(서식이 여럿인 문단도 한 글로).
+        Ppt.Bold(path, 1, "안 맞음", 1, 3);
+        ppt.FixShapeAsync(path, 1, "안 맞음").GetAwaiter().GetResult();
+        Assert.EndsWith("…", TestDeck.Text(path, 1, "안 맞음"));
+    }
+
+    [Fact]
+    public void Shape_and_font_analysis_reads_tables_and_bold_and_leaves_the_users_decks_open()
+    {
+        var ppt = (PptComService)Ppt.Fresh();
+        var mine = Ppt.OpenInWindow(Ppt.Deck([new TextBox("본문", "열어 둔 문서")]));
+        var path = Ppt.Deck([new TextBox("제목", "사업 개요"), new TextBox("본문", "본문 글", Top: 120), new Table("표 1", [["구분", "금액"]])]);
+        ppt.SetTextFormat(path, 1, "제목", new TextFormatPatch(Bold: true, FontName: "Gulim"));
+        ppt.SetTextFormat(path, 1, "본문", new TextFormatPatch(FontName: "Gulim"));
+
+        Assert.Contains(ppt.AnalyzeSlideFonts(path), f => f.ShapeName == "표 1 [1,1]");
+        Assert.NotEmpty(ppt.AnalyzeSlideShapes(path));
+        Assert.Equal([mine.FullName], Ppt.App.Presentations.Cast<PowerPointStandIn.Presentation>().Select(p => p.FullName));
+
+        // PowerPoint가 열지 못하는 파일은 XML에서 읽는다: 굵기는 글 조각의 서식에서.
+        var broken = Path.Combine(TestDeck.TempFolder(), "broken.pptx");
+        File.Copy(path, broken);
+        using (var zip = System.IO.Compression.ZipFile.Open(broken, System.IO.Compression.ZipArchiveMode.Update))
+            zip.GetEntry("[Content_Types].xml")!.Delete();
+        Assert.Equal([true, false], ppt.AnalyzeSlideFonts(broken).Select(f => f.IsBold));
+    }
+
+    [Fact]
+    public void Slide_fonts_follow_the_slide_scope_rule_and_a_container_on_the_slide()
+    {
+        var ppt = (PptComService)Ppt.Fresh();
+        var path = Ppt.Deck(
+            [new TextBox("제목 1", "사업 개요", TitlePlaceholder: true), new TextBox("vlajka", "깃발", Top: 120), new TextBox("본문", "본문 글", Top: 200)],
+            [new Group("묶음", new TextBox("왼쪽", "왼쪽", 40, 300, 200, 40), new TextBox("오른쪽", "오른쪽", 300, 300, 200, 40))]);
+        ppt.SetTextFormat(path, 1, "vlajka", new TextFormatPatch(FontName: "Gulim"));
+        ppt.SetTextFormat(path, 1, "본문", new TextFormatPatch(FontName: "Arial"));
+        try
+        {
+            // 쪽 규칙이 고른 도형의 글꼴만 든다; 자리표시자가 아닌 도형은 제목 규칙에서 빠진다.
+            FontResourcePreview.ReplaceCs["Slide1"] = ["vlajka"];
+            Assert.Equal(["vlajka"], ppt.ListSlideFonts(path, 1).Select(f => f.ShapeName));
+            FontResourcePreview.ReplaceCs["Slide1"] = ["title"];
+            Assert.Equal(["제목 1"], ppt.ListSlideFonts(path, 1).Select(f => f.ShapeName));
+            // 쪽 위의 묶음(cs=2)은 그 쪽에서 찾는다.
+            FontResourcePreview.Cs2Name = "묶음";
+            Assert.Contains(ppt.ListSlideFonts(path, 2), f => f.ShapeName == "왼쪽");
+        }
+        finally
+        {
+            FontResourcePreview.ReplaceCs.Clear();
+            FontResourcePreview.Cs2Name = null;
+        }
     }
 }

@@ -24,6 +24,18 @@ public class PptTextTests
     }
 
     [Fact]
+    public void Rules_report_only_the_text_they_replaced()
+    {
+        var ppt = Ppt.Fresh();
+        var path = Deck();
+        Ppt.Bold(path, 2, "본문", 8, 2); // "2025"가 두 서식에 걸친다: 글자 단위로는 바꾸지 못한다.
+
+        var changes = ppt.ApplyRules(path, [new ReplaceRule { Find = "2025", Replace = "2026" }]);
+        Assert.Equal([(1, "제목", "2026년 사업 계획")], changes.Select(c => (c.SlideIndex, c.Name, c.After)));
+        Assert.Equal("사업 예산은 2025년 기준", TestDeck.Text(path, 2, "본문"));
+    }
+
+    [Fact]
     public void Paragraph_edits_report_missing_paragraphs_and_shapes()
     {
         var ppt = Ppt.Fresh();
@@ -32,10 +44,15 @@ public class PptTextTests
         var result = ppt.SetParagraphTexts(path, [
             new ParagraphEdit(1, "본문", 1, "고친 첫째"),
             new ParagraphEdit(1, "본문", 9, "없는 문단"),
-            new ParagraphEdit(1, "없는 상자", 1, "x")], markRed: false);
+            new ParagraphEdit(1, "없는 상자", 1, "x"),
+            new ParagraphEdit(9, "본문", 1, "없는 쪽")], markRed: false);
 
         Assert.Equal("고친 첫째\n둘째 문단\n셋째 문단", TestDeck.Text(path, 1, "본문"));
-        Assert.Equal(2, result.Failures.Count);
+        Assert.Equal(3, result.Failures.Count);
+
+        // 도형 전체 글: 문단 수가 같으면 문단마다 고치고, 문단 사이는 그대로 남는다.
+        ppt.SetShapeText(path, 1, "본문", "고친 첫째\r둘째 고침\r셋째 문단");
+        Assert.Equal("고친 첫째\n둘째 고침\n셋째 문단", TestDeck.Text(path, 1, "본문"));
     }
 
     [Fact]

@@ -72,11 +72,10 @@ public partial class PptComService : IPptComService
                     }
                 }
 
-                // Shapes snímku nejprve, pak kontejner cs=2 ze snímku nebo z předlohy.
+                // Nejprve najít kontejner cs=2 na snímku, jinak v předloze; fonty bere až filtr rozsahu níže.
                 string? cs2Name = null; bool cs2Master = false;
                 foreach (dynamic shape in (System.Collections.IEnumerable)slide.Shapes)
                 {
-                    TakeShape(shape, master: false);
                     if (cs2Name is null)
                     {
                         string shapeName = shape.Name.ToString();
@@ -105,10 +104,8 @@ public partial class PptComService : IPptComService
                 {
                     if (cs2Name is not null)
                     {
-                        var cs2Slide = owner.SlideMaster.Shapes[cs2Name];
+                        var cs2Slide = cs2Master ? owner.SlideMaster.Shapes[cs2Name] : slide.Shapes[cs2Name];
                         TakeShape(cs2Slide, cs2Master);
-                        foreach (dynamic part in (System.Collections.IEnumerable)cs2Slide.Shapes)
-                            TakeShape(part, cs2Master);
                     }
                 }
                 finally
@@ -125,10 +122,10 @@ public partial class PptComService : IPptComService
                     fromHere = firstSegment switch
                     {
                         "vlajka" => shp => shp.Name.ToString().Contains("vlajka", StringComparison.Ordinal),
-                        "subtitle" => shp => ((int)shp.PlaceholderFormat.Type) == 4,    // ppPlaceholderSubtitle
-                        "body" => shp => ((int)shp.PlaceholderFormat.Type) == 2,        // ppPlaceholderBody
-                        "title" => shp => ((int)shp.PlaceholderFormat.Type) == 3        // ppPlaceholderCenterTitle
-                            || ((int)shp.PlaceholderFormat.Type) == 1,                   // ppPlaceholderTitle
+                        "subtitle" => shp => (int)shp.Type == MsoPlaceholder && ((int)shp.PlaceholderFormat.Type) == 4,    // ppPlaceholderSubtitle
+                        "body" => shp => (int)shp.Type == MsoPlaceholder && ((int)shp.PlaceholderFormat.Type) == 2,        // ppPlaceholderBody
+                        "title" => shp => (int)shp.Type == MsoPlaceholder && (((int)shp.PlaceholderFormat.Type) == 3     // ppPlaceholderCenterTitle
+                            || ((int)shp.PlaceholderFormat.Type) == 1),                  // ppPlaceholderTitle
                         "mastercont" => _ => cs2Name is not null,
                         _ => _ => true,                              // neznámé jméno kořene → všechno
                     };
@@ -139,7 +136,7 @@ public partial class PptComService : IPptComService
                 foreach (dynamic shape in (System.Collections.IEnumerable)slide.Shapes)
                     if (fromHere(shape)) TakeShape(shape, master: false);
                 if (cs2Name is not null)
-                    foreach (dynamic part in (System.Collections.IEnumerable)owner.SlideMaster.Shapes[cs2Name].Shapes)
+                    foreach (dynamic part in (System.Collections.IEnumerable)(cs2Master ? owner.SlideMaster.Shapes[cs2Name] : slide.Shapes[cs2Name]).Shapes)
                         if (fromHere(part)) TakeShape(part, cs2Master);
                 return fonts.Select(entry => entry.Info).ToList();
             }

@@ -59,6 +59,7 @@ namespace ValdeVo.Services
 
                     int slideNumber = (int)slide.SlideIndex;
                     string slideTitle = "";
+                    string firstLine = "";
                     int overflowCount = 0;
                     int shapeCount = 0;
 
@@ -273,10 +274,10 @@ namespace ValdeVo.Services
                             }
                         }
 
-                        // 제목이 비었으면 첫 줄 사용
-                        if (string.IsNullOrEmpty(slideTitle))
+                        // 제목 후보가 없을 때 쓸 첫 글 도형의 첫 줄
+                        if (string.IsNullOrEmpty(firstLine))
                         {
-                            slideTitle = text.Split(new[] { '\r', '\n' })[0];
+                            firstLine = text.Split(new[] { '\r', '\n' })[0];
                         }
 
                         // 넘침 검사
@@ -318,6 +319,10 @@ namespace ValdeVo.Services
 
                     // 슬라이드 종료 시 잔여 배치 flush (next slide로 넘어가기 전)
                     FlushBatch(slideNumber, ref batchShapes, ref batchFonts, ref sw);
+
+                    // 제목이 비었으면 첫 줄 사용
+                    if (string.IsNullOrEmpty(slideTitle))
+                        slideTitle = firstLine;
 
                     // 길면 자름
                     if (slideTitle.Length > 30)

@@ -53,6 +53,8 @@ public partial class PptComService : IPptComService
 
                     var chunkShapes = new List<PptSlideInfo>();
                     var chunkFonts = new List<PptFontInfo>();
+                    var allShapes = new List<PptSlideInfo>();
+                    var allFonts = new List<PptFontInfo>();
                     var sw = new Stopwatch();
 
                     void FlushShapeChunk(int slideIdx)
@@ -67,6 +69,8 @@ public partial class PptComService : IPptComService
                             chunkShapes.ToList(),
                             chunkFonts.ToList()));
 
+                        allShapes.AddRange(chunkShapes);
+                        allFonts.AddRange(chunkFonts);
                         chunkShapes.Clear();
                         chunkFonts.Clear();
                         sw.Restart();
@@ -142,9 +146,9 @@ public partial class PptComService : IPptComService
 
                     return new PresentationAnalysisSnapshot(
                         StargetFile: Path.GetFileName(presentationPath),
-                        SlideCount: 0,
-                        ExtractedSlides: new List<PptSlideInfo>(),
-                        ExtractedFonts: new List<PptFontInfo>());
+                        SlideCount: totalSlides,
+                        ExtractedSlides: allShapes,
+                        ExtractedFonts: allFonts);
                 }
                 finally
                 {

@@ -48,14 +48,15 @@ public partial class PptComService : IPptComService
                         for (int i = 1; i <= paraCount; i++)
                         {
                             dynamic p = textRange.Paragraphs(i, 1);
-                            if ((string)p.Text != newLines[i - 1])
+                            string mark = ((string)p.Text).EndsWith('\r') ? "\r" : "";
+                            if ((string)p.Text != newLines[i - 1] + mark)
                             {
                                 dynamic visBullet = p.ParagraphFormat.Bullet.Visible;
                                 dynamic visChar = p.ParagraphFormat.Bullet.Character;
                                 dynamic indent = p.ParagraphFormat.IndentLevel;
                                 dynamic pFont = p.Font.Name;
                                 dynamic pSize = p.Font.Size;
-                                p.Text = newLines[i - 1];
+                                p.Text = newLines[i - 1] + mark;
                                 p.ParagraphFormat.Bullet.Visible = visBullet;
                                 if ((int)visBullet == -1)
                                 {

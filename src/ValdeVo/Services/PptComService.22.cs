@@ -68,7 +68,6 @@ public partial class PptComService : IPptComService
                     var fi = new FileInfo(p);
                     found.Add(new RecentPptxFile(fi.Name, fi.FullName, fi.LastWriteTime, fi.Length));
                 }
-                break;
             }
         }
         catch

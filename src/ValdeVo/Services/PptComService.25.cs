@@ -20,7 +20,7 @@ public partial class PptComService : IPptComService
             {
                 text = text.Substring(0, text.Length - 2) + "…";
                 if ((int)last.Runs.Count > 0)
-                    last.Runs[1].Text = text;
+                    last.Text = text;
             }
             return true;
         }

@@ -31,10 +31,11 @@ public partial class PptComService
         var shapesResult = new List<PptSlideInfo>();
         List<PptSlideInfo>? batch = null;
         dynamic? ppt = null;
+        dynamic? openedPres = null;
         try
         {
             ppt = GetOrCreateInstance();
-            dynamic openedPres = OpenOwned(ppt, filePath, -1, 0, 0);
+            openedPres = OpenOwned(ppt, filePath, -1, 0, 0);
 
             // Проверяем, доступен ли COM-сёрфейс PowerPoint.
             try { _ = ppt.Name; }
@@ -128,8 +129,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
         }
         finally
         {
-            try { ppt?.Quit(); }
-            catch { }
+            SafeClose(openedPres);
         }
     }
 
@@ -148,10 +148,10 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
     public List<PptFontInfo> AnalyzeSlideFonts(string filePath, List<string>? allowedFonts)
     {
         dynamic? ppt = null;
+        dynamic? openedPres = null;
         try
         {
             ppt = GetOrCreateInstance();
-            dynamic? openedPres = null;
             int slideCount;
             try
             {
@@ -218,15 +218,16 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
 
                             bool hasTextFrame = false;
                             try { hasTextFrame = shape.HasTextFrame == -1; } catch { }
-                            if (!hasTextFrame) continue;
+                            if (hasTextFrame)
+                            {
+                                dynamic textFrame = shape.TextFrame;
+                                bool hasText = false;
+                                try { hasText = textFrame.HasText == -1; } catch { }
+                                if (!hasText) continue;
 
-                            dynamic textFrame = shape.TextFrame;
-                            bool hasText = false;
-                            try { hasText = textFrame.HasText == -1; } catch { }
-                            if (!hasText) continue;
-
-                            dynamic textRange = textFrame.TextRange;
-                            ProcessTextRange(textRange, shapeName);
+                                dynamic textRange = textFrame.TextRange;
+                                ProcessTextRange(textRange, shapeName);
+                            }
 
                             bool hasTable = false;
                             try { hasTable = shape.HasTable == -1; } catch { }
@@ -241,7 +242,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
                         catch { }
                     }
                 }
-                catch { }
+                catch (Exception exSlide) { Log($"Ошибка при обработке слайда {si}: {exSlide.Message}"); }
             }
 
             return result;
@@ -252,8 +253,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
         }
         finally
         {
-            try { ppt?.Quit(); }
-            catch { }
+            SafeClose(openedPres);
         }
     }
 
@@ -262,7 +262,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
         var result = new List<PptFontInfo>();
         var allowed = new HashSet<string>(allowedFonts ?? [], StringComparer.OrdinalIgnoreCase);
         var slideContentTypePattern = new System.Text.RegularExpressions.Regex(@"/slides/slide(?<n>\d+)\.xml$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
-        var fontAttributePattern = new System.Text.RegularExpressions.Regex("latin typeface=\"(?<font>[^\"]+)\"|sz=\"(?<size>\\d+)\"|><a:t>(?<text>[^<]+)</a:t>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.Compiled);
+        var fontAttributePattern = new System.Text.RegularExpressions.Regex("<a:rPr(?=(?<rpr>[^>]*))|latin typeface=\"(?<font>[^\"]+)\"|sz=\"(?<size>\\d+)\"|><a:t>(?<text>[^<]+)</a:t>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.Compiled);
 
         using var archive = System.IO.Compression.ZipFile.OpenRead(filePath);
         foreach (var entry in archive.Entries.Where(e => e.FullName.StartsWith("ppt/slides/slide", StringComparison.OrdinalIgnoreCase) && e.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)))
@@ -282,11 +282,12 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
             bool currentBold = false;
             foreach (System.Text.RegularExpressions.Match match in matches)
             {
+                if (match.Groups["rpr"].Success) { currentBold = System.Text.RegularExpressions.Regex.IsMatch(match.Groups["rpr"].Value, "\\sb=\"(1|true)\""); continue; }
                 if (match.Groups["font"].Success) { currentFont = match.Groups["font"].Value; continue; }
                 if (match.Groups["size"].Success) { currentSize = float.TryParse(match.Groups["size"].Value, out var size) ? size / 100f : 0; continue; }
                 if (!match.Groups["text"].Success || string.IsNullOrWhiteSpace(match.Groups["text"].Value) || string.IsNullOrWhiteSpace(currentFont)) continue;
 
-                bool bold = System.Text.RegularExpressions.Regex.IsMatch(entry.FullName, @"ppt/slides/slide\d+\.xml$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                bool bold = currentBold;
                 result.Add(new PptFontInfo(slideIndex, Path.GetFileNameWithoutExtension(entry.FullName), match.Groups["text"].Value.Trim() is { Length: > 0 } preview ? preview[..Math.Min(40, preview.Length)] : "", currentFont, currentSize, bold, allowed.Contains(currentFont)));
             }
         }

@@ -6,7 +6,7 @@ namespace ValdeVo.Services
     // COM-реализация контроля открытой в окне PowerPoint презентации.
     public partial class PptComService : IPptComService
     {
-        // Если для отслеживаемой презентации выделены слайды или фигуры,
+        // Если для отслеживаемой презентации выделены фигуры или текст,
         // считается, что пользователь вмешался в работу.
         private static void CheckUserActivity(dynamic prs)
         {
@@ -61,7 +61,7 @@ namespace ValdeVo.Services
                 {
                     dynamic selection = target.Windows[1].Selection;
                     int t = (int)selection.Type;
-                    if (t == 2 || t == 3) // слайды, фигуры
+                    if (t == 2 || t == 3) // фигуры, текст
                         selection.Unselect();
                 }
                 catch { /* выделение не зафиксировано — действия не требуется */ }

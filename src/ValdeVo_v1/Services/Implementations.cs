@@ -34,7 +34,7 @@ namespace ValdeVo.Services
             dynamic fontName      = para.Font.Name;
             dynamic fontSize      = para.Font.Size;
 
-            para.Text = edit.NewText;
+            para.Text = ((string)para.Text).EndsWith('\r') ? edit.NewText + "\r" : edit.NewText;
 
             para.ParagraphFormat.Bullet.Visible = bulletVisible;
 
