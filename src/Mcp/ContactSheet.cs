@@ -23,9 +23,10 @@ public static class ContactSheet
     {
         if (pages.Count == 0) throw new ArgumentException("모을 쪽이 없습니다.");
 
-        var loaded = pages.Select(p => (p.Page, Image: Image.FromFile(p.Path))).ToList();
+        var loaded = new List<(int Page, Image Image)>();
         try
         {
+            foreach (var p in pages) loaded.Add((p.Page, Image.FromFile(p.Path)));
             var first = loaded[0].Image;
             int cellH = (int)Math.Round(CellWidth * (double)first.Height / first.Width);
             columns = Math.Min(columns, loaded.Count);

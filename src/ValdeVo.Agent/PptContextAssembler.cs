@@ -45,7 +45,12 @@ public static class PptContextAssembler
         }
 
         if (analysis.Shapes.Count > MaxShapes || text.Length >= MaxContextCharacters)
-            text.AppendLine("(문맥 크기 제한으로 일부 Shape 생략)");
+        {
+            // 생략 안내는 한도 안에 남긴다
+            const string notice = "(문맥 크기 제한으로 일부 Shape 생략)";
+            text.Length = Math.Min(text.Length, MaxContextCharacters - notice.Length - Environment.NewLine.Length);
+            text.AppendLine(notice);
+        }
         return text.ToString()[..Math.Min(text.Length, MaxContextCharacters)];
     }
 }

@@ -734,7 +734,7 @@ public sealed class SourceLibrary : ISourceLibrary
             insert.Parameters.AddWithValue("$path", path);
             insert.Parameters.AddWithValue("$name", Path.GetFileName(path));
             insert.Parameters.AddWithValue("$hash", hash);
-            insert.Parameters.AddWithValue("$count", pages.Count);
+            insert.Parameters.AddWithValue("$count", pages.Select(x => x.Page).DefaultIfEmpty().Max());
             insert.Parameters.AddWithValue("$now", DateTime.UtcNow.ToString("O"));
             docId = (long)insert.ExecuteScalar()!;
         }

@@ -166,7 +166,15 @@ public partial class AgentChatWindow : Window
     {
         var text = InputBox.Text.Trim();
         if (text.Length == 0) return;
-        await PickMentionedFileAsync(text);
+        try
+        {
+            await PickMentionedFileAsync(text);
+        }
+        catch (Exception ex)
+        {
+            Note("문서를 읽지 못했습니다: " + ex.Message, true);
+            return;
+        }
         if (_session.Presentation?.Path is not { } path)
         {
             Note(_session.TargetText, true);

@@ -81,7 +81,7 @@ public class AgentTurnTests
     public async Task An_agent_turn_in_the_open_window_edits_the_deck_there_and_spares_unnamed_original_slides()
     {
         using var rig = new AgentRig();
-        var path = Ppt.Deck([new TextBox("제목", "옛 제목", Height: 60)], [new TextBox("본문", "옛 본문")]);
+        var path = Ppt.Deck([new TextBox("제목", "옛 제목", Height: 60)], [new TextBox("본문", "옛 본문")], [new TextBox("본문", "셋째 본문")]);
         var original = File.ReadAllBytes(path);
         Ppt.OpenInWindow(path);
 
@@ -105,8 +105,44 @@ public class AgentTurnTests
         Assert.Contains(session.Messages, m => m.Role == "tool" && m.Content.Contains("2쪽은 원래 있던 쪽이라 고치지 않습니다"));
         Assert.Equal("옛 본문", rig.Ppt.GetShapeInfo(path, 2, "본문").FullText);
 
+        await rig.Workflow.RunAsync(path, """
+            1에서 3쪽 본문을 고쳐 줘
+            set_paragraphs {"slide": 2, "shape": "본문", "paragraphs": ["새 본문"]}
+            """, null, default);
+        Assert.Equal("새 본문", rig.Ppt.GetShapeInfo(path, 2, "본문").FullText);
+
         Assert.Equal(path, rig.Workflow.Approve());
         Assert.False(File.Exists(baseline));
+    }
+}
+
+public class AgentStopTests
+{
+    sealed class OnReport<T>(Action<T> report) : IProgress<T> { public void Report(T value) => report(value); }
+
+    [Fact]
+    public async Task A_stop_answers_every_tool_call_of_its_turn()
+    {
+        using var rig = new AgentRig();
+        var path = Ppt.Deck([new TextBox("제목", "옛 제목", Height: 60)]);
+        var deck = Ppt.OpenInWindow(path);
+        // 첫 도구가 끝나면 사용자가 창에서 도형을 고른다.
+        var selects = new OnReport<AgentEvent>(e =>
+        {
+            if (e.Kind == AgentEventKind.ToolFinished) deck.Windows[1].Selection.SelectShape(1, "제목");
+        });
+        var turn = await rig.Workflow.RunAsync(path, """
+            1쪽 제목을 바꿔 줘
+            set_paragraphs {"slide": 1, "shape": "제목", "paragraphs": ["새 제목"]}
+            set_paragraphs {"slide": 1, "shape": "제목", "paragraphs": ["둘째 제목"]}
+            lint_slide {"slide": 1}
+            """, selects, default);
+        Assert.Equal(AgentStopReason.UserIntervened, turn.Run.Reason);
+
+        await rig.Workflow.RunAsync(path, "이어서 해 줘", null, default);
+        var sent = rig.Server.Requests[^1]["messages"]!.AsArray();
+        var answered = sent.Select(m => (string?)m!["tool_call_id"]).OfType<string>().ToHashSet();
+        Assert.All(sent.SelectMany(m => m!["tool_calls"] as System.Text.Json.Nodes.JsonArray ?? []), c => Assert.Contains((string)c!["id"]!, answered));
     }
 }
 

@@ -123,6 +123,21 @@ public class CardTests
     }
 
     [Fact]
+    public async Task A_title_whose_changed_tail_stands_earlier_too_is_written_whole()
+    {
+        using var rig = new AgentRig();
+        await Attach(rig);
+        rig.Workflow.ExternalWriting = true;
+        var path = TemplateDeck();
+        rig.Ppt.SetShapeText(path, 2, "제목", "2024 과제 2024");
+        await rig.Workflow.RunAsync(path, Request.Replace("착수 과제 현황", "2024 과제 2025"), null, default);
+
+        await rig.Workflow.ApplyPendingCardsAsync("```json\n" + Drafts + "\n```", null, default);
+
+        Assert.Equal("2024 과제 2025", TestDeck.Text(rig.Workflow.Session!.WorkingPath, 3, "제목"));
+    }
+
+    [Fact]
     public async Task Built_in_writer_briefs_the_reports_and_writes_the_pending_cards()
     {
         using var rig = new AgentRig();

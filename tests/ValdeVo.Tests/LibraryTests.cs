@@ -34,6 +34,13 @@ public class LibraryTests
         Assert.DoesNotContain("첫째", library.Read("b_notes", 2, 5));
         Assert.Throws<AgentToolException>(() => library.Read("D2", 9, 9));
         Assert.Throws<AgentToolException>(() => library.Outline("D7"));
+
+        // 쪽 표지가 2쪽부터 시작하고 빈 쪽을 건너뛰어도 뒤쪽을 읽는다.
+        var marked = TestDeck.TempFolder();
+        File.WriteAllText(Path.Combine(marked, "e_later.md"), "## 2쪽\n둘째 쪽\n## 3쪽\n\n## 4쪽\n넷째 쪽\n");
+        var later = new SourceLibrary(Path.Combine(marked, "sources.db"));
+        later.AddFolder(marked);
+        Assert.Contains("넷째 쪽", later.Read("e_later", 4, 4));
     }
 
     [Fact]

@@ -72,6 +72,10 @@ public class McpProtocolTests
         {
             var note = await http.PostAsJsonAsync(address, new { jsonrpc = "2.0", method = "notifications/initialized" });
             Assert.Equal(HttpStatusCode.Accepted, note.StatusCode);
+            // 브라우저 페이지(다른 출처)가 보낸 요청은 받지 않는다.
+            var page = new HttpRequestMessage(HttpMethod.Post, address) { Content = JsonContent.Create(new { jsonrpc = "2.0", id = 99, method = "ping" }) };
+            page.Headers.Add("Origin", "https://example.com");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(page)).StatusCode);
         }
         Assert.NotNull((await client.RpcAsync("ping"))["result"]);
 

@@ -49,6 +49,15 @@ public class ServiceEndpointTests
         Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("request", new { id = "x" })).StatusCode);
         await http.PostAsync("activate", null);
         Assert.Equal(1, activated);
+
+        // 브라우저 페이지(다른 출처)의 요청은 받지 않고, 이 PC의 페이지는 받는다.
+        var page = new HttpRequestMessage(HttpMethod.Post, "request") { Content = JsonContent.Create(new { text = "요약" }) };
+        page.Headers.Add("Origin", "https://example.com");
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(page)).StatusCode);
+        var local = new HttpRequestMessage(HttpMethod.Post, "request") { Content = JsonContent.Create(new { text = "요약" }) };
+        local.Headers.Add("Origin", $"http://localhost:{port}");
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(local)).StatusCode);
+        Assert.Equal(3, handed.Count);
     }
 }
 

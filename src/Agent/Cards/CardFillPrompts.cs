@@ -205,5 +205,5 @@ public static class CardFillPrompts
 
     /// <summary>항목 머리표와 끝 마침표를 뺀다.</summary>
     public static string Clean(string item)
-        => Regex.Replace(item.Trim(), @"^(?:[-•·▪◦*]|\d+[.)])\s*", "").TrimEnd('.', '。').Trim();
+        => Regex.Replace(item.Trim(), @"^(?:[-•·▪◦*]|\d+[.)](?!\d))\s*", "").TrimEnd('.', '。').Trim();
 }

@@ -153,7 +153,8 @@ namespace ValdeVo.Agent.Tools
             {
                 try
                 {
-                    p = JsonDocument.Parse(p.GetString()!).RootElement.Clone();
+                    using var document = JsonDocument.Parse(p.GetString()!);
+                    p = document.RootElement.Clone();
                 }
                 catch (JsonException)
                 {

@@ -124,6 +124,9 @@ public sealed class AgentLoop
                 catch (PptUserInterventionException stop)
                 {
                     session.Append(LlmMessage.Tool(call.Id, "중단: " + stop.Message));
+                    // 같은 턴의 남은 호출에도 답을 남긴다. 답 없는 호출이 있으면 다음 요청이 거절된다.
+                    foreach (LlmToolCall skipped in completion.ToolCalls.SkipWhile(c => !ReferenceEquals(c, call)).Skip(1))
+                        session.Append(LlmMessage.Tool(skipped.Id, "중단: " + stop.Message));
                     progress?.Report(new AgentEvent(AgentEventKind.ToolFinished, stop.Message, call.Name, IsError: true));
                     return Finish(
                         AgentStopReason.UserIntervened, stop.Message, turn, runUsage, Array.Empty<LintIssue>());
@@ -190,7 +193,7 @@ public sealed class AgentLoop
     {
         var slides = new HashSet<int>();
         foreach (Match match in Regex.Matches(request,
-            @"(\d{1,3})\s*(?:쪽|페이지|슬라이드)?\s*(?:~|-|–|부터)\s*(\d{1,3})\s*(?:쪽|페이지|슬라이드)"))
+            @"(\d{1,3})\s*(?:쪽|페이지|슬라이드)?\s*(?:~|-|–|부터|에서)\s*(\d{1,3})\s*(?:쪽|페이지|슬라이드)"))
         {
             for (int page = int.Parse(match.Groups[1].Value); page <= int.Parse(match.Groups[2].Value)
                 && page - int.Parse(match.Groups[1].Value) < 200; page++)

@@ -120,9 +120,9 @@ public sealed class PeldatiaLlmClient : ILlmClient, IDisposable
         {
             var text = await response.Content.ReadAsStringAsync(cancellationToken);
             JsonNode? error = null;
-            try { error = JsonNode.Parse(text)?["error"]; } catch (JsonException) { }
+            try { error = JsonNode.Parse(text)?["error"] as JsonObject; } catch (JsonException) { }
             throw new LlmException((string?)error?["message"] ?? $"LLM 요청 실패 ({(int)response.StatusCode}): {text}",
-                (string?)error?["code"], (int)response.StatusCode);
+                error?["code"]?.ToString(), (int)response.StatusCode);
         }
     }
 

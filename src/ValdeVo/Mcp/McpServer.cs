@@ -66,6 +66,12 @@ public sealed class McpServer : IDisposable
                 response.StatusCode = 405;
                 return;
             }
+            // 브라우저 페이지(다른 출처)가 보낸 요청은 받지 않는다(MCP: 서버는 Origin을 확인한다).
+            if (context.Request.Headers["Origin"] is { } origin && !(Uri.TryCreate(origin, UriKind.Absolute, out var from) && from.IsLoopback))
+            {
+                response.StatusCode = 403;
+                return;
+            }
             string body;
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 body = await reader.ReadToEndAsync();

@@ -37,7 +37,7 @@ public sealed class TemplateRepository
         using var connection = Open(); using var command = connection.CreateCommand();
         command.CommandText = "SELECT file_path,slide_index,file_hash,modified_utc,category,title,text,paragraph_count,text_shape_count,image_count,table_count FROM indexed_slides";
         using var reader = command.ExecuteReader();
-        while (reader.Read()) slides.Add(new IndexedSlide(reader.GetString(0), reader.GetInt32(1), reader.GetString(2), DateTime.Parse(reader.GetString(3)), reader.GetString(4), reader.GetString(5), reader.GetString(6), reader.GetInt32(7), reader.GetInt32(8), reader.GetInt32(9), reader.GetInt32(10)));
+        while (reader.Read()) slides.Add(new IndexedSlide(reader.GetString(0), reader.GetInt32(1), reader.GetString(2), DateTime.Parse(reader.GetString(3), null, System.Globalization.DateTimeStyles.RoundtripKind), reader.GetString(4), reader.GetString(5), reader.GetString(6), reader.GetInt32(7), reader.GetInt32(8), reader.GetInt32(9), reader.GetInt32(10)));
         return slides;
     }
     public void DeleteAll()

@@ -101,7 +101,7 @@ public sealed partial class CardPipeline
         {
             throw;
         }
-        catch
+        catch (Exception ex) when (ex is not PptUserInterventionException)
         {
             return null;
         }

@@ -152,7 +152,7 @@ public sealed partial class CardPipeline
             }
 
             var groups = spacings.GroupBy(x => x).OrderByDescending(g => g.Count()).ToList();
-            if (groups.Count < 2 || groups[0].Count() == groups[1].Count()) continue;
+            if (groups.Count == 0 || (groups.Count > 1 && groups[0].Count() == groups[1].Count())) continue;
             var majority = groups[0].Key;
 
             foreach (var body in layout.Cards.SelectMany(c => c.Sections).Where(s => s.Role == role).Select(s => s.Body))

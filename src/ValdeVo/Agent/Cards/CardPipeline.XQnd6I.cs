@@ -33,10 +33,11 @@ public sealed partial class CardPipeline
         var find = current[at..];
         var replace = title[at..];
 
-        if (find.Length == 0 ||
+        // 바뀐 부분이 앞에도 있으면 그곳까지 바뀌므로 채우기로 바꾼다
+        if (find.Length == 0 || current.IndexOf(find, StringComparison.Ordinal) != at ||
             await Task.Run(() => _ctx.Ppt.ReplaceTextInShape(_ctx.WorkingPath, slide, address, find, replace), ct) == 0)
         {
-            // 치환할 것이 없거나 치환하지 못했으면 채우기로 전체를 바꾼다
+            // 치환할 것이 없거나 앞에도 있거나 치환하지 못했으면 채우기로 전체를 바꾼다
             await FillAsync(slide, address, new[] { title }, ct);
         }
 
