@@ -101,6 +101,7 @@ public class CardTests
         await Attach(rig);
         rig.Workflow.ExternalWriting = true;
         var path = TemplateDeck();
+        rig.Ppt.SetShapeText(path, 2, "제목", "착수 과제 현황 과제"); // 새 제목과 다른 끝(" 과제")이 앞에도 있다
 
         var turn = await rig.Workflow.RunAsync(path, Request, null, default);
 
@@ -120,21 +121,6 @@ public class CardTests
         Assert.Null(rig.Workflow.PendingCards);
         Assert.Contains(3, applied.AfterSlides);
         AssertCards(rig, working);
-    }
-
-    [Fact]
-    public async Task A_title_whose_changed_tail_stands_earlier_too_is_written_whole()
-    {
-        using var rig = new AgentRig();
-        await Attach(rig);
-        rig.Workflow.ExternalWriting = true;
-        var path = TemplateDeck();
-        rig.Ppt.SetShapeText(path, 2, "제목", "2024 과제 2024");
-        await rig.Workflow.RunAsync(path, Request.Replace("착수 과제 현황", "2024 과제 2025"), null, default);
-
-        await rig.Workflow.ApplyPendingCardsAsync("```json\n" + Drafts + "\n```", null, default);
-
-        Assert.Equal("2024 과제 2025", TestDeck.Text(rig.Workflow.Session!.WorkingPath, 3, "제목"));
     }
 
     [Fact]
