@@ -51,6 +51,6 @@ public static class PptContextAssembler
             text.Length = Math.Min(text.Length, MaxContextCharacters - notice.Length - Environment.NewLine.Length);
             text.AppendLine(notice);
         }
-        return text.ToString()[..Math.Min(text.Length, MaxContextCharacters)];
+        return text.ToString();
     }
 }

@@ -67,7 +67,7 @@ public sealed class McpServer : IDisposable
                 return;
             }
             // 브라우저 페이지(다른 출처)가 보낸 요청은 받지 않는다(MCP: 서버는 Origin을 확인한다).
-            if (context.Request.Headers["Origin"] is { } origin && !(Uri.TryCreate(origin, UriKind.Absolute, out var from) && from.IsLoopback))
+            if (LocalOrigin.IsForeign(context.Request))
             {
                 response.StatusCode = 403;
                 return;

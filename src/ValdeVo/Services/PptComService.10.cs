@@ -48,8 +48,9 @@ public partial class PptComService : IPptComService
                         for (int i = 1; i <= paraCount; i++)
                         {
                             dynamic p = textRange.Paragraphs(i, 1);
-                            string mark = ((string)p.Text).EndsWith('\r') ? "\r" : "";
-                            if ((string)p.Text != newLines[i - 1] + mark)
+                            string old = p.Text;
+                            string mark = old.EndsWith('\r') ? "\r" : "";
+                            if (old != newLines[i - 1] + mark)
                             {
                                 dynamic visBullet = p.ParagraphFormat.Bullet.Visible;
                                 dynamic visChar = p.ParagraphFormat.Bullet.Character;

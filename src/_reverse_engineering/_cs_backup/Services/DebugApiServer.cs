@@ -79,9 +79,9 @@ public class DebugApiServer
         var method = ctx.Request.HttpMethod;
 
         // 브라우저 페이지(다른 출처)가 보낸 요청은 받지 않는다: 이 API는 이 PC의 자동화 도구가 부른다.
-        if (ctx.Request.Headers["Origin"] is { } origin && !(Uri.TryCreate(origin, UriKind.Absolute, out var from) && from.IsLoopback))
+        if (LocalOrigin.IsForeign(ctx.Request))
         {
-            await WriteJson(ctx.Response, new { error = "forbidden origin: " + origin }, 403);
+            await WriteJson(ctx.Response, new { error = "forbidden origin: " + ctx.Request.Headers["Origin"] }, 403);
             return;
         }
 
