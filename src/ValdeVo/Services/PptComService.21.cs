@@ -1,8 +1,0 @@
-using ValdeVo.Models;
-
-namespace ValdeVo.Services
-{
-    public partial class PptComService : IPptComService
-    {
-    }
-}

@@ -1,5 +1,0 @@
-namespace ValdeVo.Services;
-
-public partial class PptComService : IPptComService
-{
-}
