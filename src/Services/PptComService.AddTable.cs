@@ -58,7 +58,7 @@ public partial class PptComService : IPptComService
 						var fill = style?.Fill ?? (header ? request.HeaderFill : request.BandFill is not null && (i - request.HeaderRows) % 2 == 0 ? request.BandFill : request.BodyFill);
 						if (fill is not null)
 						{
-							cell.Shape.Fill.Visible = -1; // msoTrue
+							cell.Shape.Fill.Visible = MsoTrue;
 							cell.Shape.Fill.Solid();
 							cell.Shape.Fill.ForeColor.RGB = OleColor.FromHex(fill);
 						}
@@ -66,7 +66,7 @@ public partial class PptComService : IPptComService
 							foreach (var edge in i == 1 && j == 1 ? new[] { 1, 2, 3, 4 } : i == 1 ? new[] { 1, 3, 4 } : j == 1 ? new[] { 2, 3, 4 } : new[] { 3, 4 })
 							{
 								var line = cell.Borders(edge);
-								line.Visible = -1; // msoTrue
+								line.Visible = MsoTrue;
 								line.ForeColor.RGB = border;
 								line.Weight = request.BorderWidth;
 							}
@@ -86,7 +86,7 @@ public partial class PptComService : IPptComService
 							var font = range.Font;
 							if (!string.IsNullOrEmpty(request.FontName)) { font.Name = request.FontName; font.NameFarEast = request.FontName; }
 							font.Size = style?.FontSize ?? request.FontSize;
-							if (style?.Bold ?? header) font.Bold = -1; // msoTrue
+							if (style?.Bold ?? header) font.Bold = MsoTrue;
 							font.Fill.ForeColor.RGB = OleColor.FromHex(style?.FontColor ?? (header ? request.HeaderFontColor : request.FontColor));
 						}
 					}

@@ -26,30 +26,30 @@ public partial class PptComService : IPptComService
 
         if (request.FillColor != null)
         {
-            shape.Fill.Visible = -1;
+            shape.Fill.Visible = MsoTrue;
             shape.Fill.Solid();
             shape.Fill.ForeColor.RGB = OleColor.FromHex(request.FillColor);
         }
         else
         {
-            shape.Fill.Visible = 0;
+            shape.Fill.Visible = MsoFalse;
         }
 
         if (request.LineColor != null)
         {
-            shape.Line.Visible = -1;
+            shape.Line.Visible = MsoTrue;
             shape.Line.ForeColor.RGB = OleColor.FromHex(request.LineColor);
             shape.Line.Weight = request.LineWidth;
         }
         else
         {
-            shape.Line.Visible = 0;
+            shape.Line.Visible = MsoFalse;
         }
 
         // Drop the soft drop-shadow PowerPoint ships on every newly inserted
         // autoshape. Best-effort: a failure here is non-fatal and the
         // remaining shape geometry / text still ships.
-        try { shape.Shadow.Visible = 0; }
+        try { shape.Shadow.Visible = MsoFalse; }
         catch { /* shadow not exposed on this PowerPoint build */ }
 
         dynamic textFrame = shape.TextFrame2;
@@ -58,7 +58,7 @@ public partial class PptComService : IPptComService
         textFrame.MarginTop = 0f;
         textFrame.MarginBottom = 0f;
         textFrame.VerticalAnchor = 3; // msoAnchorMiddle — paragraph text-metrics center
-        textFrame.WordWrap = request.AutoWidth ? 0 : -1;
+        textFrame.WordWrap = request.AutoWidth ? MsoFalse : MsoTrue;
 
         dynamic range = textFrame.TextRange;
         range.Text = request.Text;
@@ -71,7 +71,7 @@ public partial class PptComService : IPptComService
         }
 
         range.Font.Size = request.FontSize;
-        range.Font.Bold = request.Bold ? -1 : 0;
+        range.Font.Bold = request.Bold ? MsoTrue : MsoFalse;
         range.Font.Fill.ForeColor.RGB = OleColor.FromHex(request.FontColor);
 
         if (request.AutoWidth)

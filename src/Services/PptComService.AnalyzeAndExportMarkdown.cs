@@ -17,7 +17,7 @@ public partial class PptComService : IPptComService
         if (presentationPath == null)
         {
             return new PresentationAnalysisSnapshot(
-                StargetFile: Path.GetFileName(filePath?.Trim().Trim('"') ?? string.Empty),
+                TargetFile: Path.GetFileName(filePath?.Trim().Trim('"') ?? string.Empty),
                 SlideCount: 0,
                 ExtractedSlides: new List<PptSlideInfo>(),
                 ExtractedFonts: new List<PptFontInfo>());
@@ -32,22 +32,19 @@ public partial class PptComService : IPptComService
                     cancellationToken.ThrowIfCancellationRequested();
 
                 dynamic application = GetOrCreateInstance();
-                dynamic? existingPresentation = FindOpenPresentation(application, presentationPath);
+                dynamic? presentation = FindOpenPresentation(application, presentationPath);
                 bool openedByUs = false;
-                dynamic? presentation = existingPresentation;
 
                 if (presentation == null)
                 {
-                    presentation = OpenOwned(application, presentationPath, -1, 0, 0);
+                    presentation = OpenOwned(application, presentationPath, MsoTrue, MsoFalse, MsoFalse);
                     openedByUs = true;
                 }
-
-                dynamic finalPresentation = presentation;
 
                 try
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    int totalSlides = (int)finalPresentation.Slides.Count;
+                    int totalSlides = (int)presentation.Slides.Count;
                     int previewWidth = 960;
                     int previewHeight = Math.Max(1, (int)Math.Round(previewWidth * 9.0 / 16.0));
 
@@ -79,7 +76,7 @@ public partial class PptComService : IPptComService
                     for (int slideIdx = 1; slideIdx <= totalSlides; slideIdx++)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        dynamic slide = finalPresentation.Slides[slideIdx];
+                        dynamic slide = presentation.Slides[slideIdx];
                         string slideLayout = string.Empty;
                         try
                         {
@@ -93,8 +90,8 @@ public partial class PptComService : IPptComService
                         string? slideImage = null;
                         try
                         {
-                            string finalPreviewPath = SaveAndCachePreview(slide, previewWidth, previewHeight);
-                            slideImage = LoadPreviewImage(finalPptPath: presentationPath, slideIndex: slideIdx, outputPath: finalPreviewPath, cancellationToken: cancellationToken);
+                            string previewPath = ExportPreview(slide, previewWidth, previewHeight);
+                            slideImage = CachePreviewImage(presentationPath: presentationPath, slideIndex: slideIdx, previewPath: previewPath, cancellationToken: cancellationToken);
                         }
                         catch
                         {
@@ -145,7 +142,7 @@ public partial class PptComService : IPptComService
                         totalSlides));
 
                     return new PresentationAnalysisSnapshot(
-                        StargetFile: Path.GetFileName(presentationPath),
+                        TargetFile: Path.GetFileName(presentationPath),
                         SlideCount: totalSlides,
                         ExtractedSlides: allShapes,
                         ExtractedFonts: allFonts);
@@ -154,7 +151,7 @@ public partial class PptComService : IPptComService
                 {
                     if (openedByUs)
                     {
-                        SafeClose(finalPresentation);
+                        SafeClose(presentation);
                     }
                 }
             }
@@ -185,7 +182,7 @@ public partial class PptComService : IPptComService
 
                 dynamic application = GetOrCreateInstance();
                 dynamic? existing = FindOpenPresentation(application, presentationPath);
-                dynamic presentation = existing ?? OpenOwned(application, presentationPath, -1, 0, 0);
+                dynamic presentation = existing ?? OpenOwned(application, presentationPath, MsoTrue, MsoFalse, MsoFalse);
 
                 try
                 {
@@ -251,7 +248,7 @@ public partial class PptComService : IPptComService
         }, cancellationToken);
     }
 
-    // PPT_YET 의 COM 작업은 Task.Run 위에서 SyncRoot 로 하나씩 돈다.
+    // 분석과 Markdown 내보내기의 COM 작업은 Task.Run 위에서 SyncRoot 로 하나씩 돈다.
     private static readonly object SyncRoot = new();
 
     // STA 디스패처가 멈춰 있으면(이전 작업이 시간 초과) COM 을 부르지 않는다.
@@ -270,7 +267,7 @@ public partial class PptComService : IPptComService
     }
 
     // 쪽 미리보기를 임시 PNG 로 내보낸다.
-    private static string SaveAndCachePreview(dynamic slide, int width, int height)
+    private static string ExportPreview(dynamic slide, int width, int height)
     {
         string path = Path.Combine(Path.GetTempPath(), $"valdevo_preview_{Guid.NewGuid():N}.png");
         slide.Export(path, "PNG", width, height);
@@ -278,15 +275,15 @@ public partial class PptComService : IPptComService
     }
 
     // 임시 PNG 를 문서 경로 해시별 캐시 폴더(%LOCALAPPDATA%\ZalreRel\ValdeVo\previews)로 옮기고 그 경로를 돌려준다.
-    private static string? LoadPreviewImage(string finalPptPath, int slideIndex, string outputPath, CancellationToken cancellationToken)
+    private static string? CachePreviewImage(string presentationPath, int slideIndex, string previewPath, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (!File.Exists(outputPath)) return null;
-        string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(finalPptPath.ToLowerInvariant())))[..16];
+        if (!File.Exists(previewPath)) return null;
+        string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(presentationPath.ToLowerInvariant())))[..16];
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalreRel", "ValdeVo", "previews", key);
         Directory.CreateDirectory(dir);
         string cached = Path.Combine(dir, $"slide-{slideIndex:000}.png");
-        File.Move(outputPath, cached, overwrite: true);
+        File.Move(previewPath, cached, overwrite: true);
         return cached;
     }
 
@@ -303,7 +300,7 @@ public partial class PptComService : IPptComService
         }
         try
         {
-            if ((int)shape.HasTextFrame != -1) return;
+            if ((int)shape.HasTextFrame != MsoTrue) return;
             var rules = PptRules.Current;
             dynamic range = shape.TextFrame2.TextRange;
             string text = (string)range.Text;
@@ -317,7 +314,7 @@ public partial class PptComService : IPptComService
                 boundHeight > boxHeight + rules.OverflowTolerance, fontSize));
             string fontName = (string)range.Font.Name;
             fonts.Add(new PptFontInfo(slideIndex, name, preview[..Math.Min(40, preview.Length)], fontName, fontSize,
-                (int)range.Font.Bold == -1, rules.AllowedFontsSet.Contains(fontName)));
+                (int)range.Font.Bold == MsoTrue, rules.AllowedFontsSet.Contains(fontName)));
         }
         catch { /* 읽을 수 없는 도형은 건너뛴다 */ }
     }
@@ -325,7 +322,7 @@ public partial class PptComService : IPptComService
 
 /// <summary>AnalyzePptAsync 의 결과: 예전 형식의 PresentationAnalysis.</summary>
 public record PresentationAnalysisSnapshot(
-    string StargetFile,
+    string TargetFile,
     int SlideCount,
     IReadOnlyList<PptSlideInfo> ExtractedSlides,
     IReadOnlyList<PptFontInfo> ExtractedFonts);

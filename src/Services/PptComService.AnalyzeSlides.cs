@@ -14,7 +14,7 @@ namespace ValdeVo.Services;
 public partial class PptComService
 {
     // -----------------------------------------------------------------------
-    //  Анализ общих свойств объектов (v2.2.16)
+    //  Анализ общих свойств объектов
     // -----------------------------------------------------------------------
 
     /// <summary>Фигуры с общими свойствами, собранные AnalyzeSlideShapes (одной пачкой).</summary>
@@ -35,7 +35,7 @@ public partial class PptComService
         try
         {
             ppt = GetOrCreateInstance();
-            openedPres = OpenOwned(ppt, filePath, -1, 0, 0);
+            openedPres = OpenOwned(ppt, filePath, MsoTrue, MsoFalse, MsoFalse);
 
             // Проверяем, доступен ли COM-сёрфейс PowerPoint.
             try { _ = ppt.Name; }
@@ -93,7 +93,7 @@ public partial class PptComService
                             try { lineWeight = (float)shape.Line.Weight; } catch { }
 
                             var info = new PptSlideInfo(si, shapeId, shapeName, width, height, left, top, rotation, fillVisible, fillTransparency, lineWeight);
-shapesResult.Add(info);
+                            shapesResult.Add(info);
                             batch.Add(info);
                         }
                         catch (Exception exShape)
@@ -119,7 +119,7 @@ shapesResult.Add(info);
             if (batch.Count > 0)
                 ShapesPropertiesLoaded?.Invoke(batch);
 
-Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw.Elapsed.TotalMilliseconds:F0}ms");
+            Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw.Elapsed.TotalMilliseconds:F0}ms");
 
             return shapesResult;
         }
@@ -134,7 +134,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
     }
 
     // -----------------------------------------------------------------------
-    //  Анализ шрифтов (v2.2.17)
+    //  Анализ шрифтов
     //  Для каждого текстового фрейма в каждой фигуре на каждом слайде
     //  через COM извлекает имя шрифта, размер и жирность.
     // -----------------------------------------------------------------------
@@ -155,7 +155,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
             int slideCount;
             try
             {
-                openedPres = OpenOwned(ppt, filePath, -1, 0, 0);
+                openedPres = OpenOwned(ppt, filePath, MsoTrue, MsoFalse, MsoFalse);
                 dynamic slides = openedPres.Slides;
                 slideCount = (int)slides.Count;
             }
@@ -187,7 +187,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
                             if (string.IsNullOrWhiteSpace(text)) continue;
                             string fontName = (string)run.Font.Name;
                             float fontSize = (float)Math.Round((float)run.Font.Size, 1);
-                            bool bold = (int)run.Font.Bold == -1;
+                            bool bold = (int)run.Font.Bold == MsoTrue;
                             if (!seenRuns.Add((fontName, fontSize, bold))) continue;
                             string preview = text.Trim().Replace('\r', ' ').Replace('\n', ' ');
                             result.Add(new PptFontInfo(
@@ -217,12 +217,12 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
                             try { shapeName = (string)shape.Name ?? ""; } catch { }
 
                             bool hasTextFrame = false;
-                            try { hasTextFrame = shape.HasTextFrame == -1; } catch { }
+                            try { hasTextFrame = shape.HasTextFrame == MsoTrue; } catch { }
                             if (hasTextFrame)
                             {
                                 dynamic textFrame = shape.TextFrame;
                                 bool hasText = false;
-                                try { hasText = textFrame.HasText == -1; } catch { }
+                                try { hasText = textFrame.HasText == MsoTrue; } catch { }
                                 if (!hasText) continue;
 
                                 dynamic textRange = textFrame.TextRange;
@@ -230,7 +230,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
                             }
 
                             bool hasTable = false;
-                            try { hasTable = shape.HasTable == -1; } catch { }
+                            try { hasTable = shape.HasTable == MsoTrue; } catch { }
                             if (hasTable)
                             {
                                 dynamic table = shape.Table;
@@ -261,7 +261,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
     {
         var result = new List<PptFontInfo>();
         var allowed = new HashSet<string>(allowedFonts ?? [], StringComparer.OrdinalIgnoreCase);
-        var slideContentTypePattern = new System.Text.RegularExpressions.Regex(@"/slides/slide(?<n>\d+)\.xml$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+        var slidePartPattern = new System.Text.RegularExpressions.Regex(@"/slides/slide(?<n>\d+)\.xml$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
         var fontAttributePattern = new System.Text.RegularExpressions.Regex("<a:rPr(?=(?<rpr>[^>]*))|latin typeface=\"(?<font>[^\"]+)\"|sz=\"(?<size>\\d+)\"|><a:t>(?<text>[^<]+)</a:t>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.Compiled);
 
         using var archive = System.IO.Compression.ZipFile.OpenRead(filePath);
@@ -273,7 +273,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
                 xml = reader.ReadToEnd();
 
             int slideIndex = 0;
-            var slideMatch = slideContentTypePattern.Match(entry.FullName);
+            var slideMatch = slidePartPattern.Match(entry.FullName);
             if (slideMatch.Success) int.TryParse(slideMatch.Groups["n"].Value, out slideIndex);
 
             var matches = fontAttributePattern.Matches(xml);
@@ -287,8 +287,7 @@ Log($"AnalyzeSlideShapes завершён: {shapesResult.Count} фигур t={sw
                 if (match.Groups["size"].Success) { currentSize = float.TryParse(match.Groups["size"].Value, out var size) ? size / 100f : 0; continue; }
                 if (!match.Groups["text"].Success || string.IsNullOrWhiteSpace(match.Groups["text"].Value) || string.IsNullOrWhiteSpace(currentFont)) continue;
 
-                bool bold = currentBold;
-                result.Add(new PptFontInfo(slideIndex, Path.GetFileNameWithoutExtension(entry.FullName), match.Groups["text"].Value.Trim() is { Length: > 0 } preview ? preview[..Math.Min(40, preview.Length)] : "", currentFont, currentSize, bold, allowed.Contains(currentFont)));
+                result.Add(new PptFontInfo(slideIndex, Path.GetFileNameWithoutExtension(entry.FullName), match.Groups["text"].Value.Trim() is { Length: > 0 } preview ? preview[..Math.Min(40, preview.Length)] : "", currentFont, currentSize, currentBold, allowed.Contains(currentFont)));
             }
         }
 

@@ -18,7 +18,7 @@ public partial class PptComService
         {
             PptRules rules = PptRules.Current;
             dynamic app = GetOrCreateInstance();
-            dynamic pres = OpenOwned(app, presentationPath, 0, 0, 0);
+            dynamic pres = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
             try
             {
                 var details = new List<AutoFitDetail>();
@@ -27,7 +27,7 @@ public partial class PptComService
                     int slideIdx = (int)slide.SlideIndex;
                     foreach (dynamic shape in slide.Shapes)
                     {
-                        if ((int)shape.HasTextFrame != -1) continue;
+                        if ((int)shape.HasTextFrame != MsoTrue) continue;
                         if (!IsOverflowing(shape, rules)) continue;
                         string name = (string)shape.Name;
                         float before = 0f;

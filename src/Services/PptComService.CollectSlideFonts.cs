@@ -17,20 +17,19 @@ public partial class PptComService : IPptComService
         bool owned = presentation is null;
         if (presentation is null)
         {
-            presentation = OpenOwned(app, presentationPath, -1, 0, 0);
+            presentation = OpenOwned(app, presentationPath, MsoTrue, MsoFalse, MsoFalse);
         }
-        dynamic pres = presentation;
         try
         {
             var result = new List<PptFontInfo>();
-            List<(dynamic Shape, IReadOnlyList<string> MenuPath)> pathedShapes =
-                FlattenShapesWithPath(pres.Slides[slideIndex].Shapes);
-            foreach (var (shape, menuPath) in pathedShapes)
+            List<(dynamic Shape, IReadOnlyList<string> GroupPath)> pathedShapes =
+                FlattenShapesWithPath(presentation.Slides[slideIndex].Shapes);
+            foreach (var (shape, groupPath) in pathedShapes)
             {
                 try
                 {
-                    string itemName = string.Join("/", menuPath.Append((string)shape.Name));
-                    if ((int)shape.HasTable == -1)
+                    string itemName = string.Join("/", groupPath.Append((string)shape.Name));
+                    if ((int)shape.HasTable == MsoTrue)
                     {
                         dynamic table = shape.Table;
                         for (int r = 1; r <= (int)table.Rows.Count; r++)
@@ -47,7 +46,7 @@ public partial class PptComService : IPptComService
                             }
                         }
                     }
-                    else if ((int)shape.HasTextFrame == -1)
+                    else if ((int)shape.HasTextFrame == MsoTrue)
                     {
                         CollectFromTextFrame(shape.TextFrame2.TextRange, itemName, allowed, result);
                     }
@@ -62,7 +61,7 @@ public partial class PptComService : IPptComService
         {
             if (owned)
             {
-                SafeClose(pres);
+                SafeClose(presentation);
             }
         }
     }
@@ -78,7 +77,7 @@ public partial class PptComService : IPptComService
             if (string.IsNullOrWhiteSpace(text)) continue;
             string fontName = (string)run.Font.Name;
             float fontSize = (float)Math.Round((float)run.Font.Size, 1);
-            bool bold = (int)run.Font.Bold == -1;
+            bool bold = (int)run.Font.Bold == MsoTrue;
             if (result.Exists(f => f.ShapeName == shapeName && f.FontName == fontName && f.FontSize == fontSize && f.IsBold == bold)) continue;
             string preview = text.Trim().Replace('\r', ' ').Replace('\n', ' ');
             result.Add(new PptFontInfo(0, shapeName, preview[..Math.Min(40, preview.Length)], fontName, fontSize, bold, allowed.Contains(fontName)));

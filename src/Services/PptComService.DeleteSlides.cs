@@ -18,7 +18,7 @@ namespace ValdeVo.Services
                 dynamic presentation = FindOpenPresentation(app, presentationPath);
                 if (presentation == null)
                 {
-                    presentation = OpenOwned(app, presentationPath, 0, 0, 0);
+                    presentation = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
                     opened = true;
                 }
 
@@ -51,7 +51,7 @@ namespace ValdeVo.Services
 
                     SaveUnlessKept(presentation);
                     results.Reverse();
-                    return (IReadOnlyList<(int Index, string Title)>)results;
+                    return results;
                 }
                 finally
                 {

@@ -34,7 +34,7 @@ public partial class PptComService : IPptComService
         try
         {
             GetWindowThreadProcessId(new IntPtr((int)app.HWND), out int rotPid);
-            parts.Add($"rotPid={rotPid} visible={(int)app.Visible == -1}");
+            parts.Add($"rotPid={rotPid} visible={(int)app.Visible == MsoTrue}");
         }
         catch (Exception ex)
         {
@@ -55,7 +55,7 @@ public partial class PptComService : IPptComService
                     {
                         held = HeldOpen.Contains(fullName);
                     }
-                    parts.Add($"{fullName} 창={windowCount} ro={(int)doc.ReadOnly == -1} saved={(int)doc.Saved == -1}"
+                    parts.Add($"{fullName} 창={windowCount} ro={(int)doc.ReadOnly == MsoTrue} saved={(int)doc.Saved == MsoTrue}"
                         + (windowCount == 0
                             ? held ? " held"
                                 : Owned.Any(x => x.Presentation == presentation) ? " owned-pending" : " hidden-unowned"

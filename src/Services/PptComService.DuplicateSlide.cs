@@ -18,7 +18,7 @@ namespace ValdeVo.Services
                 var pres = FindOpenPresentation(app, presentationPath);
                 bool weOpened = pres == null;
                 if (weOpened)
-                    pres = OpenOwned(app, presentationPath, 0, 0, 0);
+                    pres = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
                 try
                 {
                     int count = (int)pres.Slides.Count;

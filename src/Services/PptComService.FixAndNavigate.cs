@@ -16,12 +16,12 @@ namespace ValdeVo.Services
             {
                 var rules = PptRules.Current;
                 dynamic app = GetOrCreateInstance();
-                object pres = FindOpenPresentation(app, presentationPath);
+                dynamic? pres = FindOpenPresentation(app, presentationPath);
                 bool opened = false;
-                if (pres == null) { pres = OpenOwned(app, presentationPath, 0, 0, 0); opened = true; }
+                if (pres == null) { pres = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse); opened = true; }
                 try
                 {
-                    dynamic slide = ((dynamic)pres).Slides[slideIndex];
+                    dynamic slide = pres.Slides[slideIndex];
                     foreach (var shp in slide.Shapes)
                     {
                         if ((string)shp.Name != shapeName) continue;
@@ -30,11 +30,11 @@ namespace ValdeVo.Services
                         ApplyAutoFit(shp, rules);
                         break;
                     }
-                    SaveUnlessKept((dynamic)pres);
+                    SaveUnlessKept(pres);
                 }
                 finally
                 {
-                    if (opened) SafeClose((dynamic)pres);
+                    if (opened) SafeClose(pres);
                 }
             }, "FixShapeAsync"));
         }
@@ -54,15 +54,15 @@ namespace ValdeVo.Services
         {
             RunOnSta(() =>
             {
-                object app = TryGetActiveInstance();
+                dynamic? app = TryGetActiveInstance();
                 if (app == null) return;
-                foreach (var win in (dynamic)((dynamic)app).Windows)
+                foreach (var win in app.Windows)
                 {
                     string path;
                     try { path = (string)win.Presentation.FullName; } catch { continue; }
                     if (string.Equals(path, presentationPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        ((dynamic)app).Activate();
+                        app.Activate();
                         win.Activate();
                         win.View.GotoSlide(slideIndex);
                         return;

@@ -24,8 +24,7 @@ public partial class PptComService : IPptComService {
             int type = 0;
             try { type = (int)((dynamic)shape).Type; } catch { }
             if (type == 6 /* msoGroup */) {
-                System.Collections.Generic.IReadOnlyList<string> childParent = parent;
-                childParent = [.. parent, (string)((dynamic)shape).Name];
+                System.Collections.Generic.IReadOnlyList<string> childParent = [.. parent, (string)((dynamic)shape).Name];
                 try { result.AddRange(FlattenShapesWithPath(((dynamic)shape).GroupItems, childParent)); }
                 catch { }
             } else result.Add((shape, parent));

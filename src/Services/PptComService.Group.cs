@@ -14,14 +14,13 @@ namespace ValdeVo.Services
                 if (addresses.Count < 2)
                     throw new System.ArgumentException("묶을 도형이 두 개 이상이어야 합니다.");
 
-                dynamic dslide = slide;
-                int count = (int)dslide.Shapes.Count;
+                int count = (int)slide.Shapes.Count;
 
                 // 한 번에 도형의 이름과 ID를 같이 탁 긁어와서 로컬 메모리에 들고 있어
                 List<(int Index, int Id, string Name)> shapes = new List<(int, int, string)>(count);
                 for (int i = 1; i <= count; i++)
                 {
-                    dynamic shp = dslide.Shapes.Item(i);
+                    dynamic shp = slide.Shapes.Item(i);
                     shapes.Add((i, (int)shp.Id, (string)shp.Name));
                 }
 
@@ -36,7 +35,7 @@ namespace ValdeVo.Services
                         : addr.Select(shapes.Select(t => (empty, t.Name)).ToList());
 
                     if (pos < 0)
-                        ids.Add((int)RequireShape(dslide, slideIndex, raw).Id);
+                        ids.Add((int)RequireShape(slide, slideIndex, raw).Id);
                     else
                         ids.Add(shapes[pos].Id);
                 }
@@ -50,7 +49,7 @@ namespace ValdeVo.Services
                     throw new System.InvalidOperationException(
                         "그룹 안에 든 도형은 묶을 수 없습니다. 그룹 이름으로 가리키세요.");
 
-                dynamic group = dslide.Shapes.Range(indices.ToArray()).Group();
+                dynamic group = slide.Shapes.Range(indices.ToArray()).Group();
                 if (!string.IsNullOrEmpty(name))
                     group.Name = name;
                 return (string)group.Name;

@@ -40,7 +40,7 @@ public partial class PptComService : IPptComService
             if (pres is null)
             {
                 // ReadOnly=-1, Untitled=0, WithWindow=0: no visible PowerPoint window is created.
-                pres = OpenOwned(app, presentationPath, -1, 0, 0);
+                pres = OpenOwned(app, presentationPath, MsoTrue, MsoFalse, MsoFalse);
             }
 
             try

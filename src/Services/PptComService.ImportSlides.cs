@@ -17,10 +17,10 @@ public partial class PptComService : IPptComService
             bool appOpenedSource = source == null;
             bool appOpenedTarget = target == null;
 
-            if (appOpenedSource) source = OpenOwned(app, sourcePath, -1, 0, 0);
+            if (appOpenedSource) source = OpenOwned(app, sourcePath, MsoTrue, MsoFalse, MsoFalse);
             try
             {
-                if (appOpenedTarget) target = OpenOwned(app, targetPath, 0, 0, 0);
+                if (appOpenedTarget) target = OpenOwned(app, targetPath, MsoFalse, MsoFalse, MsoFalse);
 
                 if (sourceSlideIndex < 1 || sourceSlideIndex > (int)source.Slides.Count) throw new ArgumentOutOfRangeException(nameof(sourceSlideIndex));
                 if (insertAfterSlideIndex < 0 || insertAfterSlideIndex > (int)target.Slides.Count) throw new ArgumentOutOfRangeException(nameof(insertAfterSlideIndex));
@@ -48,11 +48,11 @@ public partial class PptComService : IPptComService
             bool appOpenedTarget = FindOpenPresentation(app, targetPath) == null;
 
             var source = FindOpenPresentation(app, sourcePath)
-                         ?? OpenOwned(app, sourcePath, -1, 0, 0);
+                         ?? OpenOwned(app, sourcePath, MsoTrue, MsoFalse, MsoFalse);
             try
             {
                 var target = FindOpenPresentation(app, targetPath)
-                             ?? OpenOwned(app, targetPath, 0, 0, 0);
+                             ?? OpenOwned(app, targetPath, MsoFalse, MsoFalse, MsoFalse);
                 try
                 {
                     int sourceCount = (int)source.Slides.Count;

@@ -6,7 +6,7 @@ namespace ValdeVo.Services
 {
     public partial class PptComService : IPptComService
     {
-        // ── 1) 파일 병합(삽입) ───────────────────────────────────────────
+        // ── 파일 병합(삽입) ───────────────────────────────────────────
         public (int first, int last) InsertFromFilePartial(
             string targetPath, int insertAfterSlideIndex,
             string sourcePath, int fromSlide, int toSlide)
@@ -15,7 +15,7 @@ namespace ValdeVo.Services
             var pres = FindOpenPresentation(app, targetPath);
             bool opened = pres is null;
             if (opened)
-                pres = OpenOwned(app, targetPath, 0, 0, 0);
+                pres = OpenOwned(app, targetPath, MsoFalse, MsoFalse, MsoFalse);
             try
             {
                 if (insertAfterSlideIndex < 0 ||

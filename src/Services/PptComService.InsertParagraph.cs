@@ -19,24 +19,22 @@ namespace ValdeVo.Services
             if (edit.ParagraphIndex == 0)
             {
                 // Insert before paragraph 1 - new text gets paragraph 1's original formatting
-                dynamic p1 = tr.Paragraphs(1, 1);
-                source = p1;
-                inserted = p1.InsertBefore(edit.NewText + "\r");
+                source = tr.Paragraphs(1, 1);
+                inserted = source.InsertBefore(edit.NewText + "\r");
                 atIndex = 1;
             }
             else
             {
-                dynamic prev = tr.Paragraphs(edit.ParagraphIndex, 1);
-                source = prev;
-                string prevText = (string)prev.Text;
+                source = tr.Paragraphs(edit.ParagraphIndex, 1);
+                string prevText = (string)source.Text;
                 if (!prevText.EndsWith('\r'))
                 {
                     // Last paragraph has no trailing \r - insert \r before new text
-                    inserted = prev.InsertAfter("\r" + edit.NewText);
+                    inserted = source.InsertAfter("\r" + edit.NewText);
                 }
                 else
                 {
-                    inserted = prev.InsertAfter(edit.NewText + "\r");
+                    inserted = source.InsertAfter(edit.NewText + "\r");
                 }
                 atIndex = edit.ParagraphIndex + 1;
             }

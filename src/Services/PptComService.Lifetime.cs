@@ -135,7 +135,7 @@ public partial class PptComService : IPptComService
             // PowerPoint that appears unprompted can be traced to a caller.
             var app = Activator.CreateInstance(Type.GetTypeFromProgID("PowerPoint.Application")
                 ?? throw new InvalidOperationException("PowerPoint가 설치되어 있지 않습니다."))!;
-            ((dynamic)app).Visible = -1;
+            ((dynamic)app).Visible = MsoTrue;
             PptDiagnosticLog.Write("started-powerpoint",
                 Environment.StackTrace.Split('\n').Skip(2).Take(4).Select(l => l.Trim()).Aggregate((a, b) => a + " ← " + b));
             return app;

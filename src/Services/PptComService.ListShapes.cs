@@ -35,8 +35,7 @@ public partial class PptComService : IPptComService
                     var textPreview = "";
                     try
                     {
-                        // -1 = msoTrue
-                        if ((int)shape.HasTextFrame == -1)
+                        if ((int)shape.HasTextFrame == MsoTrue)
                         {
                             var text = (string)shape.TextFrame2.TextRange.Text;
                             hasText = text.Length > 0;
@@ -60,11 +59,10 @@ public partial class PptComService : IPptComService
                     }
                     try
                     {
-                        if ((int)shape.HasTable == -1)
+                        if ((int)shape.HasTable == MsoTrue)
                         {
-                            int rowCount = (int)shape.Table.Rows.Count;
+                            tableRowCount = (int)shape.Table.Rows.Count;
                             tableColumnCount = (int)shape.Table.Columns.Count;
-                            tableRowCount = rowCount;
                         }
                     }
                     catch

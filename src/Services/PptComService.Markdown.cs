@@ -29,7 +29,7 @@ public partial class PptComService : IPptComService
 
                 try
                 {
-                    isBullet = (int)range.ParagraphFormat.Bullet.Visible == -1;
+                    isBullet = (int)range.ParagraphFormat.Bullet.Visible == MsoTrue;
                 }
                 catch { }
 

@@ -26,7 +26,7 @@ public partial class PptComService : IPptComService
 
             try
             {
-                if ((int)shape.HasTable == -1)
+                if ((int)shape.HasTable == MsoTrue)
                 {
                     var table = shape.Table;
                     var rows = new List<IReadOnlyList<string>>();
@@ -52,7 +52,7 @@ public partial class PptComService : IPptComService
             catch { warnings.Add($"슬라이드 {slideIndex:00}: 표 '{name}'을 읽지 못했습니다."); }
 
             bool hasTextFrame = false;
-            try { hasTextFrame = (int)shape.HasTextFrame == -1; } catch { }
+            try { hasTextFrame = (int)shape.HasTextFrame == MsoTrue; } catch { }
             if (hasTextFrame)
             {
                 var paragraphs = ReadMarkdownParagraphs(shape);
@@ -61,7 +61,7 @@ public partial class PptComService : IPptComService
             }
 
             bool isVisualObject = shapeType == MsoLinkedPicture || shapeType == MsoPicture;
-            try { isVisualObject |= (int)shape.HasChart == -1; } catch { }
+            try { isVisualObject |= (int)shape.HasChart == MsoTrue; } catch { }
             if (isVisualObject)
             {
                 warnings.Add($"슬라이드 {slideIndex:00}: '{name}'의 시각 요소는 슬라이드 미리보기 PNG에 보존했습니다.");

@@ -14,13 +14,13 @@ public partial class PptComService : IPptComService
         {
             dynamic app = GetOrCreateInstance();
 
-            // 1) 대상 문서 핸들 획득
+            // 대상 문서 핸들 획득
             dynamic pres = FindOpenPresentation(app, presentationPath);
             bool weOpened = pres == null;
             if (weOpened)
             {
                 // 열려 있지 않으면 직접 연다.
-                pres = OpenOwned(app, presentationPath, 0, 0, 0);
+                pres = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
             }
 
             try

@@ -19,7 +19,7 @@ namespace ValdeVo.Services
                 var rules = PptRules.Current;
 
                 dynamic ppApp = GetOrCreateInstance();
-                dynamic pres  = OpenOwned(ppApp, presentationPath, 0, 0, 0);
+                dynamic pres  = OpenOwned(ppApp, presentationPath, MsoFalse, MsoFalse, MsoFalse);
 
                 try
                 {
@@ -29,7 +29,7 @@ namespace ValdeVo.Services
                     {
                         foreach (dynamic? shape in (System.Collections.IEnumerable)slide.Shapes)
                         {
-                            if ((int)shape.HasTextFrame == -1)
+                            if ((int)shape.HasTextFrame == MsoTrue)
                             {
                                 foreach (dynamic? para in (System.Collections.IEnumerable)shape.TextFrame2.TextRange.Paragraphs)
                                 {

@@ -42,7 +42,7 @@ public partial class PptComService : IPptComService
             dynamic? owner = FindOpenPresentation(application, presentationPath);
             bool ownOpen = owner is null;
             if (ownOpen)
-                owner = OpenOwned(application, presentationPath, -1, 0, 0);
+                owner = OpenOwned(application, presentationPath, MsoTrue, MsoFalse, MsoFalse);
 
             try
             {
@@ -97,20 +97,20 @@ public partial class PptComService : IPptComService
                         }
                     }
 
-                bool wasHidden = (bool)slide.FollowMasterBackground == true;
-                if (wasHidden)
+                bool followedMaster = (bool)slide.FollowMasterBackground;
+                if (followedMaster)
                     slide.FollowMasterBackground = false;
                 try
                 {
                     if (cs2Name is not null)
                     {
-                        var cs2Slide = cs2Master ? owner.SlideMaster.Shapes[cs2Name] : slide.Shapes[cs2Name];
-                        TakeShape(cs2Slide, cs2Master);
+                        var cs2Shape = cs2Master ? owner.SlideMaster.Shapes[cs2Name] : slide.Shapes[cs2Name];
+                        TakeShape(cs2Shape, cs2Master);
                     }
                 }
                 finally
                 {
-                    if (wasHidden)
+                    if (followedMaster)
                         slide.FollowMasterBackground = true;
                 }
 
@@ -157,7 +157,7 @@ public partial class PptComService : IPptComService
             dynamic? owner = FindOpenPresentation(application, presentationPath);
             bool ownOpen = owner is null;
             if (ownOpen)
-                owner = OpenOwned(application, presentationPath, -1, 0, 0);
+                owner = OpenOwned(application, presentationPath, MsoTrue, MsoFalse, MsoFalse);
 
             try
             {

@@ -17,14 +17,14 @@ public partial class PptComService
     {
         return RunOnSta(() =>
         {
-            var colorWarnings = new List<ParagraphColorSnapshot>();
+            var colorSnapshots = new List<ParagraphColorSnapshot>();
             var failures = new List<string>();
 
             dynamic app = GetOrCreateInstance();
             dynamic? pres = FindOpenPresentation(app, presentationPath);
             bool closeAfter = pres == null;
 
-            pres ??= OpenOwned(app, presentationPath, 0, 0, 0);
+            pres ??= OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
 
             try
             {
@@ -79,11 +79,11 @@ public partial class PptComService
                                     break;
 
                                 case ParagraphEditKind.Insert:
-                                    InsertParagraphAfter(text, edit, markRed, colorWarnings);
+                                    InsertParagraphAfter(text, edit, markRed, colorSnapshots);
                                     break;
 
                                 default:
-                                    ReplaceParagraph(text, edit, markRed, colorWarnings);
+                                    ReplaceParagraph(text, edit, markRed, colorSnapshots);
                                     break;
                             }
                         }
@@ -104,7 +104,7 @@ public partial class PptComService
                     SafeClose(pres);
             }
 
-            return new ParagraphEditResult(colorWarnings, failures);
+            return new ParagraphEditResult(colorSnapshots, failures);
         }, "SetParagraphTexts");
     }
 }

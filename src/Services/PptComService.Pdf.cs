@@ -34,13 +34,13 @@ public partial class PptComService
                 PptDiagnosticLog.Event("pdf-started-powerpoint", new { file = source });
             }
 
-            bool taskPaneHidden = false;
+            bool quitPowerPoint = false;
             string? note = null;
             dynamic? prs = null;
             bool openedHere = false;
             try
             {
-                // 1) 이미 열린 문서가 있으면 그것을 쓰고, 없으면 우리가 연다.
+                // 이미 열린 문서가 있으면 그것을 쓰고, 없으면 우리가 연다.
                 dynamic? prsFound = FindOpenPresentation(app, source);
                 int windowCount = 0;
                 bool hadUnsavedChanges = false;
@@ -48,15 +48,15 @@ public partial class PptComService
                 {
                     prs = prsFound;
                     try { windowCount = (int)prsFound.Windows.Count; } catch { }
-                    try { hadUnsavedChanges = (int)prsFound.Saved != -1; } catch { }
+                    try { hadUnsavedChanges = (int)prsFound.Saved != MsoTrue; } catch { }
                 }
                 else
                 {
-                    prs = OpenOwned(app, source, -1, 0, 0);
+                    prs = OpenOwned(app, source, MsoTrue, MsoFalse, MsoFalse);
                     openedHere = true;
                 }
 
-                // 2) 고르기.
+                // 고르기.
                 int total = (int)prs.Slides.Count;
                 List<int> sel = request.Slides is { Count: > 0 }
                     ? request.Slides.Distinct().OrderBy(i => i).ToList()
@@ -69,7 +69,7 @@ public partial class PptComService
                 {
                     chosen = sel.Where(i =>
                     {
-                        try { return (int)prs.Slides[i].SlideShowTransition.Hidden != -1; }
+                        try { return (int)prs.Slides[i].SlideShowTransition.Hidden != MsoTrue; }
                         catch { return true; }
                     }).ToList();
                 }
@@ -78,9 +78,9 @@ public partial class PptComService
                 if (deckSize == 0)
                     throw new ArgumentException("고른 쪽이 모두 숨긴 쪽입니다. include_hidden=true로 다시 부르세요.");
 
-                // 3) 발행 — 전체면 한 번에, 일부면 쪽 묶음별로.
+                // 발행 — 전체면 한 번에, 일부면 쪽 묶음별로.
                 if (request.Slides == null || request.Slides.Count <= 0 || sel.Count == total)
-                    ExportFixedFormat(prs, output, request.IncludeHidden, null, 1);
+                    ExportFixedFormat(prs, output, request.IncludeHidden, null, PpPrintAll);
                 else
                     ExportPdfRuns(prs, output, chosen, request.IncludeHidden);
 
@@ -103,12 +103,12 @@ public partial class PptComService
                 if (startedByUs)
                 {
                     (bool, string?) quit = QuitStartedPowerPoint(app);
-                    taskPaneHidden = quit.Item1;
+                    quitPowerPoint = quit.Item1;
                     note = quit.Item2;
                 }
 
                 return new PdfExportResult(output, deckSize, total, skippedHidden, outInfo.Length, sw.Elapsed, !openedHere,
-                    windowCount, hadUnsavedChanges, startedByUs, taskPaneHidden, note);
+                    windowCount, hadUnsavedChanges, startedByUs, quitPowerPoint, note);
             }
             catch
             {

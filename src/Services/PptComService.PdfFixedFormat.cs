@@ -12,19 +12,14 @@ public partial class PptComService : IPptComService
         object? printRange,
         int rangeType)
     {
-        const int ppFixedFormatTypePdf = 2;
-        const int ppFixedFormatIntentPrint = 2;
-        const int msoTrue = -1;
-        const int msoFalse = 0;
-
         prs.ExportAsFixedFormat(
             output,
-            ppFixedFormatTypePdf,
-            ppFixedFormatIntentPrint,
-            msoFalse,
+            PpFixedFormatTypePdf,
+            PpFixedFormatIntentPrint,
+            MsoFalse,
             1,
-            1,
-            includeHidden ? msoTrue : msoFalse,
+            PpPrintOutputSlides,
+            includeHidden ? MsoTrue : MsoFalse,
             printRange ?? new DispatchWrapper(null),
             rangeType,
             "",
@@ -52,7 +47,7 @@ public partial class PptComService : IPptComService
 
         if (remainingDocuments > 0)
         {
-            try { app.Visible = -1; } catch { /* PowerPoint 표시가 실패해도 안내는 남긴다. */ }
+            try { app.Visible = MsoTrue; } catch { /* PowerPoint 표시가 실패해도 안내는 남긴다. */ }
             PptDiagnosticLog.Event("pdf-powerpoint-kept", new { remainingDocuments });
             return (false, $"내보내는 동안 PowerPoint에 다른 문서 {remainingDocuments}개가 열려 PowerPoint를 끄지 않고 창을 보이게 했습니다.");
         }

@@ -8,19 +8,14 @@ public partial class PptComService : IPptComService
     private (PictureInfo Info, BoxF Frame, int SlideId, int ShapeId) ReadPictureShape(dynamic slide, int slideIndex, string address)
     {
         dynamic shape = RequireShape(slide, slideIndex, address);
-        PictureInfo read = ReadPictureInfo(shape);
-        PictureInfo info = read ?? throw new InvalidOperationException("「" + address + "」는 그림이 아닙니다.");
+        PictureInfo info = ReadPictureInfo(shape) ?? throw new InvalidOperationException("「" + address + "」는 그림이 아닙니다.");
 
         int slideId = 0;
         try { slideId = (int)slide.SlideID; } catch { }
 
-        float left = (float)shape.Left;
-        float top = (float)shape.Top;
-        float width = (float)shape.Width;
-        var frame = new BoxF(left, top, width, (float)shape.Height);
-        int shapeId = (int)shape.Id;
+        var frame = new BoxF((float)shape.Left, (float)shape.Top, (float)shape.Width, (float)shape.Height);
 
-        return (info, frame, slideId, shapeId);
+        return (info, frame, slideId, (int)shape.Id);
     }
 
     private static bool MatchesRatio((int Width, int Height)? pixelSize, float ratio)
@@ -29,7 +24,7 @@ public partial class PptComService : IPptComService
         {
             var size = pixelSize.GetValueOrDefault();
             if (size.Height > 0)
-                return Math.Abs((float)size.Width / (float)size.Height / ratio - 1f) < 0.03f;
+                return Math.Abs((float)size.Width / size.Height / ratio - 1f) < 0.03f;
         }
         return false;
     }
@@ -40,7 +35,7 @@ public partial class PptComService : IPptComService
         dynamic copy = shape.Duplicate().Item(1);
         try
         {
-            copy.LockAspectRatio = 0;
+            copy.LockAspectRatio = MsoFalse;
             float scale = 900f / Math.Max(info.FullWidth, info.FullHeight);
             ApplyCrop(copy, new BoxF(0f, 0f, info.FullWidth * scale, info.FullHeight * scale), CropFractions.None);
             copy.Export(png, 2);

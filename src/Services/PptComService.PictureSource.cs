@@ -6,27 +6,27 @@ public partial class PptComService : IPptComService
 {
     public PictureSource GetPictureSource(string presentationPath, int slideIndex, string address)
     {
-        var (info, frame, pictureIndex, attachment) = OnSlide<(PictureInfo, BoxF, int, int)>(presentationPath, slideIndex, false, slide =>
+        var (info, frame, slideId, shapeId) = OnSlide<(PictureInfo, BoxF, int, int)>(presentationPath, slideIndex, false, slide =>
             ReadPictureShape(slide, slideIndex, address));
         var ratio = info.FullWidth / info.FullHeight;
-        bool rat((int Width, int Height)? imageSize) => MatchesRatio(imageSize, ratio);
+        bool FitsRatio((int Width, int Height)? imageSize) => MatchesRatio(imageSize, ratio);
         if (info.SourcePath is { } sourcePath && Path.IsPathFullyQualified(sourcePath) && File.Exists(sourcePath))
         {
             var bytes = File.ReadAllBytes(sourcePath);
             using var stream = new MemoryStream(bytes);
-            if (rat(PptxPictureReader.ReadImageSize(stream)))
+            if (FitsRatio(PptxPictureReader.ReadImageSize(stream)))
             {
                 return new(bytes, "원본 파일", sourcePath, info, frame);
             }
         }
 
-        if (pictureIndex > 0)
+        if (slideId > 0)
         {
-            var bytes = PptxPictureReader.ReadImageBytes(presentationPath, pictureIndex, attachment);
+            var bytes = PptxPictureReader.ReadImageBytes(presentationPath, slideId, shapeId);
             if (bytes is { })
             {
                 using var stream = new MemoryStream(bytes);
-                if (rat(PptxPictureReader.ReadImageSize(stream)))
+                if (FitsRatio(PptxPictureReader.ReadImageSize(stream)))
                 {
                     return new(bytes, "저장된 문서의 그림", info.SourcePath, info, frame);
                 }

@@ -19,9 +19,9 @@ namespace ValdeVo.Services
                     new BoxF((float)shape.Left, (float)shape.Top, (float)shape.Width, (float)shape.Height),
                     info.FullWidth, info.FullHeight, info.Crop, request);
 
-                int lockWas = -1;
+                int lockWas = MsoTrue;
                 try { lockWas = (int)shape.LockAspectRatio; } catch { }
-                shape.LockAspectRatio = 0;          // 0 = msoFalse
+                shape.LockAspectRatio = MsoFalse;
 
                 ApplyCrop(shape, box, crop);
 
@@ -30,17 +30,17 @@ namespace ValdeVo.Services
 
                 string name = (string)shape.Name;
                 int id = (int)shape.Id;
-                List<(dynamic, IReadOnlyList<string>)> ranks = FlattenShapesWithPath(slide.Shapes);
-                int rank = ranks.Count(s => (string)s.Item1.Name == name);
+                List<(dynamic, IReadOnlyList<string>)> flat = FlattenShapesWithPath(slide.Shapes);
+                int rank = flat.Count(s => (string)s.Item1.Name == name);
 
-                PictureInfo p = ReadPictureInfo(shape);
-                string address2 = ShapeAddress.FormatStable(name, rank, id);
+                PictureInfo placedInfo = ReadPictureInfo(shape);
+                string stableAddress = ShapeAddress.FormatStable(name, rank, id);
 
                 return new PlacedPicture(
-                    Name: name, Address: address2,
+                    Name: name, Address: stableAddress,
                     Left: (float)shape.Left, Top: (float)shape.Top,
                     Width: (float)shape.Width, Height: (float)shape.Height,
-                    Crop: p?.Crop ?? crop);
+                    Crop: placedInfo?.Crop ?? crop);
             }, nameof(SetPictureCrop));
     }
 }

@@ -35,17 +35,17 @@ public partial class PptComService : IPptComService
             if (old != null) { try { container = old.ParentGroup; } catch { } }
 
             var created = new List<dynamic>();
-            var finalBoxes = new List<ValdeVo.Models.CropFractions>();
+            var finalCrops = new List<ValdeVo.Models.CropFractions>();
             for (int i = 0; i < requests.Count; i++)
             {
                 var req = requests[i];
-                dynamic pic = slide.Shapes.AddPicture(files[i].full, 0, -1, req.Left, req.Top, -1f, -1f);
+                dynamic pic = slide.Shapes.AddPicture(files[i].full, MsoFalse, MsoTrue, req.Left, req.Top, -1f, -1f);
                 created.Add(pic);
                 float naturalW = (float)pic.Width, naturalH = (float)pic.Height;   // 원본 픽셀의 1:1 크기
                 var (box, crop) = ValdeVo.Models.PictureFitter.Place(req, naturalW, naturalH);
-                pic.LockAspectRatio = 0;
+                pic.LockAspectRatio = MsoFalse;
                 ApplyCrop(pic, box, crop);
-                pic.LockAspectRatio = -1;
+                pic.LockAspectRatio = MsoTrue;
                 var name = req.Name ?? (keepReplacedName && requests.Count == 1 && oldName.Length > 0 ? oldName : null);
                 if (name != null) pic.Name = name;
                 try                                           // 원본 경로 기록 → 재파싱 시 원본 그대로(재인코딩 없이)
@@ -62,12 +62,12 @@ public partial class PptComService : IPptComService
                 if (old != null && requests.Count == 1 && req.Border == null && !req.Shadow) CopyLook(old, pic);
                 if (req.Border is { } border)
                 {
-                    pic.Line.Visible = -1;
+                    pic.Line.Visible = MsoTrue;
                     pic.Line.ForeColor.RGB = ValdeVo.Models.OleColor.FromHex(border.Color);
                     pic.Line.Weight = border.Width;
                 }
                 if (req.Shadow) ApplyShadow(pic);
-                finalBoxes.Add(crop);
+                finalCrops.Add(crop);
             }
 
             if (container != null)
@@ -102,7 +102,7 @@ public partial class PptComService : IPptComService
                 placed.Add(new ValdeVo.Models.PlacedPicture(name,
                     ValdeVo.Models.ShapeAddress.FormatStable(name, existing.Count(n => n == name), id),
                     (float)c.Left, (float)c.Top, (float)c.Width, (float)c.Height,
-                    info?.Crop ?? finalBoxes[i],
+                    info?.Crop ?? finalCrops[i],
                     files[i].size?.Item1, files[i].size?.Item2));
             }
             return placed;
@@ -115,7 +115,7 @@ public partial class PptComService : IPptComService
         try
         {
             to.Line.Visible = (int)from.Line.Visible;
-            if ((int)from.Line.Visible == -1)
+            if ((int)from.Line.Visible == MsoTrue)
             {
                 to.Line.ForeColor.RGB = (int)from.Line.ForeColor.RGB;
                 to.Line.Weight = (float)from.Line.Weight;
@@ -127,6 +127,6 @@ public partial class PptComService : IPptComService
 
     private static void ApplyShadow(dynamic pic)
     {
-        pic.Shadow.Visible = -1;
+        pic.Shadow.Visible = MsoTrue;
     }
 }

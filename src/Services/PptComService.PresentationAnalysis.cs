@@ -25,7 +25,7 @@ namespace ValdeVo.Services
             bool ownsPresentation = false;
             if (presentation == null)
             {
-                presentation = OpenOwned(app, presentationPath, -1, 0, 0);
+                presentation = OpenOwned(app, presentationPath, MsoTrue, MsoFalse, MsoFalse);
                 ownsPresentation = true;
             }
 
@@ -79,7 +79,7 @@ namespace ValdeVo.Services
                         // 표 처리 중 COM 예외는 무시하고 일반 도형 처리로 진행
                         try
                         {
-                            if ((int)shape.HasTable == -1)
+                            if ((int)shape.HasTable == MsoTrue)
                             {
                                 string tableName = shape.Name;
                                 var tbl = shape.Table;
@@ -104,7 +104,7 @@ namespace ValdeVo.Services
                                             {
                                                 string fontName = cellText.Font.Name;
                                                 float fontSize = (float)cellText.Font.Size;
-                                                bool bold = (int)cellText.Font.Bold == -1;
+                                                bool bold = (int)cellText.Font.Bold == MsoTrue;
                                                 string iconName = string.IsNullOrWhiteSpace(cellContent) ? "(빈 셀)" : cellContent.Substring(0, Math.Min(40, cellContent.Length)).Replace('\r', ' ').Replace('\n', ' ');
                                                 bool isAllowed = rules.AllowedFontsSet.Contains(fontName);
 
@@ -186,7 +186,7 @@ namespace ValdeVo.Services
                         int shapeType = 0;
                         try { shapeType = (int)shape.Type; } catch { }
 
-                        if ((int)shape.HasTextFrame != -1)
+                        if ((int)shape.HasTextFrame != MsoTrue)
                         {
                             // 이미지(PICTURE)는 "도형 목록"에만 추가하고 목차 페이지 수 카운트에서 제외
                             if (shapeType == MsoPicture || shapeType == MsoLinkedPicture)
@@ -230,7 +230,7 @@ namespace ValdeVo.Services
                         {
                             string fName = textFrame.TextRange.Font.Name;
                             float fSize = (float)textFrame.TextRange.Font.Size;
-                            bool bold = (int)textFrame.TextRange.Font.Bold == -1;
+                            bool bold = (int)textFrame.TextRange.Font.Bold == MsoTrue;
                             bool isAllowed = rules.AllowedFontsSet.Contains(fName);
                             string typeName = isEmptyText ? "(빈 상자)" : text.Substring(0, Math.Min(40, text.Length)).Replace('\r', ' ').Replace('\n', ' ');
 

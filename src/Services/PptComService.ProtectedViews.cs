@@ -18,7 +18,7 @@ public partial class PptComService : IPptComService
 			var pptApp = TryGetActiveInstance();
 			if (pptApp == null)
 			{
-				return (IReadOnlyList<ProtectedViewInfo>)result;
+				return result;
 			}
 
 			try
@@ -45,7 +45,7 @@ public partial class PptComService : IPptComService
 			{
 			}
 
-			return (IReadOnlyList<ProtectedViewInfo>)result;
+			return result;
 		}, "ListProtectedViews");
 	}
 
@@ -111,7 +111,7 @@ public partial class PptComService : IPptComService
 				var pptApp = TryGetActiveInstance();
 				if (pptApp == null)
 				{
-					return ((OpenedState, int)?)null;
+					return null;
 				}
 
 				dynamic? pres = FindOpenPresentation(pptApp, path);
@@ -120,7 +120,7 @@ public partial class PptComService : IPptComService
 					bool isReadOnly = false;
 					try
 					{
-						isReadOnly = (int)pres.ReadOnly == -1;
+						isReadOnly = (int)pres.ReadOnly == MsoTrue;
 					}
 					catch
 					{

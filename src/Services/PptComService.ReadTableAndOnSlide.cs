@@ -11,7 +11,7 @@ public partial class PptComService : IPptComService
         return OnSlide<IReadOnlyList<IReadOnlyList<string>>>(presentationPath, slideIndex, false, slide =>
         {
             dynamic shape = RequireShape(slide, slideIndex, address);
-            if (shape.HasTable != -1) throw new InvalidOperationException($"{slideIndex}쪽 '{address}'는 표가 아닙니다.");
+            if (shape.HasTable != MsoTrue) throw new InvalidOperationException($"{slideIndex}쪽 '{address}'는 표가 아닙니다.");
             dynamic table = shape.Table;
             var rows = new List<IReadOnlyList<string>>();
             for (var r = 1; r <= (int)table.Rows.Count; r++)
@@ -36,7 +36,7 @@ public partial class PptComService : IPptComService
             dynamic app = GetOrCreateInstance();
             dynamic pres = FindOpenPresentation(app, presentationPath);
             var owned = pres == null;
-            if (owned) pres = OpenOwned(app, presentationPath, save ? MsoFalse : -1, MsoFalse, MsoFalse);
+            if (owned) pres = OpenOwned(app, presentationPath, save ? MsoFalse : MsoTrue, MsoFalse, MsoFalse);
             try
             {
                 if (save) CheckUserActivity(pres);

@@ -14,7 +14,7 @@ public partial class PptComService : IPptComService {
             dynamic? presentation = FindOpenPresentation(app, presentationPath);
             var owned = presentation is null;
             if (presentation is null)
-                presentation = OpenOwned(app, presentationPath, -1, 0, 0);
+                presentation = OpenOwned(app, presentationPath, MsoTrue, MsoFalse, MsoFalse);
 
             try {
                 float slideWidthPoints = (float)presentation.PageSetup.SlideWidth;

@@ -14,7 +14,7 @@ namespace ValdeVo.Services
                 var pres = FindOpenPresentation(app, presentationPath);
                 var opened = pres == null;
                 if (opened)
-                    pres = OpenOwned(app, presentationPath, 0, 0, 0);
+                    pres = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
                 try
                 {
                     var slide = pres.Slides[slideIndex];
@@ -35,7 +35,7 @@ namespace ValdeVo.Services
                     float l = (float)match.Left, t = (float)match.Top;
                     float w = (float)match.Width, h = (float)match.Height;
                     match.Delete();
-                    slide.Shapes.AddPicture(newImagePath, 0, -1, l, t, w, h);
+                    slide.Shapes.AddPicture(newImagePath, MsoFalse, MsoTrue, l, t, w, h);
                     SaveUnlessKept(pres);
                 }
                 finally

@@ -38,7 +38,7 @@ namespace ValdeVo.Services
 
             para.ParagraphFormat.Bullet.Visible = bulletVisible;
 
-            if ((int)bulletVisible == -1)
+            if ((int)bulletVisible == MsoTrue)
             {
                 try
                 {

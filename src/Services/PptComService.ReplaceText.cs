@@ -17,7 +17,7 @@ public partial class PptComService : IPptComService
             // opened here is closed again afterwards.
             object? openPresentation = FindOpenPresentation(app, presentationPath);
             bool opened = openPresentation is null;
-            dynamic presentation = openPresentation ?? OpenOwned(app, presentationPath, 0, 0, 0);
+            dynamic presentation = openPresentation ?? OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
 
             try
             {
@@ -27,10 +27,10 @@ public partial class PptComService : IPptComService
                     foreach (dynamic shape in (System.Collections.IEnumerable)slide.Shapes)
                     {
                         // HasTextFrame is MsoTriState: 0 = none, -1 = present.
-                        if ((int)shape.HasTextFrame != -1) continue;
-                        int si = (int)slide.SlideIndex;
-                        string sn = (string)shape.Name;
-                        if (targets != null && !targets.Any(t => t.SlideIndex == si && t.Name == sn)) continue;
+                        if ((int)shape.HasTextFrame != MsoTrue) continue;
+                        int index = (int)slide.SlideIndex;
+                        string name = (string)shape.Name;
+                        if (targets != null && !targets.Any(t => t.SlideIndex == index && t.Name == name)) continue;
                         if (!((string)shape.TextFrame2.TextRange.Text).Contains(find, StringComparison.OrdinalIgnoreCase)) continue;
 
                         foreach (dynamic para in (System.Collections.IEnumerable)shape.TextFrame2.TextRange.Paragraphs)

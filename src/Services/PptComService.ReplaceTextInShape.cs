@@ -6,17 +6,17 @@ namespace ValdeVo.Services
 	{
 		public int ReplaceTextInShape(string presentationPath, int slideIndex, string address, string find, string replace)
 		{
-			return OnSlide<int>(presentationPath, slideIndex, true, new Func<object, int>(slide =>
+			return OnSlide<int>(presentationPath, slideIndex, true, slide =>
 			{
 				if (string.IsNullOrEmpty(find))
 					return 0;
 
-				var tr = RequireShape((dynamic)slide, slideIndex, address).TextFrame2.TextRange;
+				var tr = RequireShape(slide, slideIndex, address).TextFrame2.TextRange;
 				int count = 0;
 				int start = 0;
 				for (int i = 0; i < 1000; i++)
 				{
-					dynamic pos = tr.Replace(find, replace, start, -1, 0);
+					dynamic pos = tr.Replace(find, replace, start, MsoTrue, MsoFalse);
 					if (pos == null)
 						break;
 
@@ -24,7 +24,7 @@ namespace ValdeVo.Services
 					start = (int)pos.Start - 1 + (int)pos.Length;
 				}
 				return count;
-			}), "ReplaceTextInShape");
+			}, "ReplaceTextInShape");
 		}
 	}
 }

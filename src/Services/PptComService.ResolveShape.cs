@@ -34,11 +34,11 @@ namespace ValdeVo.Services
 
             // 深い階層で見つからない場合は、グループのみ展開して再試行
             List<(dynamic Shape, IReadOnlyList<string> Path)> groups = GroupsWithPath(slide.Shapes);
-            var candidatesGrp = groups
+            var groupCandidates = groups
                 .Select(x => (x.Path, Name: (string)x.Shape.Name))
                 .ToList();
-            var respG = address.Select(candidatesGrp);
-            if (respG >= 0) return groups[respG].Shape;
+            var groupIdx = address.Select(groupCandidates);
+            if (groupIdx >= 0) return groups[groupIdx].Shape;
 
             return null;
         }
@@ -50,9 +50,9 @@ namespace ValdeVo.Services
             var list = new List<(dynamic, IReadOnlyList<string>)>();
             foreach (dynamic s in (System.Collections.IEnumerable)shapeCollection)
             {
-                int st = 0;
-                try { st = (int)s.Type; } catch { }
-                if (st == 6 /* msoGroup */)
+                int type = 0;
+                try { type = (int)s.Type; } catch { }
+                if (type == 6 /* msoGroup */)
                 {
                     list.Add((s, parent));
                     try { list.AddRange(GroupsWithPath(s.GroupItems, parent.Append((string)s.Name).ToArray())); }

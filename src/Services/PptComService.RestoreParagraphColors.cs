@@ -17,7 +17,7 @@ public partial class PptComService : IPptComService
             var app = GetOrCreateInstance();
             var presentation = FindOpenPresentation(app, presentationPath);
             var ownsPresentation = presentation is null;
-            presentation ??= OpenOwned(app, presentationPath, 0, 0, 0);
+            presentation ??= OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
             try
             {
                 foreach (var byShape in snapshots.GroupBy(snapshot => (snapshot.SlideIndex, snapshot.ShapeName)))

@@ -18,7 +18,7 @@ namespace ValdeVo.Services
                 dynamic app = GetOrCreateInstance();
                 dynamic? pres = FindOpenPresentation(app, presentationPath);
                 bool owned = pres == null;
-                if (owned) pres = OpenOwned(app, presentationPath, 0, 0, 0);
+                if (owned) pres = OpenOwned(app, presentationPath, MsoFalse, MsoFalse, MsoFalse);
 
                 try
                 {
@@ -28,8 +28,7 @@ namespace ValdeVo.Services
                         int slideIdx = (int)slide.SlideIndex;
                         foreach (dynamic shp in (System.Collections.IEnumerable)slide.Shapes)
                         {
-                            int hasTf = (int)shp.HasTextFrame;
-                            if (hasTf != -1) continue;
+                            if ((int)shp.HasTextFrame != MsoTrue) continue;
                             string name = (string)shp.Name;
                             string before = (string)shp.TextFrame2.TextRange.Text;
                             string after = before;

@@ -40,7 +40,7 @@ namespace ValdeVo.Services
                         e.Pending = true;
                         if (CloseOwned(e)) closed.Add(Path.GetFileName(e.Path));
                     }
-                return (IReadOnlyList<string>)closed;
+                return closed;
             }, "CloseOrphanedPresentations");
         }
 

@@ -12,7 +12,7 @@ public partial class PptComService : IPptComService
             dynamic pres = FindOpenPresentation(ppt, presentationPath);
             bool ownedHere = pres == null;
             if (ownedHere)
-                pres = OpenOwned(ppt, presentationPath, 0, 0, 0);
+                pres = OpenOwned(ppt, presentationPath, MsoFalse, MsoFalse, MsoFalse);
             try
             {
                 dynamic slide = pres.Slides[slideIndex];
@@ -24,7 +24,7 @@ public partial class PptComService : IPptComService
                     int col = int.Parse(tableMatch.Groups[3].Value);
                     foreach (dynamic s in (IEnumerable)MatchingShape(slide, shapeName))
                     {
-                        if ((int)s.HasTable != -1) break;
+                        if ((int)s.HasTable != MsoTrue) break;
                         dynamic table = s.Table;
                         table.Cell(row, col).Shape.TextFrame2.TextRange.Text = newText;
                         break;
@@ -34,7 +34,7 @@ public partial class PptComService : IPptComService
                 {
                     foreach (dynamic s in (IEnumerable)MatchingShape(slide, shapeName))
                     {
-                        if ((int)s.HasTextFrame != -1) break;
+                        if ((int)s.HasTextFrame != MsoTrue) break;
                         dynamic textRange = s.TextFrame2.TextRange;
                         string current = textRange.Text;
                         // Only adjust the literal example text, keep the shape's formatting.
@@ -53,15 +53,15 @@ public partial class PptComService : IPptComService
                             if (old != newLines[i - 1] + mark)
                             {
                                 dynamic visBullet = p.ParagraphFormat.Bullet.Visible;
-                                dynamic visChar = p.ParagraphFormat.Bullet.Character;
+                                dynamic bulletChar = p.ParagraphFormat.Bullet.Character;
                                 dynamic indent = p.ParagraphFormat.IndentLevel;
                                 dynamic pFont = p.Font.Name;
                                 dynamic pSize = p.Font.Size;
                                 p.Text = newLines[i - 1] + mark;
                                 p.ParagraphFormat.Bullet.Visible = visBullet;
-                                if ((int)visBullet == -1)
+                                if ((int)visBullet == MsoTrue)
                                 {
-                                    try { p.ParagraphFormat.Bullet.Character = visChar; } catch { }
+                                    try { p.ParagraphFormat.Bullet.Character = bulletChar; } catch { }
                                 }
                                 p.ParagraphFormat.IndentLevel = indent;
                                 try { p.Font.Name = pFont; } catch { }

@@ -28,7 +28,7 @@ public partial class PptComService : IPptComService
             int count = Math.Min((int)paragraphs.Count, 5);
             for (int i = 1; i <= count; i++)
             {
-                if ((int)paragraphs(i).ParagraphFormat.Bullet.Visible == -1) return true;
+                if ((int)paragraphs(i).ParagraphFormat.Bullet.Visible == MsoTrue) return true;
             }
         }
         catch { }

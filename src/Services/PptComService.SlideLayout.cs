@@ -18,7 +18,7 @@ public partial class PptComService : IPptComService
             bool weOpened = pres == null;
             if (pres == null)
             {
-                pres = OpenOwned(ppt, presentationPath, -1, 0, 0);
+                pres = OpenOwned(ppt, presentationPath, MsoTrue, MsoFalse, MsoFalse);
             }
 
             try
@@ -46,7 +46,7 @@ public partial class PptComService : IPptComService
                     {
                         category = ShapeCategory.Image;
                     }
-                    else if ((int)shape.HasTextFrame == -1)
+                    else if ((int)shape.HasTextFrame == MsoTrue)
                     {
                         string textContent = "";
                         try

@@ -9,7 +9,7 @@ public partial class PptComService : IPptComService
         string title = "";
         try
         {
-            if ((int)slide.Shapes.HasTitle == -1)
+            if ((int)slide.Shapes.HasTitle == MsoTrue)
             {
                 title = (string)slide.Shapes.Title.TextFrame2.TextRange.Text ?? "";
             }
@@ -22,13 +22,12 @@ public partial class PptComService : IPptComService
             {
                 try
                 {
-                    if ((int)sh.HasTextFrame != -1) continue;
+                    if ((int)sh.HasTextFrame != MsoTrue) continue;
                     if ((float)sh.Top >= bestTop) continue;
                     string t = (string)sh.TextFrame2.TextRange.Text ?? "";
                     if (string.IsNullOrWhiteSpace(t)) continue;
-                    float top = (float)sh.Top;
                     title = t;
-                    bestTop = top;
+                    bestTop = (float)sh.Top;
                 }
                 catch { }
             }
@@ -47,7 +46,7 @@ public partial class PptComService : IPptComService
                 dynamic instance = GetOrCreateInstance();
                 dynamic prs = OpenOwned(
                     instance, Path.GetFullPath(presentationPath),
-                    readOnly ? -1 : 0, 0, 0);
+                    readOnly ? MsoTrue : MsoFalse, MsoFalse, MsoFalse);
                 OwnedPresentation? owned = Owned.Find(x => ReferenceEquals(x.Presentation, (object)prs));
                 if (owned == null) return;
                 owned.Leases++;
@@ -67,7 +66,7 @@ public partial class PptComService : IPptComService
         }
     }
 
-    /// <summary>True when ValdeVo holds path open.</summary>
+    /// <summary>True when the presentation's path is watched for user activity (WatchUserActivity).</summary>
     private static bool IsWatched(dynamic prs)
     {
         string full = "";

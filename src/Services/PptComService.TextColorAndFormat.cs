@@ -54,8 +54,7 @@ public partial class PptComService : IPptComService
             }
             if (patch.Bold.HasValue)
             {
-                // msoTrue = -1, msoFalse = 0
-                font.Bold = patch.Bold.Value ? -1 : 0;
+                font.Bold = patch.Bold.Value ? MsoTrue : MsoFalse;
             }
             if (patch.Spacing.HasValue)
             {

@@ -28,7 +28,7 @@ namespace ValdeVo.Services
                 string hex = "";
                 try { size = (float)Math.Round((float)font.Size, 1); } catch { }
                 try { spacing = (float)Math.Round((float)font.Spacing, 1); } catch { }
-                try { bold = (int)font.Bold == -1; } catch { }
+                try { bold = (int)font.Bold == MsoTrue; } catch { }
                 try
                 {
                     int rgb = (int)font.Fill.ForeColor.RGB;

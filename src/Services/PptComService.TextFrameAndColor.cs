@@ -10,12 +10,11 @@ namespace ValdeVo.Services
             Match cellMatch = Regex.Match(shapeName, @"^(.+)\s+\[R(\d+)C(\d+)\]$");
             if (cellMatch.Success)
             {
-                string tableName = cellMatch.Groups[1].Value;
                 int row = int.Parse(cellMatch.Groups[2].Value);
                 int col = int.Parse(cellMatch.Groups[3].Value);
                 foreach (dynamic shape in MatchingShape(slide, shapeName))
                 {
-                    if ((int)shape.HasTable != -1)
+                    if ((int)shape.HasTable != MsoTrue)
                         break;
                     return shape.Table.Cell(row, col).Shape.TextFrame2;
                 }
@@ -23,7 +22,7 @@ namespace ValdeVo.Services
             }
             foreach (dynamic shape in MatchingShape(slide, shapeName))
             {
-                if ((int)shape.HasTextFrame != -1)
+                if ((int)shape.HasTextFrame != MsoTrue)
                     break;
                 return shape.TextFrame2;
             }

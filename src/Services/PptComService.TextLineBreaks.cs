@@ -18,7 +18,7 @@ public partial class PptComService : IPptComService
 
             if (pres == null)
             {
-                pres = OpenOwned(app, presentationPath, -1, 0, 0);
+                pres = OpenOwned(app, presentationPath, MsoTrue, MsoFalse, MsoFalse);
                 weOpened = true;
             }
 
@@ -27,7 +27,7 @@ public partial class PptComService : IPptComService
                 dynamic slide = pres.Slides[slideIndex];
 
                 // Find matching shape
-                dynamic? table = null;
+                dynamic? textFrame = null;
                 var tableMatch = Regex.Match(shapeName, @"^(.+)\s+\[R(\d+)C(\d+)\]$");
                 if (tableMatch.Success)
                 {
@@ -35,9 +35,9 @@ public partial class PptComService : IPptComService
                     int c = int.Parse(tableMatch.Groups[3].Value);
                     foreach (dynamic sh in (System.Collections.IEnumerable)MatchingShape(slide, shapeName))
                     {
-                        if ((int)sh.HasTable == -1)
+                        if ((int)sh.HasTable == MsoTrue)
                         {
-                            table = sh.Table.Cell(r, c).Shape.TextFrame2;
+                            textFrame = sh.Table.Cell(r, c).Shape.TextFrame2;
                         }
                         break;
                     }
@@ -46,30 +46,30 @@ public partial class PptComService : IPptComService
                 {
                     foreach (dynamic sh in (System.Collections.IEnumerable)MatchingShape(slide, shapeName))
                     {
-                        if ((int)sh.HasTextFrame == -1)
+                        if ((int)sh.HasTextFrame == MsoTrue)
                         {
-                            table = sh.TextFrame2;
+                            textFrame = sh.TextFrame2;
                         }
                         break;
                     }
                 }
 
-                if (table == null) return Array.Empty<TextLineInfo>();
+                if (textFrame == null) return Array.Empty<TextLineInfo>();
 
-                int lineCount = (int)table.TextRange.Lines.Count;
+                int lineCount = (int)textFrame.TextRange.Lines.Count;
                 if (lineCount == 0) return Array.Empty<TextLineInfo>();
 
-                // 1. Attributes Snapshot
-                var custAttrs = new List<(string text, int indentLevel, float fontSize)>();
-                int paraCount = (int)table.TextRange.Paragraphs.Count;
+                // Attributes snapshot
+                var paragraphAttrs = new List<(string text, int indentLevel, float fontSize)>();
+                int paraCount = (int)textFrame.TextRange.Paragraphs.Count;
                 for (int i = 1; i <= paraCount; i++)
                 {
-                    string ptxt = "";
+                    string bulletText = "";
                     int lvl = 1;
                     float fsize = 12f;
                     try
                     {
-                        dynamic para = table.TextRange.Paragraphs(i, 1);
+                        dynamic para = textFrame.TextRange.Paragraphs(i, 1);
                         try
                         {
                             lvl = (int)para.ParagraphFormat.IndentLevel;
@@ -83,32 +83,32 @@ public partial class PptComService : IPptComService
                         }
                         catch { }
 
-                        int t = (int)para.ParagraphFormat.Bullet.Type;
-                        if (t == 1) // Unnumbered Bullet
+                        int bulletType = (int)para.ParagraphFormat.Bullet.Type;
+                        if (bulletType == 1) // Unnumbered Bullet
                         {
                             try
                             {
                                 int charCode = (int)para.ParagraphFormat.Bullet.Character;
-                                ptxt = charCode > 0 ? ((char)charCode).ToString() : "•";
+                                bulletText = charCode > 0 ? ((char)charCode).ToString() : "•";
                             }
-                            catch { ptxt = "•"; }
+                            catch { bulletText = "•"; }
                         }
-                        else if (t == 2) // Numbered List
+                        else if (bulletType == 2) // Numbered List
                         {
                             try
                             {
                                 int num = (int)para.ParagraphFormat.Bullet.Number;
-                                ptxt = $"{num}.";
+                                bulletText = $"{num}.";
                             }
-                            catch { ptxt = "#."; }
+                            catch { bulletText = "#."; }
                         }
-                        else if (t == 3) // Picture Bullet
+                        else if (bulletType == 3) // Picture Bullet
                         {
-                            ptxt = "■";
+                            bulletText = "■";
                         }
                     }
                     catch { }
-                    custAttrs.Add((ptxt, lvl, fsize));
+                    paragraphAttrs.Add((bulletText, lvl, fsize));
                 }
 
                 // Parse native PowerPoint manual breaks
@@ -117,9 +117,9 @@ public partial class PptComService : IPptComService
                 var lines = new List<TextLineInfo>(lineCount);
                 for (int i = 1; i <= lineCount; i++)
                 {
-                    dynamic line = table.TextRange.Lines(i, 1);
+                    dynamic line = textFrame.TextRange.Lines(i, 1);
                     string raw = (string)line.Text;
-                    LineBreakType bt = LineBreakType.None;
+                    LineBreakType breakType = LineBreakType.None;
 
                     string displayText = raw;
                     // Determine if last character is a native break
@@ -128,17 +128,17 @@ public partial class PptComService : IPptComService
                         char last = raw[raw.Length - 1];
                         if (last == '\r')
                         {
-                            bt = LineBreakType.Enter;
+                            breakType = LineBreakType.Enter;
                             displayText = raw.Substring(0, raw.Length - 1);
                         }
                         else if (last == '\x0b')
                         {
-                            bt = LineBreakType.ShiftEnter;
+                            breakType = LineBreakType.ShiftEnter;
                             displayText = raw.Substring(0, raw.Length - 1);
                         }
                         else
                         {
-                            bt = LineBreakType.AutoWrap;
+                            breakType = LineBreakType.AutoWrap;
                         }
                     }
                     else
@@ -151,19 +151,19 @@ public partial class PptComService : IPptComService
                     string prefix = "";
                     int indentLevel = 1;
                     float fontSize = 12f;
-                    if (paraIndex < custAttrs.Count)
+                    if (paraIndex < paragraphAttrs.Count)
                     {
-                        indentLevel = custAttrs[paraIndex].indentLevel;
-                        fontSize = custAttrs[paraIndex].fontSize;
+                        indentLevel = paragraphAttrs[paraIndex].indentLevel;
+                        fontSize = paragraphAttrs[paraIndex].fontSize;
                         if (firstLineOfPara)
                         {
-                            prefix = custAttrs[paraIndex].text;
+                            prefix = paragraphAttrs[paraIndex].text;
                         }
                     }
 
-                    lines.Add(new TextLineInfo(i, displayText, bt, prefix, indentLevel, fontSize));
+                    lines.Add(new TextLineInfo(i, displayText, breakType, prefix, indentLevel, fontSize));
 
-                    if (bt == LineBreakType.Enter)
+                    if (breakType == LineBreakType.Enter)
                     {
                         paraIndex++;
                         firstLineOfPara = true;

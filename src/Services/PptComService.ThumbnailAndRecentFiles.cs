@@ -10,7 +10,7 @@ using Microsoft.Win32;
 namespace ValdeVo.Services;
 
 /// <summary>
-/// § 4.2 P3 — tarayıcı sekmesindeki "Açık Sunumlar" listesinin PowerPoint entegrasyonu: slayt küçük önizlemesini STA thread'de PowerPoint'in kendi
+/// Tarayıcı sekmesindeki "Açık Sunumlar" listesinin PowerPoint entegrasyonu: slayt küçük önizlemesini STA thread'de PowerPoint'in kendi
 /// Slide.Export'u ile geçici bir PNG dosyası olarak üretir; GetRecentFiles ise PowerPoint'in HKCU\Software\Microsoft\Office\{sürüm} altındaki
 /// "File MRU" kayıt defterinden diskte bulunan dosyaları okuyup en yeni 20 tanesini döndürür.
 /// </summary>
@@ -22,7 +22,7 @@ public partial class PptComService : IPptComService
             dynamic app = GetOrCreateInstance();
             dynamic? existing = FindOpenPresentation(app, presentationPath);
             bool opened = existing is null;
-            dynamic? pres = existing ?? OpenOwned(app, presentationPath, -1, 0, 0);
+            dynamic? pres = existing ?? OpenOwned(app, presentationPath, MsoTrue, MsoFalse, MsoFalse);
 
             try
             {

@@ -12,15 +12,15 @@ namespace ValdeVo.Services
         {
             if (!IsWatched(prs)) return;
 
-            int deletedType = 0;
+            int selectionType = 0;
             try
             {
                 if ((int)prs.Windows.Count > 0)
-                    deletedType = (int)prs.Windows[1].Selection.Type;
+                    selectionType = (int)prs.Windows[1].Selection.Type;
             }
             catch { return; }
 
-            if (deletedType == 2 || deletedType == 3)
+            if (selectionType == 2 || selectionType == 3)
                 throw new PptUserInterventionException();
         }
 
@@ -60,8 +60,8 @@ namespace ValdeVo.Services
                 try
                 {
                     dynamic selection = target.Windows[1].Selection;
-                    int t = (int)selection.Type;
-                    if (t == 2 || t == 3) // фигуры, текст
+                    int selectionType = (int)selection.Type;
+                    if (selectionType == 2 || selectionType == 3) // фигуры, текст
                         selection.Unselect();
                 }
                 catch { /* выделение не зафиксировано — действия не требуется */ }

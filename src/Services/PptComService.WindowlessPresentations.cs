@@ -23,12 +23,11 @@ namespace ValdeVo.Services
             => RunOnSta(() =>
             {
                 var result = new List<Models.OpenPresentationInfo>();
-                var active = TryGetActiveInstance();
-                if (active == null)
-                    return (IReadOnlyList<Models.OpenPresentationInfo>)result;
+                var app = TryGetActiveInstance();
+                if (app == null)
+                    return result;
 
-                dynamic pres = active;
-                foreach (dynamic p in pres.Presentations)
+                foreach (dynamic p in app.Presentations)
                 {
                     try
                     {
@@ -48,7 +47,7 @@ namespace ValdeVo.Services
                             continue;
 
                         bool readOnly = false;
-                        try { readOnly = (int)p.ReadOnly == -1; } catch { }
+                        try { readOnly = (int)p.ReadOnly == MsoTrue; } catch { }
                         result.Add(new Models.OpenPresentationInfo(
                             (string)p.Name,
                             path,
@@ -63,7 +62,7 @@ namespace ValdeVo.Services
                         // rather than fail the whole listing.
                     }
                 }
-                return (IReadOnlyList<Models.OpenPresentationInfo>)result;
+                return result;
             }, nameof(ListWindowlessPresentations));
         #endregion
     }

@@ -12,13 +12,12 @@ public partial class PptComService : IPptComService
 
 		dynamic? app = TryGetActiveInstance();
 		if (app is null)
-			return (IReadOnlyList<OpenPresentationInfo>)results;
+			return results;
 
 		string activePath = "";
 		try
 		{
-			int wc = (int)app.Windows.Count;
-			if (wc > 0)
+			if ((int)app.Windows.Count > 0)
 				activePath = (string)app.ActiveWindow.Presentation.FullName;
 		}
 		catch { }
@@ -33,8 +32,8 @@ public partial class PptComService : IPptComService
 				string path = (string)pres.FullName;
 
 				bool isSaved = ((string)pres.Path).Length > 0;
-				bool isFromReadView = false;
-				try { isFromReadView = (int)pres.ReadOnly == -1; } catch { }
+				bool isReadOnly = false;
+				try { isReadOnly = (int)pres.ReadOnly == MsoTrue; } catch { }
 
 				results.Add(new OpenPresentationInfo(
 					Name: (string)pres.Name,
@@ -42,12 +41,12 @@ public partial class PptComService : IPptComService
 					SlideCount: (int)pres.Slides.Count,
 					IsActive: string.Equals(path, activePath, StringComparison.OrdinalIgnoreCase),
 					IsSaved: isSaved,
-					IsReadOnly: isFromReadView));
+					IsReadOnly: isReadOnly));
 			}
 			catch { }
 		}
 
-		return (IReadOnlyList<OpenPresentationInfo>)results;
+		return results;
 	}, nameof(ListOpenWindows));
 
 	public void ActivatePresentation(string presentationPath)

@@ -92,8 +92,7 @@ public partial class PptComService : IPptComService
         object existing = FindOpenPresentation(app, path);
         if (existing != null)
         {
-            var reusedPresentation = existing;
-            var reused = Owned.Find(x => ReferenceEquals(x.Presentation, reusedPresentation));
+            var reused = Owned.Find(x => ReferenceEquals(x.Presentation, existing));
             if (reused != null) LogOwned("open-reused-owned", reused);
             else PptDiagnosticLog.Event("open-reused-unowned", new { path, operation = CurrentOperation, caller = CurrentCaller });
             return existing;
@@ -128,8 +127,7 @@ public partial class PptComService : IPptComService
     static void SafeClose(object? prs)
     {
         if (prs == null) return;
-        var found = prs;
-        var owned = Owned.Find(x => ReferenceEquals(x.Presentation, found));
+        var owned = Owned.Find(x => ReferenceEquals(x.Presentation, prs));
         if (owned == null)
         {
             PptDiagnosticLog.Event("close-skipped-unowned", new { operation = CurrentOperation, caller = CurrentCaller });
