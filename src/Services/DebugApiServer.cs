@@ -105,7 +105,7 @@ public class DebugApiServer
                 ("GET",  "/api/images")       => await HandleImageList(ctx),
                 ("POST", "/api/images/replace") => await HandleImageReplace(ctx),
                 ("POST", "/api/set-shape-text") => await HandleSetShapeText(ctx),
-                // v2.2 편집권 — 도형 목록/포맷/줄바꿈
+                // 편집권 — 도형 목록/포맷/줄바꿈
                 ("GET",  "/api/shapes")       => await HandleListShapes(ctx),
                 ("GET",  "/api/line-breaks")  => await HandleLineBreaks(ctx),
                 ("POST", "/api/shapes/rename")   => await HandleShapeEdit(ctx, ShapeRename),
@@ -666,7 +666,7 @@ public class DebugApiServer
         return new { ok = true, slide, shape };
     }
 
-    // ── A-2 핸들러 ────────────────────────────────────────────────────────────
+    // ── 노드·슬라이드 요약 핸들러 ─────────────────────────────────────────────
 
     /// <summary>GET /api/node/{nodeId} — 노드 상세 정보</summary>
     private async Task<object> HandleNodeDetail(HttpListenerContext ctx, string path)

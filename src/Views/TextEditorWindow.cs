@@ -15,7 +15,7 @@ using ValdeVo.Services;
 namespace ValdeVo.Views
 {
     /// <summary>
-    /// 텍스트 전문 편집창 (M3').
+    /// 텍스트 전문 편집창.
     /// 슬라이드의 모든 문단을 [ID] 태그 형태로 한 번에 보여주고,
     /// 사용자가 문단 단위 Diff 프리뷰로 검토한 뒤 반영합니다.
     /// </summary>
@@ -25,7 +25,7 @@ namespace ValdeVo.Views
         private readonly Dictionary<(int, string), PptSlideInfo> _shapeLookup;
         private readonly string _originalBody;
 
-        // 방식 A — 내보내기
+        // 내보내기
         private const string Prompt =
  @"# 아래는 PPT의 문단별 텍스트입니다. 요청에 맞게 수정해 주세요.
 - 수정이 필요한 항목만 ""ID: 새 텍스트"" 형식으로 답해 주세요.
@@ -119,7 +119,7 @@ namespace ValdeVo.Views
             Close();
         }
 
-        // 예상 overflow 판정 (INV-4) — 도형별로 최종 문단을 만들어 판정
+        // 예상 overflow 판정 — 도형별로 최종 문단을 만들어 판정
         private void AnnotateOverflow(List<ParagraphChange> changes)
         {
             foreach (var group in changes.GroupBy(c => (c.SlideIndex, c.ShapeName)))
