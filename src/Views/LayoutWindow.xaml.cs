@@ -176,7 +176,7 @@ public partial class LayoutWindow : Window
                     3 => textX + (textAvailWidth - w),     // 오른쪽
                     _ => textX
                 };
-                float cy = lineTop + (float)lineHeight / 2;
+                float cy = lineTop + lineHeight / 2;
 
                 if (line.HasBullet)
                 {
