@@ -358,7 +358,7 @@ public class DebugApiServer
 
         if (!body.TryGetProperty("slides", out var slidesEl))
             return new { error = "missing 'slides'" };
-        bool smartTrim = body.TryGetProperty("smartTrim", out var stEl2) && stEl2.GetBoolean();
+        bool smartTrim = body.TryGetProperty("smartTrim", out var stEl) && stEl.GetBoolean();
 
         string presentationPath = _vm.SelectedPresentation.Path;
         var results = new List<object>();

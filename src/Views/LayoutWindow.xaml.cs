@@ -167,7 +167,7 @@ public partial class LayoutWindow : Window
             for (int i = 0; i < lines.Count; i++)
             {
                 var line = lines[i];
-                float charH2 = Math.Max(line.FontSize * glyphAspect, 5f);
+                float glyphH = Math.Max(line.FontSize * glyphAspect, 5f);
                 float w = Math.Max(textAvailWidth * line.WidthRatio, 6f);
                 float textX = shape.Left + padX + strokeX;
                 float x = line.Alignment switch
@@ -199,11 +199,11 @@ public partial class LayoutWindow : Window
                     var mark = new System.Windows.Shapes.Rectangle
                     {
                         Width = markW,
-                        Height = charH2,
+                        Height = glyphH,
                         Fill = lineBrush
                     };
                     Canvas.SetLeft(mark, x - markW);
-                    Canvas.SetTop(mark, cy - charH2 / 2);
+                    Canvas.SetTop(mark, cy - glyphH / 2);
                     LayoutCanvas.Children.Add(mark);
                 }
 
@@ -225,11 +225,11 @@ public partial class LayoutWindow : Window
                     var mark = new System.Windows.Shapes.Rectangle
                     {
                         Width = markW,
-                        Height = charH2,
+                        Height = glyphH,
                         Fill = lineBrush
                     };
                     Canvas.SetLeft(mark, x + w);
-                    Canvas.SetTop(mark, cy - charH2 / 2);
+                    Canvas.SetTop(mark, cy - glyphH / 2);
                     LayoutCanvas.Children.Add(mark);
                 }
                 lineTop += pitch;
