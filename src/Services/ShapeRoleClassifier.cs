@@ -86,12 +86,12 @@ public static class ShapeRoleClassifier
         var text = shape.FullText.Trim();
 
         // Shape 이름에 "Slide Number" / "슬라이드 번호"
-        if (name.Contains("Slide Number", System.StringComparison.OrdinalIgnoreCase) ||
-            name.Contains("슬라이드 번호", System.StringComparison.Ordinal))
+        if (name.Contains("Slide Number", StringComparison.OrdinalIgnoreCase) ||
+            name.Contains("슬라이드 번호", StringComparison.Ordinal))
             return ShapeRole.PageNumber;
 
-        if (name.Contains("Footer", System.StringComparison.OrdinalIgnoreCase) ||
-            name.Contains("바닥글", System.StringComparison.Ordinal))
+        if (name.Contains("Footer", StringComparison.OrdinalIgnoreCase) ||
+            name.Contains("바닥글", StringComparison.Ordinal))
             return ShapeRole.Footer;
 
         // 순수 숫자 짧은 텍스트 = 페이지 번호
@@ -103,14 +103,14 @@ public static class ShapeRoleClassifier
             return ShapeRole.Chapter;
 
         // Shape 이름에 "Title" / "제목"
-        if (name.Contains("Title", System.StringComparison.OrdinalIgnoreCase) ||
-            name.Contains("제목", System.StringComparison.Ordinal))
+        if (name.Contains("Title", StringComparison.OrdinalIgnoreCase) ||
+            name.Contains("제목", StringComparison.Ordinal))
             return ShapeRole.Title;
 
         // 슬라이드 내 최대 폰트 = Title 후보
         if (shape.FontSize > 0 &&
             slideMaxFont.TryGetValue(shape.SlideIndex, out var maxFont) &&
-            System.Math.Abs(shape.FontSize - maxFont) < 0.5f &&
+            Math.Abs(shape.FontSize - maxFont) < 0.5f &&
             shape.LineCount <= 3)
             return ShapeRole.Title;
 

@@ -40,7 +40,7 @@ public static class ShapeRoleLabelStore
     }
 
     /// <summary>배치 저장</summary>
-    public static void SaveMany(System.Collections.Generic.IEnumerable<ShapeRoleLabel> labels)
+    public static void SaveMany(IEnumerable<ShapeRoleLabel> labels)
     {
         try
         {
