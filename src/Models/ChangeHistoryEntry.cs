@@ -1,7 +1,7 @@
 namespace ValdeVo.Models;
 
 /// <summary>
-/// 작업 이력 항목 — v2.9.4 CHANGELOG.md 별도 파일 기록.
+/// 작업 이력 항목 — 별도 파일(history.jsonl) 기록.
 /// 매 수정 작업(텍스트 변경 적용 / 자동 축소 등)을 1건씩 기록한다.
 /// </summary>
 public record ChangeHistoryEntry(

@@ -8,7 +8,7 @@ namespace ValdeVo.Models;
 /// </summary>
 public partial class ParagraphChange : ObservableObject
 {
-    /// <summary>방 식별자. 키 후보 표기 = S{슬라이드}:N{도형이름}:{문단(1)} (친화 §1.2-B).</summary>
+    /// <summary>방 식별자. 키 후보 표기 = S{슬라이드}:N{도형이름}:{문단(1)}.</summary>
     public required string Id { get; init; }
     public required int SlideIndex { get; init; }
     public required string ShapeName { get; init; }

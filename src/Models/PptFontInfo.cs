@@ -12,7 +12,7 @@ public record PptFontInfo(
     public string FontDisplay => $"{FontName} {FontSize}pt{(IsBold ? " B" : "")}";
     public string AllowedIcon => IsAllowed ? "✅" : "⚠\uFE0F";
 
-    /// <summary>글꼴 이름과 도형 이름만 아는 항목(2.8.19.0 의 ListSlideFonts).</summary>
+    /// <summary>글꼴 이름과 도형 이름만 아는 항목(ListSlideFonts).</summary>
     public PptFontInfo(string fontName, string shapeName)
         : this(0, shapeName, "", fontName, 0f, false, false) { }
 }

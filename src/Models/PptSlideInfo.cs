@@ -1,7 +1,7 @@
 namespace ValdeVo.Models;
 
 /// <summary>
-/// PPT 파일의 슬라이드 정보 (Modern Type System 적용)
+/// PPT 파일의 슬라이드 정보
 /// </summary>
 public record PptSlideInfo(
     int SlideIndex,

@@ -1,7 +1,7 @@
 namespace ValdeVo.Models;
 
 /// <summary>
-/// Recent .pptx 파일 정보 (Modern record type)
+/// Recent .pptx 파일 정보
 /// </summary>
 public record RecentPptxFile(string Name, string FullPath, DateTime ModifiedAt, long FileSizeBytes)
 {
