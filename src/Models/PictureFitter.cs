@@ -298,10 +298,10 @@ public static class PictureFitter
     public static (float pictureWidth, float pictureHeight, float offsetX, float offsetY)
         ToCropObject(BoxF shape, CropFractions crop)
     {
-        float visibleWi = 1 - crop.Left - crop.Right;
-        float visibleHi = 1 - crop.Top - crop.Bottom;
-        float pictureWidth = shape.Width / visibleWi;
-        float pictureHeight = shape.Height / visibleHi;
+        float visibleW = 1 - crop.Left - crop.Right;
+        float visibleH = 1 - crop.Top - crop.Bottom;
+        float pictureWidth = shape.Width / visibleW;
+        float pictureHeight = shape.Height / visibleH;
         return (pictureWidth, pictureHeight,
             pictureWidth * (crop.Right - crop.Left) / 2,
             pictureHeight * (crop.Bottom - crop.Top) / 2);

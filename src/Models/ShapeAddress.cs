@@ -10,7 +10,7 @@ public sealed record ShapeAddress(
     int? Row = null, int? Col = null, int? Id = null)
 {
     private static readonly Regex CellSuffix = new(@"^(.+?)\s+\[R(\d+)C(\d+)\]$");
-    private static readonly Regex Occurrence_ = new(@"^(.+)#(\d+)$");
+    private static readonly Regex OccurrenceSuffix = new(@"^(.+)#(\d+)$");
     private static readonly Regex IdForm = new(@"^@(\d+)$");
 
     public static ShapeAddress Parse(string address)
@@ -33,7 +33,7 @@ public sealed record ShapeAddress(
         var parts = raw.Split('/');
         var last = parts[^1];
         var occ = 1;
-        var m = Occurrence_.Match(last);
+        var m = OccurrenceSuffix.Match(last);
         if (m.Success && int.Parse(m.Groups[2].Value) >= 1)
         {
             last = m.Groups[1].Value;

@@ -11,22 +11,22 @@ namespace ValdeVo.Models
         public static int FromHex(string hex)
         {
             string text = hex.Trim().TrimStart('#');
-            if (text.Length != 6 || !int.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var result))
+            if (text.Length != 6 || !int.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rgb))
             {
                 throw new FormatException($"색은 #RRGGBB 형식이어야 합니다: '{hex}'");
             }
-            int num = (result >> 16) & 0xFF;
-            int num2 = (result >> 8) & 0xFF;
-            int num3 = result & 0xFF;
-            return num | (num2 << 8) | (num3 << 16);
+            int red = (rgb >> 16) & 0xFF;
+            int green = (rgb >> 8) & 0xFF;
+            int blue = rgb & 0xFF;
+            return red | (green << 8) | (blue << 16);
         }
 
         public static string ToHex(int ole)
         {
-            int num = ole & 0xFF;
-            int num2 = (ole >> 8) & 0xFF;
-            int num3 = (ole >> 16) & 0xFF;
-            return $"#{num:X2}{num2:X2}{num3:X2}";
+            int red = ole & 0xFF;
+            int green = (ole >> 8) & 0xFF;
+            int blue = (ole >> 16) & 0xFF;
+            return $"#{red:X2}{green:X2}{blue:X2}";
         }
     }
 }
