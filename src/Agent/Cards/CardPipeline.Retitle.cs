@@ -16,12 +16,12 @@ public sealed partial class CardPipeline
         // 머리말(없으면 패널) 위에 있는 글상자 가운데 가장 넓은 것을 제목으로 본다
         var limit = (layout.Header?.Top ?? layout.Panel?.Top ?? 80f) - 5f;
 
-        var title0 = (await Task.Run(() => _ctx.Ppt.ListShapes(_ctx.WorkingPath, slide), ct))
+        var titleShape = (await Task.Run(() => _ctx.Ppt.ListShapes(_ctx.WorkingPath, slide), ct))
             .Where(s => s.HasText && s.Top < limit)
             .OrderByDescending(s => s.Width)
             .FirstOrDefault();
-        if (title0 == null) return;
-        var address = CardLayoutAnalyzer.Addr(title0);
+        if (titleShape == null) return;
+        var address = CardLayoutAnalyzer.Addr(titleShape);
 
         var current = (await Task.Run(() => _ctx.Ppt.GetShapeInfo(_ctx.WorkingPath, slide, address), ct))
             ?.FullText.TrimEnd('\r') ?? "";

@@ -67,11 +67,11 @@ public sealed partial class CardPipeline
                 // 현재 요청의 카드 번호가 전부 있는지(대화 요약·발췌에서 긁어온 문서만 남는 일을 막는다)
                 var marker = userRequest.LastIndexOf("현재 요청: ", StringComparison.Ordinal);
                 var current = marker < 0 ? userRequest : userRequest[marker..];
-                var present = CardJobExtractor.MissingNumbers(current, extracted);
+                var missing = CardJobExtractor.MissingNumbers(current, extracted);
 
-                if (present.Count > 0 && attempt < 2)
+                if (missing.Count > 0 && attempt < 2)
                 {
-                    problem = "요청의 카드 " + string.Join(", ", present) + "번이 빠졌다";
+                    problem = "요청의 카드 " + string.Join(", ", missing) + "번이 빠졌다";
                     continue;
                 }
 
@@ -105,16 +105,14 @@ public sealed partial class CardPipeline
     {
         var plan = await PrepareAsync(job, ct);
         var report = new StringBuilder(plan.Report);
-        CardPipeline.CardPlan p = plan;
-        var briefs = await BriefAllAsync(p.AllCards, p.Budgets, ct);
+        var briefs = await BriefAllAsync(plan.AllCards, plan.Budgets, ct);
 
-        Status($"카드 {p.AllCards.Count}장 문안을 쓰는 중");
-        var drafts = await WriteAsync(p, briefs, report, ct);
+        Status($"카드 {plan.AllCards.Count}장 문안을 쓰는 중");
+        var drafts = await WriteAsync(plan, briefs, report, ct);
 
-        var localReport = report?.ToString();
-        var applied = await ApplyAsync(p, drafts, ct);
+        var applied = await ApplyAsync(plan, drafts, ct);
 
-        return localReport + applied;
+        return report.ToString() + applied;
     }
 
     /// <summary>외부 답변 모드용. 사용자가 붙여넣은 답만 가지고 레이아웃에 맞춰 적용한다.</summary>
@@ -143,12 +141,10 @@ public sealed partial class CardPipeline
     {
         var report = new StringBuilder();
         var plan = pending.Plan;
-        CardPipeline.CardPlan plan1 = plan;
-        var briefs = await BriefAllAsync(plan1.AllCards, plan1.Budgets, ct);
-        var drafts = await WriteAsync(plan1, briefs, report, ct);
-        var localReport = report?.ToString();
-        var applied = await ApplyAsync(plan1, drafts, ct);
-        return localReport + applied;
+        var briefs = await BriefAllAsync(plan.AllCards, plan.Budgets, ct);
+        var drafts = await WriteAsync(plan, briefs, report, ct);
+        var applied = await ApplyAsync(plan, drafts, ct);
+        return report.ToString() + applied;
     }
 
     /// <summary>모델과 사양에서 작업 계획을 세운다(문안은 쓰지 않는다).</summary>
