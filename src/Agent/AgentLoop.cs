@@ -155,26 +155,19 @@ public sealed class AgentLoop
             }
             if (session.Context.FinishSummary is { } rawReport)
             {
-                string doneMessage = rawReport;
-                int doneTurns = turn;
-                LlmUsage doneUsage = runUsage;
                 IReadOnlyList<LintIssue> doneIssues = finishIssues
                     ?? await LintTouchedAsync(session.Context, cancellationToken);
-                return Finish(AgentStopReason.Finished, doneMessage, doneTurns, doneUsage, doneIssues);
+                return Finish(AgentStopReason.Finished, rawReport, turn, runUsage, doneIssues);
             }
             if (options.MaxSessionTokens > 0 && session.Usage.TotalTokens >= options.MaxSessionTokens)
             {
-                int stopTurn = turn;
-                LlmUsage stopUsage = runUsage;
                 IReadOnlyList<LintIssue> stopIssues = await LintTouchedAsync(session.Context, cancellationToken);
-                return Finish(AgentStopReason.TokenLimit, "세션 토큰 상한에 도달해 멈췄습니다.", stopTurn, stopUsage, stopIssues);
+                return Finish(AgentStopReason.TokenLimit, "세션 토큰 상한에 도달해 멈췄습니다.", turn, runUsage, stopIssues);
             }
         }
         string stopTextOut = $"{options.MaxTurns}턴 상한에 도달해 멈췄습니다.";
-        int stopTurnOut = options.MaxTurns;
-        LlmUsage stopUsageOut = runUsage;
         IReadOnlyList<LintIssue> stopIssuesOut = await LintTouchedAsync(session.Context, cancellationToken);
-        return Finish(AgentStopReason.TurnLimit, stopTextOut, stopTurnOut, stopUsageOut, stopIssuesOut);
+        return Finish(AgentStopReason.TurnLimit, stopTextOut, options.MaxTurns, runUsage, stopIssuesOut);
     }
 
     public const string ElidedPrefix = "[이전 도구 결과 생략";
