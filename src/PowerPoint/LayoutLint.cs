@@ -13,7 +13,7 @@ namespace ValdeVo.PowerPoint;
 /// <summary>슬라이드 하나의 전체 측정값. <see cref="SlideLintCollector"/>가 만든다.</summary>
 public sealed record LintSlide(int SlideIndex, IReadOnlyList<LintShape> Shapes);
 
-/// <summary>검사 기준. 팩트는 <see cref="PptRules"/>에서 온다(0.26.21 — <c>Settings.Current.Rules</c> 주입).
+/// <summary>검사 기준. 팩트는 <see cref="PptRules"/>에서 온다(<c>Settings.Current.Rules</c> 주입).
 /// 이건 <see cref="PptRules"/>에 없는 값과, 기술 코드·스캐너가 들어갈 때 덮어 쓰는 값.</summary>
 public sealed record LintSettings(
     int OrphanMaxChars = 4,
@@ -69,7 +69,7 @@ public static class LayoutLint
         return issues;
     }
 
-    /// <summary>기준 디크와 크기·글이 그대로인 도형 — 템플릿 그대로라 여기서 검사할 게 없다(0.26.22).</summary>
+    /// <summary>기준 디크와 크기·글이 그대로인 도형 — 템플릿 그대로라 여기서 검사할 게 없다.</summary>
     public static bool Unchanged(LintShape shape, LintSlide? baseline)
     {
         var reference = shape.Counterpart(baseline);
@@ -182,17 +182,17 @@ public static class LayoutLint
     /// <summary>새로 만든 도형이 다른 도형과 겹치면 짚는다. 한쪽이 다른 쪽을 품는 겹침은 설계라 짚지 않는다.</summary>
     private static void CheckOverlaps(LintSlide slide, LintSettings settings, List<LintIssue> issues)
     {
-        foreach (var line in slide.Shapes.Where(s => s.IsAdded))
+        foreach (var added in slide.Shapes.Where(s => s.IsAdded))
         foreach (var other in slide.Shapes)
         {
-            if (other == line || other.Address == line.Address) continue;
-            var ox = Math.Min(line.Left + line.Width, other.Left + other.Width) - Math.Max(line.Left, other.Left);
-            var oy = Math.Min(line.Top + line.Height, other.Top + other.Height) - Math.Max(line.Top, other.Top);
+            if (other == added || other.Address == added.Address) continue;
+            var ox = Math.Min(added.Left + added.Width, other.Left + other.Width) - Math.Max(added.Left, other.Left);
+            var oy = Math.Min(added.Top + added.Height, other.Top + other.Height) - Math.Max(added.Top, other.Top);
             if (ox <= settings.OverlapTolerance || oy <= settings.OverlapTolerance) continue;
-            if (Contains(other, line, settings.OverlapTolerance)) continue;
+            if (Contains(other, added, settings.OverlapTolerance)) continue;
             issues.Add(new LintIssue(LintRule.Overlap,
-                line.Address,
-                $"{line.Address}가 {other.Address}와 {ox:0.#}×{oy:0.#}pt 겹침"));
+                added.Address,
+                $"{added.Address}가 {other.Address}와 {ox:0.#}×{oy:0.#}pt 겹침"));
         }
     }
 
