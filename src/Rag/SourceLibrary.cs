@@ -260,11 +260,11 @@ public sealed class SourceLibrary : ISourceLibrary
         var entries = new StringBuilder($"{name} 목차 (전체 {count}쪽)\n");
         // 같은 절이 여러 쪽에 걸치면 한 줄로 묶어 쪽 범위로 적는다. 제목 없는 쪽은 앞 절에 붙인다.
         // 150줄을 넘으면 나머지는 개수만 알린다.
-        int start = 0, last = 0, entries2 = 0;
+        int start = 0, last = 0, sectionCount = 0;
         string? current = null;
         void Flush()
         {
-            if (current is null || ++entries2 > 150)
+            if (current is null || ++sectionCount > 150)
             {
                 return;
             }
@@ -288,9 +288,9 @@ public sealed class SourceLibrary : ISourceLibrary
         }
 
         Flush();
-        if (entries2 > 150)
+        if (sectionCount > 150)
         {
-            entries.Append($"…(절 {entries2 - 150}개 더 있음. search_source로 절 제목을 검색하세요)\n");
+            entries.Append($"…(절 {sectionCount - 150}개 더 있음. search_source로 절 제목을 검색하세요)\n");
         }
 
         return entries.ToString();
@@ -455,17 +455,17 @@ public sealed class SourceLibrary : ISourceLibrary
             sections.Add((title, current));
         }
 
-        var pages2 = new List<SourcePage>();
+        var pages = new List<SourcePage>();
         foreach (var (sectionTitle, raw) in sections)
         {
             // 나누어진 쪽도 모두 같은 절 제목을 쓴다.
             foreach (var piece in ChunkAtBlankLines(raw.ToString(), MaxSectionChars))
             {
-                pages2.Add(new SourcePage(pages2.Count + 1, sectionTitle, piece));
+                pages.Add(new SourcePage(pages.Count + 1, sectionTitle, piece));
             }
         }
 
-        return pages2;
+        return pages;
     }
 
     /// <summary>"## 3쪽" 같은 쪽 표지가 셋 이상이면 표지마다 쪽을 나눈다. 아니면 null.</summary>
