@@ -140,23 +140,23 @@ public sealed class ScheduleRenderer
         if (tableStyle)
         {
             var gridTexts = gridData.Where((_, i) => i != 1).ToList();
-            var dayMerges = merges.Select(m => m.Row2 > 2 ? m with { Row = m.Row - 1, Row2 = m.Row2 - 1 }
-                                                          : m with { Row = 1, Row2 = 1 }).Where(m => m.Row2 > m.Row || m.Column2 > m.Column).ToList();
-            var dayStyles = cellStyles.Where(x => x.Row != 2).Select(x => x.Row > 2 ? x with { Row = x.Row - 1 } : x).ToList();
+            var tableMerges = merges.Select(m => m.Row2 > 2 ? m with { Row = m.Row - 1, Row2 = m.Row2 - 1 }
+                                                            : m with { Row = 1, Row2 = 1 }).Where(m => m.Row2 > m.Row || m.Column2 > m.Column).ToList();
+            var tableCellStyles = cellStyles.Where(x => x.Row != 2).Select(x => x.Row > 2 ? x with { Row = x.Row - 1 } : x).ToList();
             var made = _ppt.AddTable(_presentationPath, slide, new TableRequest(
                 area.Left, area.Top, unitTotal, gridTexts,
                 widths, 20f, textPt, options.FontName,
                 1, options.HeaderFill, "#FFFFFF",
                 options.TextColor, null, options.BandFill, null,
-                0.5f, aligns, dayMerges,
-                dayStyles, new[] { rowH * 2 }.Concat(Enumerable.Repeat(bodyRowH, body.Count)).ToArray(),
+                0.5f, aligns, tableMerges,
+                tableCellStyles, new[] { rowH * 2 }.Concat(Enumerable.Repeat(bodyRowH, body.Count)).ToArray(),
                 4f, prefix + "_표"));
             // 표의 머리 한 행을 연·기간 두 행으로 나눠 본다.
-            var tailHeight = made.RowHeights[0] / 2;
+            var headerRowHeight = made.RowHeights[0] / 2;
             outerTable = made with
             {
-                RowTops = new[] { made.RowTops[0], made.RowTops[0] + tailHeight }.Concat(made.RowTops.Skip(1)).ToArray(),
-                RowHeights = new[] { tailHeight, tailHeight }.Concat(made.RowHeights.Skip(1)).ToArray()
+                RowTops = new[] { made.RowTops[0], made.RowTops[0] + headerRowHeight }.Concat(made.RowTops.Skip(1)).ToArray(),
+                RowHeights = new[] { headerRowHeight, headerRowHeight }.Concat(made.RowHeights.Skip(1)).ToArray()
             };
         }
         else
@@ -176,8 +176,8 @@ public sealed class ScheduleRenderer
                     if (mergedCells.Contains((r, c))) continue;
                     var m = merges.FirstOrDefault(m => m.Row == r && m.Column == c) ?? new TableMerge(r, c, r, c);
                     var cs = cellStyles.LastOrDefault(x => x.Row == r && x.Column == c);
-                    var isZone = r <= 2;
-                    var fill = cs?.Fill ?? (isZone ? options.HeaderFill : null);
+                    var isHeader = r <= 2;
+                    var fill = cs?.Fill ?? (isHeader ? options.HeaderFill : null);
                     var text = gridData[r - 1][c - 1];
                     if (fill == null && text.Length == 0) continue;
                     var x = overlayColLefts[c - 1];
@@ -187,9 +187,9 @@ public sealed class ScheduleRenderer
                     overlay.Add(new TextShapeRequest(text,
                         x, y, w, h, $"{prefix}_단계{r}_{c}", TextShapeKind.Rectangle, fill,
                         options.FontName, cs?.FontSize ?? textPt,
-                        cs?.Bold ?? isZone,
-                        cs?.FontColor ?? (isZone ? "#FFFFFF" : options.TextColor), false,
-                        null, 4f, cs?.Align ?? (isZone ? TextAlign.Center : aligns[c - 1]), null,
+                        cs?.Bold ?? isHeader,
+                        cs?.FontColor ?? (isHeader ? "#FFFFFF" : options.TextColor), false,
+                        null, 4f, cs?.Align ?? (isHeader ? TextAlign.Center : aligns[c - 1]), null,
                         0.75f));
                 }
             }
@@ -202,7 +202,6 @@ public sealed class ScheduleRenderer
         var gridRight = gridLeft + periodW * periods.Count;
 
         // ── 기간 머리(연·기간), 홀수 행 띠, 눈금선, 바깥 테두리.
-        overlay = new List<TextShapeRequest>(overlay);
         int n = 0;
         string Key() => $"{prefix}_{++n}";
         void Line(float x1, float x2, float y, string color, float w = 0.5f) =>
@@ -354,10 +353,9 @@ public sealed class ScheduleRenderer
         var ids = _ppt.AddTextShapes(_presentationPath, slide, overlay);
         var groupId = ids.Count < 2 ? ids.FirstOrDefault() ?? ""
             : _ppt.GroupShapes(_presentationPath, slide, ids, prefix + "_막대");
-        var start0 = periods[0].Start;
         var lastPeriod = periods[^1];
         var periodUnit = periods[0].Label.EndsWith('Q') ? "분기" : "월";
-        var message = $"일정표({(tableStyle ? "표형" : inBar ? "막대 안 이름형" : "간트형")}): 구분 {doc.Groups.Count}개·항목 {doc.AllTasks.Count()}개·마일스톤 {doc.MilestoneGroups.Sum(m => m.Milestones.Count)}개, {start0:yyyy-MM}~{lastPeriod.End.AddDays(-1):yyyy-MM}({periodUnit} {periods.Count}칸). {(tableStyle ? $"표 '{outerTable.Name}', " : "")}도형 {ids.Count}개, 그룹 '{groupId}'";
+        var message = $"일정표({(tableStyle ? "표형" : inBar ? "막대 안 이름형" : "간트형")}): 구분 {doc.Groups.Count}개·항목 {doc.AllTasks.Count()}개·마일스톤 {doc.MilestoneGroups.Sum(m => m.Milestones.Count)}개, {periods[0].Start:yyyy-MM}~{lastPeriod.End.AddDays(-1):yyyy-MM}({periodUnit} {periods.Count}칸). {(tableStyle ? $"표 '{outerTable.Name}', " : "")}도형 {ids.Count}개, 그룹 '{groupId}'";
         return new ScheduleResult(groupId, outerTable.Name, body.Count, periods.Count, ids.Count, message);
 
         // 기간 칸의 왼쪽 가장자리.
