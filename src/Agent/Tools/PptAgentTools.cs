@@ -1093,7 +1093,7 @@ public static class PptAgentTools
     public static async Task<IReadOnlyList<LintIssue>> LintAsync(AgentToolContext ctx, int slide, int? baselineSlide,
         CancellationToken ct)
     {
-        var added = ctx.AddedShapes.Where(a => a.Item1 == slide).Select(a => a.Item2).ToHashSet();
+        var added = ctx.AddedShapes.Where(a => a.Slide == slide).Select(a => a.Name).ToHashSet();
         var target = await Task.Run(() => SlideLintCollector.Collect(ctx.Ppt, ctx.WorkingPath, slide, added), ct);
         ValdeVo.PowerPoint.LintSlide? baseline = null;
         if (baselineSlide is { } explicitSlide && explicitSlide != slide)
@@ -1126,14 +1126,14 @@ public static class PptAgentTools
     /// </summary>
     private static async Task<string> FillCards(AgentToolContext ctx, JsonElement args, CancellationToken ct)
     {
-        var route = ctx.UserRequest is { Length: > 0 } r ? r : ToolArgs.OptionalString(args, "request")
-                    ?? throw new AgentToolException("request(사용자 요청)가 필요합니다.");
+        var request = ctx.UserRequest is { Length: > 0 } r ? r : ToolArgs.OptionalString(args, "request")
+                      ?? throw new AgentToolException("request(사용자 요청)가 필요합니다.");
         if (ctx.Sources is null || ctx.Sources.Outline(null).StartsWith("첨부된 원문이 없습니다", StringComparison.Ordinal))
         {
             return ctx.FinishSummary = "카드에 채울 원문이 없습니다. [원문 첨부]로 보고서 파일이나 폴더를 붙이거나, 요청에 폴더 경로를 적어 다시 보내 주세요.";
         }
 
-        var result = await new CardPipeline(ctx).RunFromRequestAsync(route, ct);
+        var result = await new CardPipeline(ctx).RunFromRequestAsync(request, ct);
         ctx.FinishSummary = ctx.PendingCards is not null
             ? "작성 요청문을 준비했습니다. [복사]해서 사용하는 고급 모델(ChatGPT·Claude 등)에 붙여넣고, 받은 답을 붙여넣어 [적용]해 주세요.\n" + result
             : "카드 작성을 마쳤습니다. 남은 위반이 있으면 상자를 짚어 후속 요청해 주세요.\n" + result;
