@@ -255,7 +255,7 @@ public sealed partial class CardPipeline
 
         _templateSlide = job.TemplateSlide;
 
-        // 4) 쪽을 전개한다
+        // 쪽을 전개한다
         var filled = new List<(int Slide, string Address, TextBudget Budget, IReadOnlyList<string> Paragraphs)>();
         var insertAfter = job.InsertAfter;
 
@@ -307,17 +307,17 @@ public sealed partial class CardPipeline
             report.Append($"{slide}쪽: 카드 {string.Join("·", spec.Cards.Select(x => x.Number))}\n");
         }
 
-        // 5) 줄 예산을 넘는 상자는 정해 둔 바퀴만큼 다시 쓰게 한다
+        // 줄 예산을 넘는 상자는 정해 둔 바퀴만큼 다시 쓰게 한다
         await FitAsync(filled, report, ct);
 
-        // 6) 품질 점검
+        // 품질 점검
         foreach (var slide in filled.Select(f => f.Slide).Distinct())
         {
             var issues = await PptAgentTools.LintAsync(_ctx, slide, null, ct);
             report.Append($"{slide}쪽 {LayoutLint.Describe(issues)}\n");
         }
 
-        // 7) LLM 사용량
+        // LLM 사용량
         var usage = _ctx.Meter;
         if (usage != null)
             report.Append("LLM 사용: ").Append(UsageMeter.Describe(usage.Snapshot())).Append('\n');
