@@ -246,7 +246,7 @@ public sealed partial class McpToolCatalog
         var path = ResolveFileOnce(file);
 
         bool unblock = ToolArgs.OptionalBool(args, "unblock") == true;
-        var timeout = TimeSpan.FromSeconds(Math.Clamp(ToolArgs.OptionalInt(args, "wait_seconds") ?? MaxSheetRenders, 1, 300));
+        var timeout = TimeSpan.FromSeconds(Math.Clamp(ToolArgs.OptionalInt(args, "wait_seconds") ?? 60, 1, 300));
         _lastOpen = DateTime.UtcNow; // 뒤이은 도구 호출의 짧은 다시 찾기 창
 
         var opened = await Task.Run(() => _ppt.OpenAndWait(path, unblock, timeout, ct), ct);
