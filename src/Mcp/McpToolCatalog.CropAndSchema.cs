@@ -202,7 +202,7 @@ public sealed partial class McpToolCatalog
 
     // ---------------------------------------------------------------- 자리
 
-    private async Task<(BoxF box, string? planned)> ResolveBoxAsync(
+    private async Task<(BoxF box, string? address)> ResolveBoxAsync(
         string path, int slide, JsonElement box, CancellationToken ct)
     {
         if (box.ValueKind == JsonValueKind.String)

@@ -204,8 +204,8 @@ public sealed partial class McpToolCatalog
             : new System.Drawing.Rectangle(0, 0, img.Width, img.Height);
         region.Intersect(new System.Drawing.Rectangle(0, 0, img.Width, img.Height));
         // 풀 때의 기준 크기. 잘린 부분을 버리면 남는 것의 프레임이 바뀐다(비율만은 그대로).
-        var baseWidthEmu = deleteCropped ? src.Frame.Width : info.FullWidth;
-        var intrinsicPx = baseWidthEmu / 72f * dpi;
+        var baseWidth = deleteCropped ? src.Frame.Width : info.FullWidth;
+        var intrinsicPx = baseWidth / 72f * dpi;
         var scale = Math.Min(1f, intrinsicPx / region.Width);  // 슬롯보다 많이 줄이지는 않는다
         var croppedAway = region.Width < img.Width || region.Height < img.Height;
         if (scale > 0.95f && !croppedAway)

@@ -33,13 +33,13 @@ public sealed partial class McpToolCatalog
                 // 계획의 위치를 한 번 풀고, 칸이 같은 줄에 나눌 그림 수로 칸 안을 채우는 그림 칸 계획을 만든다.
                 var target = cells.ValueKind == JsonValueKind.Object && cells.TryGetProperty(line.Cell, out var cv)
                     ? cv : JsonDocument.Parse(JsonSerializer.Serialize(line.Cell)).RootElement;
-                var (box, how) = await ResolveBoxAsync(path, line.Slide, target, ct);
+                var (box, address) = await ResolveBoxAsync(path, line.Slide, target, ct);
                 var (boxes, layout) = LayoutBox(box, line.Images.Count, gap, null, null, null);
 
                 var requests = line.Images.Select((img, i) => WithFocus(new PictureRequest(ImagePath(img.Path),
                     boxes[i].Left, boxes[i].Top, boxes[i].Width, boxes[i].Height, fit, img.Crop), img.Focus, img.Zoom)).ToList();
                 if (dryRun) { rows.Add($"| {line.Slide} | {line.Cell} | 할 일 | {line.Images.Count}장 {layout} → 칸 {box.Left:0.#},{box.Top:0.#} {box.Width:0.#}×{box.Height:0.#} |"); continue; }
-                var (outcome, msg, placed) = await ReplaceInBoxAsync(path, line.Slide, box, how, requests, force, skip, true, ct: ct);
+                var (outcome, msg, placed) = await ReplaceInBoxAsync(path, line.Slide, box, address, requests, force, skip, true, ct: ct);
                 if (outcome == BoxOutcome.Replaced) changedSlides.Add(line.Slide);
                 foreach (var p in placed)
                     if (p.PixelWidth is { } px && PictureFitter.EffectiveDpi(px, p.Width, p.Crop) is { } eff and > 0 and < 150)

@@ -21,7 +21,7 @@ public sealed partial class McpToolCatalog
         // 파일 열기·미리보기 — 에이전트에는 없는 도구.
         Add("list_presentations", "PowerPoint 창에 열린 문서 목록(이름·경로·쪽 수·보고 있는 문서 표시)",
             Schema(), (_, _) => Task.FromResult(ListPresentations()));
-        JsonObject Str(string o) => new() { ["type"] = "string", ["description"] = o };
+        JsonObject Str(string description) => new() { ["type"] = "string", ["description"] = description };
         JsonObject FitSchema(string note) => new()
         {
             ["type"] = "string",
