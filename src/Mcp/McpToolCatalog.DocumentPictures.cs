@@ -13,11 +13,11 @@ using ValdeVo.Services;
 
 namespace ValdeVo.Mcp;
 
-/// <summary>MCP 도구 카탈로그. 모양·설명·오류는 <see cref="Agent.Tools.AgentTools"/>에 있는 것을 그대로 물려받고,
+/// <summary>MCP 도구 카탈로그. 모양·설명·오류는 <see cref="Agent.Tools.PptAgentTools"/>에 있는 것을 그대로 물려받고,
 /// PowerPoint 창이 있어야 하는 몇 가지만 여기서 다시 만든다(MCP는 창과 메뉴가 없는 서버 프로세스라서).</summary>
 public sealed partial class McpToolCatalog
 {
-    /// <summary>image_contact_sheet — 한 번에 받는 그림의 상한.</summary>
+    /// <summary>image_sheet — 한 번에 받는 그림의 상한.</summary>
     public const int MaxSheetImages = 40;
 
     private const string CreditMarker = "그림 출처:";

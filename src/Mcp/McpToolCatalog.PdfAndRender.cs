@@ -14,7 +14,7 @@ using ValdeVo.Services;
 namespace ValdeVo.Mcp;
 
 /// <summary>
-/// bckppt의 MCP 도구 목록. PDF 내보내기처럼 쓰기 작업이 아닌 기능은 같은 서비스에 직접 붙이고,
+/// valdevo의 MCP 도구 목록. PDF 내보내기처럼 쓰기 작업이 아닌 기능은 같은 서비스에 직접 붙이고,
 /// 요청·결과 변환은 아래 <c>ExportPdf</c>에서 합니다.
 /// </summary>
 public sealed partial class McpToolCatalog
