@@ -81,7 +81,7 @@ public static class ConsoleFormatting
             "clear_slide" => new ToolLine("쪽 비우기", Page("slide")),
             "draw_schedule" => new ToolLine(
                 "일정표 그리기",
-                JoinParts(StyleName(Text("style")), Text("slide") is { Length: > 0 } s ? Page("slide") : (Text("after") is { Length: > 0 } ? Text("after") + "쪽 뒤" : ""))),
+                JoinParts(StyleName(Text("style")), Text("slide") is { Length: > 0 } ? Page("slide") : (Text("after") is { Length: > 0 } ? Text("after") + "쪽 뒤" : ""))),
             "remove_blank_lines" => new ToolLine("빈 줄 정리", Range("from_slide", "to_slide")),
             "set_text_color" => new ToolLine("글자색 바꾸기", Page("slide") + Shape()),
             "set_text_format" => new ToolLine("글자 서식 바꾸기", Page("slide") + Shape()),

@@ -90,7 +90,7 @@ public static class PicturePreview
             g.DrawRectangle(border, area.X, area.Y, area.Width, area.Height);
         }
         using var ms = new MemoryStream();
-        canvas!.Save(ms, ImageFormat.Png);
+        canvas.Save(ms, ImageFormat.Png);
         return (ms.ToArray(), sw, sh);
     }
 
