@@ -62,7 +62,7 @@ public sealed class AgentSession : IDisposable
     /// <summary>작업 사본에서 제거한 제한 글꼴.</summary>
     public IReadOnlyList<RestrictedFontRemover.RemovedFont> RemovedFonts { get; private init; } = Array.Empty<RestrictedFontRemover.RemovedFont>();
 
-    /// <summary>작업 사본·기준본을 두는 디렉터리. %LocalAppData%\BckSoft\ValdeVo\work.</summary>
+    /// <summary>작업 사본·기준본을 두는 디렉터리. %LocalAppData%\ZalreRel\ValdeVo\work.</summary>
     public static string DefaultWorkDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalreRel", "ValdeVo", "work");
 

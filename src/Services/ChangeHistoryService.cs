@@ -7,7 +7,7 @@ namespace ValdeVo.Services;
 /// <summary>
 /// JSON-Lines based history log. One entry per line so thousands of entries
 /// can be appended and streamed without rewriting the whole file. File lives
-/// in %LOCALAPPDATA%\BckSoft\ValdeVo\history.jsonl.
+/// in %LOCALAPPDATA%\ZalreRel\ValdeVo\history.jsonl.
 /// </summary>
 public static class ChangeHistoryService
 {

@@ -10,7 +10,7 @@ namespace ValdeVo.Services;
 /// <summary>
 /// 사용자가 태깅한 Shape Role 라벨을 로컬 JSON Lines 파일에 저장/로드.
 ///
-/// 저장 경로: %LocalAppData%\BckSoft\ValdeVo\labels.jsonl
+/// 저장 경로: %LocalAppData%\ZalreRel\ValdeVo\labels.jsonl
 /// 형식: JSON Lines (한 줄 = 라벨 1개)
 /// </summary>
 public static class ShapeRoleLabelStore
