@@ -105,10 +105,10 @@ namespace ValdeVo.Services
                                                 string fontName = cellText.Font.Name;
                                                 float fontSize = (float)cellText.Font.Size;
                                                 bool bold = (int)cellText.Font.Bold == MsoTrue;
-                                                string iconName = string.IsNullOrWhiteSpace(cellContent) ? "(빈 셀)" : cellContent.Substring(0, Math.Min(40, cellContent.Length)).Replace('\r', ' ').Replace('\n', ' ');
+                                                string cellPreview = string.IsNullOrWhiteSpace(cellContent) ? "(빈 셀)" : cellContent.Substring(0, Math.Min(40, cellContent.Length)).Replace('\r', ' ').Replace('\n', ' ');
                                                 bool isAllowed = rules.AllowedFontsSet.Contains(fontName);
 
-                                                var fInfo = new PptFontInfo(slideNumber, cellFullName, iconName, fontName, (float)Math.Round(fontSize, 1), bold, isAllowed);
+                                                var fInfo = new PptFontInfo(slideNumber, cellFullName, cellPreview, fontName, (float)Math.Round(fontSize, 1), bold, isAllowed);
                                                 fontsInfo.Add(fInfo);
                                                 batchFonts.Add(fInfo);
                                             }
@@ -232,9 +232,9 @@ namespace ValdeVo.Services
                             float fSize = (float)textFrame.TextRange.Font.Size;
                             bool bold = (int)textFrame.TextRange.Font.Bold == MsoTrue;
                             bool isAllowed = rules.AllowedFontsSet.Contains(fName);
-                            string typeName = isEmptyText ? "(빈 상자)" : text.Substring(0, Math.Min(40, text.Length)).Replace('\r', ' ').Replace('\n', ' ');
+                            string textPreview = isEmptyText ? "(빈 상자)" : text.Substring(0, Math.Min(40, text.Length)).Replace('\r', ' ').Replace('\n', ' ');
 
-                            var fInfo = new PptFontInfo(slideNumber, shapeName, typeName, fName, (float)Math.Round(fSize, 1), bold, isAllowed);
+                            var fInfo = new PptFontInfo(slideNumber, shapeName, textPreview, fName, (float)Math.Round(fSize, 1), bold, isAllowed);
                             fontsInfo.Add(fInfo);
                             batchFonts.Add(fInfo);
                         }
@@ -281,36 +281,36 @@ namespace ValdeVo.Services
                         }
 
                         // 넘침 검사
-                        float boundH2 = (float)textFrame.TextRange.BoundHeight;
-                        float textH2 = (float)shape.Height;
-                        int lines2 = (int)textFrame.TextRange.Lines.Count;
-                        float fontSz2 = 0;
+                        float shapeBoundH = (float)textFrame.TextRange.BoundHeight;
+                        float shapeTextH = (float)shape.Height;
+                        int shapeLines = (int)textFrame.TextRange.Lines.Count;
+                        float shapeFontSz = 0;
 
-                        bool hasOverflow2 = boundH2 > textH2 + rules.OverflowTolerance;
-                        if (hasOverflow2)
+                        bool shapeOverflow = shapeBoundH > shapeTextH + rules.OverflowTolerance;
+                        if (shapeOverflow)
                         {
                             overflowCount++;
                         }
 
-                        try { fontSz2 = (float)Math.Round((float)textFrame.TextRange.Font.Size, 1); } catch { }
+                        try { shapeFontSz = (float)Math.Round((float)textFrame.TextRange.Font.Size, 1); } catch { }
 
-                        string contentSnippet2 = text.Substring(0, Math.Min(60, text.Length)).Replace('\r', ' ').Replace('\n', ' ');
+                        string shapeSnippet = text.Substring(0, Math.Min(60, text.Length)).Replace('\r', ' ').Replace('\n', ' ');
 
-                        var info2 = new PptSlideInfo(
+                        var shapeInfo = new PptSlideInfo(
                             slideNumber,
                             shapeName,
                             text,
-                            contentSnippet2,
-                            (float)Math.Round(boundH2, 1),
-                            (float)Math.Round(textH2, 1),
-                            lines2,
-                            hasOverflow2,
-                            fontSz2
+                            shapeSnippet,
+                            (float)Math.Round(shapeBoundH, 1),
+                            (float)Math.Round(shapeTextH, 1),
+                            shapeLines,
+                            shapeOverflow,
+                            shapeFontSz
                         );
-                        info2.MaxLineHw = CalcMaxLineHw(text);
-                        info2.HasBullet = ReadHasBullet(textFrame);
-                        slidesInfo.Add(info2);
-                        batchShapes.Add(info2);
+                        shapeInfo.MaxLineHw = CalcMaxLineHw(text);
+                        shapeInfo.HasBullet = ReadHasBullet(textFrame);
+                        slidesInfo.Add(shapeInfo);
+                        batchShapes.Add(shapeInfo);
 
                         // 도형 단위 배치 — 매 20도형 또는 33ms 경과 시 즉시 통지
                         if (batchShapes.Count >= 20 || sw.ElapsedMilliseconds >= 33)

@@ -101,8 +101,8 @@ public sealed partial class CardPipeline
         var lines = await Task.Run(() => _ctx.Ppt.GetTextLineBreaks(_ctx.WorkingPath, slide, address), ct);
         if (lines.Count != 2) return;
 
-        var width0 = lines[0].Text.Trim().Length;
-        if (lines[1].Text.Trim().Length >= width0 * 0.4) return;
+        var firstLineLength = lines[0].Text.Trim().Length;
+        if (lines[1].Text.Trim().Length >= firstLineLength * 0.4) return;
 
         var balanced = CardFillPrompts.BalancedBreak(text);
         if (balanced == null) return;
