@@ -70,6 +70,7 @@ public class McpProtocolTests
         Assert.NotNull(init["result"]!["capabilities"]!["tools"]);
         using (var http = new HttpClient())
         {
+            http.DefaultRequestHeaders.ConnectionClose = true; // as McpClient
             var note = await http.PostAsJsonAsync(address, new { jsonrpc = "2.0", method = "notifications/initialized" });
             Assert.Equal(HttpStatusCode.Accepted, note.StatusCode);
             // 브라우저 페이지(다른 출처)가 보낸 요청은 받지 않는다.
