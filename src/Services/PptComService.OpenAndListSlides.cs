@@ -34,7 +34,7 @@ public partial class PptComService : IPptComService
     }
 
     /// <summary>Fonty jednoho snímku (1-based index), deduplikované dle jména.</summary>
-    public System.Collections.Generic.IReadOnlyList<ValdeVo.Models.PptFontInfo> ListSlideFonts(string presentationPath, int slideIndex)
+    public IReadOnlyList<PptFontInfo> ListSlideFonts(string presentationPath, int slideIndex)
     {
         return RunOnSta(() =>
         {
@@ -47,7 +47,7 @@ public partial class PptComService : IPptComService
             try
             {
                 var slide = owner!.Slides[slideIndex];
-                var fonts = new System.Collections.Generic.List<(ValdeVo.Models.PptFontInfo Info, string Key, bool Master)>();
+                var fonts = new List<(PptFontInfo Info, string Key, bool Master)>();
 
                 void TakeShape(dynamic shape, bool master)
                 {
@@ -67,7 +67,7 @@ public partial class PptComService : IPptComService
                             string fontName = (string)paragraph.Runs(runIdx).Font.Name;
                             string key = fontName.ToLowerInvariant();
                             if (fonts.Exists(info => info.Key == key)) continue;
-                            fonts.Add((new ValdeVo.Models.PptFontInfo(fontName, name), key, master));
+                            fonts.Add((new PptFontInfo(fontName, name), key, master));
                         }
                     }
                 }
@@ -115,7 +115,7 @@ public partial class PptComService : IPptComService
                 }
 
                 // Rozsah výměny dle pravidel; prázdný segment = globální pravidlo.
-                System.Func<dynamic, bool> fromHere;
+                Func<dynamic, bool> fromHere;
                 if (FontResourcePreview.TryGetReplaceCs((string)slide.Name.ToString(), out var segments)
                     && segments.Count > 0 && segments[0] is string firstSegment)
                 {
@@ -149,7 +149,7 @@ public partial class PptComService : IPptComService
     }
 
     /// <summary>Snímky prezentace: (1-based index, titulek).</summary>
-    public System.Collections.Generic.IReadOnlyList<System.ValueTuple<int, string>> ListSlides(string presentationPath)
+    public IReadOnlyList<(int, string)> ListSlides(string presentationPath)
     {
         return RunOnSta(() =>
         {
